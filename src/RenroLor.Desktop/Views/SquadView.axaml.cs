@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace RenroLor.Desktop.Views
+{
+    public partial class SquadView : UserControl
+    {
+        public SquadView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace RenroLor.Desktop.Views;
+
+public partial class TeamView : UserControl
+{
+    public TeamView()
+    {
+        InitializeComponent();
+    }
+}

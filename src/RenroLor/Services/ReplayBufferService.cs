@@ -1,0 +1,6 @@
+using System; using System.Collections.Generic; using System.IO; using System.Linq;
+using System.Text; using System.Text.Json.Serialization; using System.Threading.Tasks;
+namespace RenroLor.Desktop.Services;
+
+[JsonSerializable(typeof(ClipMetadata))]
+internal sealed partial class ClipMetadataJson : JsonSerializerContext { }

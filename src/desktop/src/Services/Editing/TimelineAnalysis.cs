@@ -1,0 +1,3 @@
+namespace RenroLor.Desktop.Services.Editing;
+
+internal enum SegmentEdge { Start, End }

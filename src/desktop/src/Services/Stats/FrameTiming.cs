@@ -1,0 +1,8 @@
+namespace RenroLor.Desktop.Services.Stats;
+
+internal enum FrameTiming
+{
+    Reading,
+    NeedsPermission,
+    Unavailable,
+}

@@ -1,0 +1,3 @@
+namespace RenroLor.Desktop.Services.Stats;
+
+internal enum StatLevel { Normal, Warn, Bad }

@@ -1,0 +1,6 @@
+using Avalonia.Controls;
+using RenroLor.Desktop.Services;
+
+namespace RenroLor.Desktop.Services.Editing;
+
+public enum ExportQuality { Original, P1080, P720 }
