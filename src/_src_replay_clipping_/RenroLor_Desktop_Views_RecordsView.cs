@@ -20,18 +20,3 @@ namespace RenroLor.Desktop.Views
         }
     }
 }
-namespace RenroLor.Desktop.Views
-{
-    partial class RecordsView : global::Avalonia.Controls.UserControl
-    {
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
-        }
-    }
-}

@@ -1,6 +1,4 @@
 using System.Globalization;
-using RenroLor.Models;
-using RenroLor.Services;
 
 namespace RenroLor.Desktop.Services;
 

@@ -108,9 +108,6 @@ internal sealed record TimelineMoment(double Seconds, int Match, string Type, st
 internal sealed record TimelineScores(double Seconds, int Match,
     IReadOnlyDictionary<string, int> Stats, string Source = "");
 
-internal sealed record TimelineNote(double Seconds, int Match, string Kind, string Value,
-    int Amount, int Xp, string Text);
-
 /// <summary>
 /// A scoreboard's kills and deaths next to the ones counted from the log.
 /// </summary>

@@ -5,18 +5,10 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace RenroLor.Desktop.Views;
 
-public class ClipsView : UserControl
+public partial class ClipsView : UserControl
 {
     public ClipsView()
     {
-        InitializeComponent(true);
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
     }
 }

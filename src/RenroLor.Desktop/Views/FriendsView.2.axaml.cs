@@ -7,8 +7,4 @@ namespace RenroLor.Desktop.Views;
 
 public partial class FriendsView : UserControl
 {
-    public FriendsView()
-    {
-        InitializeComponent();
-    }
 }

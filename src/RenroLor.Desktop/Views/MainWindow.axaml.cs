@@ -7,9 +7,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using RenroLor.Desktop.Services;
-using RenroLor.Desktop.Session;
 using RenroLor.Desktop.ViewModels;
-using RenroLor.Desktop.Record;
 
 namespace RenroLor.Desktop.Views;
 

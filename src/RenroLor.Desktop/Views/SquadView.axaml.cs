@@ -4,9 +4,5 @@ namespace RenroLor.Desktop.Views
 {
     public partial class SquadView : UserControl
     {
-        public SquadView()
-        {
-            InitializeComponent();
-        }
     }
 }

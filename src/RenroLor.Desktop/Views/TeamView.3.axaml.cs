@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using RenroLor.Core.Models;
 
 namespace RenroLor.Desktop.Views;
 

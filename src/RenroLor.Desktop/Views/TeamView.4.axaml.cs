@@ -7,8 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using RenroLor.Desktop;
-using RenroLor.Desktop.Controls;
-using RenroLor.Desktop.Diagnostics;
 using RenroLor.Desktop.Services;
 using RenroLor.Desktop.ViewModels;
 
@@ -16,10 +14,6 @@ namespace RenroLor.Desktop.Views
 {
     public partial class TeamView : UserControl
     {
-        public TeamView()
-        {
-            InitializeComponent();
-        }
 
         // Card shown for each shared link.
         public IDataTemplate LinkCardTemplate => new FuncDataTemplate<object>((item, scope) => BuildLinkCard());

@@ -4,8 +4,4 @@ namespace RenroLor.Desktop.Views;
 
 public partial class TeamView : UserControl
 {
-    public TeamView()
-    {
-        InitializeComponent();
-    }
 }

@@ -18,24 +18,6 @@ namespace RenroLor.Desktop.Views;
 
 public partial class MainWindow : Window, IAppDialogs
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        Opened += OnAppOpened;
-    }
-
-    private void OnAppOpened(object? sender, EventArgs e)
-    {
-        _ = StartPageAsync();
-    }
-
-    private async Task StartPageAsync()
-    {
-        await Task.Yield();
-        if (this.DataContext is AppShellViewModel vm)
-            await vm.InitialNavigateAsync();
-    }
-
     private Control CreateHomeView() => new HomeView();
 
     private Control CreateClipsView() => new ClipsView();

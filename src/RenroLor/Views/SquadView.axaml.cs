@@ -9,8 +9,6 @@ namespace RenroLor.Desktop.Views
 {
     public partial class SquadView : UserControl
     {
-        public SquadView() { AvaloniaXamlLoader.Load(this); }
-
         private static FuncTemplate<Panel?> CreateChipPanelTemplate()
         {
             return new FuncTemplate<Panel?>(() => new WrapPanel());

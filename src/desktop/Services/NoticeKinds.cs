@@ -1,8 +1,5 @@
 namespace RenroLor.Desktop.Services;
 
-/// <summary>The kinds of notification the desktop app can show.</summary>
-internal enum NoticeKind { FriendRequest, Friends, Clip, Moment, Squad, Subscription, Update }
-
 internal static class NoticeKinds
 {
     public static readonly IReadOnlyList<NoticeKind> All =

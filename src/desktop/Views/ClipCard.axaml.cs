@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using RenroLor.Desktop.Models;
 using RenroLor.Desktop.ViewModels;
 
 namespace RenroLor.Desktop.Views

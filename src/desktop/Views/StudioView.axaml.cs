@@ -6,7 +6,7 @@ using Avalonia.Media;
 
 namespace RenroLor.Desktop.Views;
 
-public class StudioView : UserControl
+public partial class StudioView : UserControl
 {
     // A marker row: a flat button that shows that moment's frame when pressed.
     Button BuildMarkerButton()

@@ -9,9 +9,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using RenroLor.Desktop.Services;
 using RenroLor.Desktop.ViewModels;
-using RenroLor.Platform.Infrastructure;
-using RenroLor.Platform.Localization;
-using RenroLor.Platform.Models;
 using System.Net.Http;
 using System.Text.Json;
 

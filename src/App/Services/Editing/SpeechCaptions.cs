@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Runtime.Versioning;
 using System.Speech.Recognition;
-using RenroLor.Engine;
 
 namespace RenroLor.Desktop.Services.Editing;
 

@@ -9,8 +9,4 @@ public partial class TeamView : UserControl
     public static readonly IValueConverter ResolvedOpacity =
         new FuncValueConverter<bool, double>(resolved => resolved ? 0.5 : 1.0);
 
-    public TeamView()
-    {
-        InitializeComponent();
-    }
 }

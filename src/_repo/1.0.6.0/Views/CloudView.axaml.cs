@@ -17,10 +17,7 @@ using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using Avalonia.Controls.ApplicationLifetimes;
 using System.Runtime.Versioning;
-using RenroLor.Core;
-using RenroLor.Core.Models;
 using RenroLor.Desktop.Services;
-using RenroLor.Desktop.Skills;
 
 namespace RenroLor.Desktop.Views;
 

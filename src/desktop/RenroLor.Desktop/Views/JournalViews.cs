@@ -4,7 +4,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using RenroLor.Core.Services;
 using RenroLor.Desktop.Services;
 
 namespace RenroLor.Desktop.Views

@@ -35,10 +35,11 @@ internal enum RunOutcome
     Died,
     Failed,
     Left,
+    Disconnected,
     NotEntered,
     Unknown,
 }
 
-internal enum ReplayAdviceLevel { Fine, Note, Warning, TooBig }
+internal enum ReplayAdviceLevel { Expected, Noted, Caution, OutOfBounds }
 
 internal enum RuleRole { Counts, Decides, Agrees, BacksUp, Off }

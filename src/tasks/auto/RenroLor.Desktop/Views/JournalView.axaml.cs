@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using RenroLor.Desktop.Models;
 using RenroLor.Desktop.Services;
 
 namespace RenroLor.Desktop.Views;

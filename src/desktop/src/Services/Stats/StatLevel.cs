@@ -1,3 +1,0 @@
-namespace RenroLor.Desktop.Services.Stats;
-
-internal enum StatLevel { Normal, Warn, Bad }
