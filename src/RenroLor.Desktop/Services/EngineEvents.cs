@@ -18,7 +18,7 @@ internal sealed record RecordHotkey(string Hotkey) : EngineEvent;
 internal sealed record LongRecordingStarted(string Game) : EngineEvent;
 
 /// <summary>A long recording stopped after <paramref name="Seconds"/> for <paramref name="Reason"/>.</summary>
-internal sealed record LongRecordingStopped(double Seconds, string Reason) : EngineEvent;
+internal sealed record LongRecordingStopped(double Seconds, string? Reason) : EngineEvent;
 
 /// <summary>Long recording saved (path, duration seconds, size in MB).</summary>
 internal sealed record LongRecordingSaved(string Path, double Seconds, double Megabytes) : EngineEvent;

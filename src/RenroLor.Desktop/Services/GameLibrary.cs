@@ -6,7 +6,7 @@ namespace RenroLor.Desktop.Services;
 /// <param name="Folder">Where the game is installed.</param>
 /// <param name="Exe">The program to watch for.</param>
 /// <param name="SteamAppId">The Steam store id, when the game is from Steam.</param>
-sealed record GameInstall(string Name, string Store, string Folder, string Exe, int? SteamAppId);
+sealed record GameInstall(string Name, string Store, string? Folder, string? Exe, int? SteamAppId = null);
 
 /// <summary>What is installed, as far as anything could be found out.</summary>
 sealed class GameScan

@@ -2,5 +2,6 @@ using System; using System.Collections.Generic; using System.IO; using System.Li
 using System.Text; using System.Text.Json.Serialization; using System.Threading.Tasks;
 namespace RenroLor.Desktop.Services;
 
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
 [JsonSerializable(typeof(ClipMetadata))]
 internal sealed partial class ClipMetadataJson : JsonSerializerContext { }

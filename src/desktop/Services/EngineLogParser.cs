@@ -29,6 +29,16 @@ internal sealed record JournalNoted(string Note, string Game, string Value) : En
         };
 }
 
+/// <summary>One line of the engine's console: when, how serious, and what it said.</summary>
+internal sealed record LogLine(DateTime At, LogLevel Level, string Message);
+
+internal sealed record EngineStarted(string Version) : EngineEvent;
+internal sealed record SupportedGames(IReadOnlyList<string> Names) : EngineEvent;
+internal sealed record ClipsFolder(string Path) : EngineEvent;
+internal sealed record SaveHotkey(string Hotkey, int ClipSeconds) : EngineEvent;
+internal sealed record GameDetected(string Game) : EngineEvent;
+internal sealed record GameClosed(string Game) : EngineEvent;
+
 /// <summary>
 /// Turns one engine console line into an event.
 ///

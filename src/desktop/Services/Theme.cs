@@ -235,3 +235,45 @@ internal static class AccentThemes
         (byte)(a.G + (b.G - a.G) * t),
         (byte)(a.B + (b.B - a.B) * t));
 }
+
+/// <summary>How the app looks: its accent, whether the adaptive washes show, and whether they move.</summary>
+internal sealed record ThemeLook(Color Accent, bool Adaptive, bool Motion);
+
+/// <summary>The colour maths behind the wheel and the adaptive look.</summary>
+internal static class AdaptiveLook
+{
+    /// <summary>Hue in degrees (any value, wrapped), saturation and value from 0 to 1.</summary>
+    public static Color FromHsv(double h, double s, double v)
+    {
+        h = ((h % 360) + 360) % 360;
+        s = Math.Clamp(s, 0, 1);
+        v = Math.Clamp(v, 0, 1);
+        var c = v * s;
+        var x = c * (1 - Math.Abs(h / 60 % 2 - 1));
+        var m = v - c;
+        var (r, g, b) = (int)(h / 60) switch
+        {
+            0 => (c, x, 0d),
+            1 => (x, c, 0d),
+            2 => (0d, c, x),
+            3 => (0d, x, c),
+            4 => (x, 0d, c),
+            _ => (c, 0d, x),
+        };
+        static byte B(double f) => (byte)Math.Round(f * 255);
+        return Color.FromRgb(B(r + m), B(g + m), B(b + m));
+    }
+
+    /// <summary>The inverse of <see cref="FromHsv"/>: hue in degrees, saturation and value from 0 to 1.</summary>
+    public static (double H, double S, double V) ToHsv(Color color)
+    {
+        double r = color.R / 255d, g = color.G / 255d, b = color.B / 255d;
+        var max = Math.Max(r, Math.Max(g, b));
+        var delta = max - Math.Min(r, Math.Min(g, b));
+        var h = delta == 0 ? 0
+            : max == r ? 60 * ((g - b) / delta % 6)
+            : max == g ? 60 * ((b - r) / delta + 2)
+            : 60 * ((r - g) / delta + 4);
+        return ((h + 360) % 360, max == 0 ? 0 : delta / max, max);
+    }
+}

@@ -63,6 +63,60 @@ internal sealed class EngineSettings
     /// <summary>Whether the track is muted.</summary>
     public bool IsMuted(string track) => MutedAudio.Contains(track);
 
+    /// <summary>Reads renrolor.cfg; a missing file or key keeps its default.</summary>
+    public static EngineSettings Load(string file)
+    {
+        var s = new EngineSettings();
+        if (!File.Exists(file))
+            return s;
+        var v = new Dictionary<string, string>();
+        foreach (var line in File.ReadAllLines(file))
+            if (TrySplit(line, out var key, out var value))
+                v[key] = value;
+
+        string Text(string key, string fallback) => v.TryGetValue(key, out var x) ? x : fallback;
+        int Int(string key, int fallback) => ParseInt(Text(key, ""), fallback);
+        bool Bool(string key, bool fallback) => ParseBool(Text(key, ""), fallback);
+        List<string> List(string key, IEnumerable<string> fallback) => v.TryGetValue(key, out var x)
+            ? x.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(w => w.ToLowerInvariant()).ToList()
+            : [.. fallback];
+
+        s.OutputDir = Text("output_dir", s.OutputDir);
+        s.BufferSeconds = Int("buffer_seconds", s.BufferSeconds);
+        s.ClipSeconds = Int("clip_seconds", s.ClipSeconds);
+        s.Fps = Int("fps", s.Fps);
+        s.BitrateMbps = Int("bitrate_mbps", s.BitrateMbps);
+        s.Resolution = Text("resolution", "native") == "native" ? 0 : Int("resolution", 0);
+        s.Codec = Text("codec", s.Codec).ToLowerInvariant();
+        s.GameAudio = Bool("game_audio", s.GameAudio);
+        s.MicAudio = Bool("mic_audio", s.MicAudio);
+        s.DiscordAudio = Bool("discord_audio", s.DiscordAudio);
+        s.AppsAudio = Bool("apps_audio", s.AppsAudio);
+        s.Volumes = AudioTracks.ToDictionary(t => t, t => Math.Clamp(Int(t + "_volume", 100), 0, MaxVolume));
+        s.MutedAudio = List("muted_audio", []).Where(AudioTracks.Contains).ToList();
+        s.VoiceClips = Bool("voice_clips", s.VoiceClips);
+        s.VoicePhrases = Text("voice_phrases", s.VoicePhrases);
+        s.VoiceClipSeconds = Int("voice_clip_seconds", s.VoiceClipSeconds);
+        s.VoiceSensitivity = Text("voice_sensitivity", s.VoiceSensitivity).ToLowerInvariant();
+        s.SaveHotkey = Text("save_hotkey", s.SaveHotkey);
+        s.MoreClipHotkeys = ClipKeybinds.Parse(Text("more_clip_hotkeys", ""));
+        s.RecordHotkey = Text("record_hotkey", s.RecordHotkey);
+        s.RecordWithoutGame = Bool("record_without_game", s.RecordWithoutGame);
+        s.GameFocus = Bool("game_focus", s.GameFocus);
+        s.DiscordPresence = Bool("discord_presence", s.DiscordPresence);
+        s.Detection = Bool("detection", s.Detection);
+        s.UniversalHud = Bool("universal_hud", s.UniversalHud);
+        s.ReadingQuality = Text("reading_quality", s.ReadingQuality).ToLowerInvariant();
+        s.AutoClip = Bool("auto_clip", s.AutoClip);
+        s.Journal = Bool("journal", s.Journal);
+        s.AutoClipEvents = List("auto_clip_events", AllEvents);
+        s.ClipBeforeSeconds = Int("clip_before_seconds", s.ClipBeforeSeconds);
+        s.ClipAfterSeconds = Int("clip_after_seconds", s.ClipAfterSeconds);
+        s.ClipLoneDeaths = Bool("clip_lone_deaths", s.ClipLoneDeaths);
+        s.AutoHighlights = Bool("auto_highlights", s.AutoHighlights);
+        return s;
+    }
+
     public void Save(string file)
     {
         var values = new Dictionary<string, string>(AudioLevelValues())
