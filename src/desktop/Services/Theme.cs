@@ -264,6 +264,27 @@ internal static class AdaptiveLook
         return Color.FromRgb(B(r + m), B(g + m), B(b + m));
     }
 
+    /// <summary>
+    /// Sets the two washes the adaptive backdrop draws: the accent's own glow, and its partner
+    /// a little further round the wheel.
+    /// </summary>
+    public static void ApplyWashes(Color accent)
+    {
+        if (Application.Current is not { } app) return;
+        var (h, s, v) = ToHsv(accent);
+        app.Resources["AdaptiveWashBrush"] = Wash(accent, new RelativePoint(0.15, 0.1, RelativeUnit.Relative));
+        app.Resources["AdaptiveWashPartnerBrush"] = Wash(FromHsv(h + 150, s, v), new RelativePoint(0.9, 0.95, RelativeUnit.Relative));
+    }
+
+    private static IBrush Wash(Color color, RelativePoint centre) => new RadialGradientBrush
+    {
+        Center = centre,
+        GradientOrigin = centre,
+        RadiusX = new RelativeScalar(0.6, RelativeUnit.Relative),
+        RadiusY = new RelativeScalar(0.6, RelativeUnit.Relative),
+        GradientStops = { new GradientStop(Color.FromArgb(0x30, color.R, color.G, color.B), 0), new GradientStop(Colors.Transparent, 1) },
+    };
+
     /// <summary>The inverse of <see cref="FromHsv"/>: hue in degrees, saturation and value from 0 to 1.</summary>
     public static (double H, double S, double V) ToHsv(Color color)
     {

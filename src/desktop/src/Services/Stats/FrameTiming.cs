@@ -2,7 +2,7 @@ namespace RenroLor.Desktop.Services.Stats;
 
 internal enum FrameTiming
 {
-    Reading,
+    Ok,
     NeedsPermission,
     Unavailable,
 }
