@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using RenroLor.Desktop.Services;
 using RenroLor.Desktop.ViewModels;
+using ActivityKind = RenroLor.Desktop.ViewModels.ActivityKind;
 using RenroLor.Desktop.Views;
 using System.Threading;
 using System.Threading.Tasks;

@@ -17,6 +17,12 @@ namespace RenroLor.Desktop.ViewModels;
 public sealed class MainViewModel : ObservableObject, IDisposable
 {
     private const int MaxActivity = 60;
+
+    /// <summary>How often the player and the editor read the playing position.</summary>
+    internal const int PlaybackPollMilliseconds = 80;
+
+    /// <summary>How long the editor waits after the last change before it saves the project.</summary>
+    internal const int EditProjectSaveDelayMilliseconds = 1000;
     private readonly EngineHost? _engine;
     private readonly ClipLibrary? _library;
     private readonly DispatcherTimer _toastTimer;
@@ -237,7 +243,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>Opens the editor for a clip, unless the clip is too short to edit.</summary>
     internal EditorViewModel? OpenEditor(ClipItemViewModel clip, object returnTo,
-        double? keepFrom = null, double? keepTo = null)
+        double? start = null, double? end = null)
     {
         var length = clip.File.Duration?.TotalSeconds ?? clip.File.Metadata?.Seconds ?? 0;
         if (length < 0.5)
@@ -246,7 +252,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             return null;
         }
 
-        var editor = new EditorViewModel(this, clip, returnTo, keepFrom, keepTo);
+        var editor = new EditorViewModel(this, clip, returnTo, start, end);
         ShowPage(editor);
 
         return editor;
@@ -1089,7 +1095,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (!IsLive)
         {
             Records.SetBook(PlayerRecords.Build(SampleTimelines, files));
-            Journal.SetBook(Services.Journal.Build(SampleTimelines, logged, files));
+            Journal.SetBook(Services.Journal.Build(SampleTimelines ?? [], logged, files));
             return;
         }
 

@@ -57,7 +57,7 @@ public sealed class PlanViewModel : ObservableObject
             () => KeyInput.Trim().Length > 0 && !IsBusy);
         RemoveCommand = new RelayCommand(Remove, () => _state.HasKey);
         ManageCommand = new RelayCommand(() =>
-            Shell.Open(Donations.ManageUrl), () => HasManage);
+            Shell.Open(PlanConfig.ManageUrl), () => HasManage);
         SaveCreditCommand = new RelayCommand(() => _ = SaveCreditAsync(),
             () => CanBeCredited && !IsBusy);
         SendMessageCommand = new RelayCommand(() => _ = SendContactAsync("message"),
@@ -276,7 +276,7 @@ public sealed class PlanViewModel : ObservableObject
     /// <summary>What giving brings, for the tab that holds the donation.</summary>
     public IReadOnlyList<string> DonationPerks => Donations.Perks;
     /// <summary>Whether there is a checkout to send anyone to.</summary>
-    public bool CanDonate => Donations.DonateUrl.Length > 0;
+    public bool CanDonate => PlanConfig.DonateUrl.Length > 0;
     public string DonateCaption => IsSupporter
         ? "Thank you for donating. Every bit more helps keep RenroLor developed and maintained, and adds to your thank-yous."
         : "Donate any amount, once, to keep RenroLor developed and maintained. It's never needed: every recording feature stays free.";
@@ -317,7 +317,7 @@ public sealed class PlanViewModel : ObservableObject
     /// <summary>Whether there is anywhere to manage the subscription: a key
     /// on a paid plan, with a portal address. Nothing to do at the free end,
     /// and nothing to do for a special key, which has no subscription.</summary>
-    public bool HasManage => IsPaid && !IsSpecial && Donations.ManageUrl.Length > 0;
+    public bool HasManage => IsPaid && !IsSpecial && PlanConfig.ManageUrl.Length > 0;
 
     public bool IsBusy
     {
@@ -535,7 +535,7 @@ public sealed class PlanViewModel : ObservableObject
         {
             Apply(check);
         }
-        else if (check.Outcome == LicenseOutcome.Rejected)
+        else if (check.Outcome == LicenseOutcome.Invalid)
         {
             // The server said no: the key was removed, or taken.
             if (_active && (IsPaid || IsSpecial || IsSupporter))

@@ -45,6 +45,8 @@ public sealed partial class SquadViewModel : ObservableObject, IDisposable
 
     private int _before = 10, _after = 5;
     private long? _next;
+
+    public bool HasMore => _next is not null;
     private bool _libraryLoading;
     private string? _libraryMessage;
     private bool _confirmLeave;
@@ -454,8 +456,8 @@ public sealed partial class SquadViewModel : ObservableObject, IDisposable
         var sync = new SquadSync(Settings, channel, Index,
             _main.SendEngineCommand,
             ReadClip,
-            store: null,
-            dispatch: a => Dispatcher.UIThread.Post(a))
+            now: null,
+            post: a => Dispatcher.UIThread.Post(a))
         {
             Server = server,
             BeforeSeconds = _before,
@@ -487,8 +489,8 @@ public sealed partial class SquadViewModel : ObservableObject, IDisposable
     {
         DisposeSync();
         _token = "preview";
-        var sync = new SquadSync(Settings, channel, Index, _ => true, _ => null, store: null,
-            dispatch: null) { Server = Online.ServerUrl(_desktop) };
+        var sync = new SquadSync(Settings, channel, Index, _ => true, _ => null, now: null,
+            post: null) { Server = Online.ServerUrl(_desktop) };
         sync.Changed += RaiseSquad;
         _sync = sync;
         sync.Start();
@@ -728,7 +730,7 @@ public sealed partial class SquadViewModel : ObservableObject, IDisposable
             var gathered = await GatherAsync(row);
             var paths = gathered.ToDictionary(v => v.View.Member, v => v.Path);
             var parts = SquadPlan.Highlight(gathered.Select(v => v.View).ToList(), row.Moment.By,
-                row.Moment.At, lead: 6, hold: 2.5, cross: 2.5, minSpread: 1.5);
+                row.Moment.At, lead: 6, tail: 2.5, replayLead: 2.5, replayTail: 1.5);
             if (parts.Count == 0)
             { _main.ShowToast("None of the views show the moment, so there's nothing to cut.", isError: true); return; }
 

@@ -47,7 +47,7 @@ internal sealed class LicenseClient
         {
             using var content = new StringContent(JsonSerializer.Serialize(new
             {
-                key, credit, app = "clip-desktop", Version.Current.String, device
+                key, credit, app = "clip-desktop", version = UpdateFeed.CurrentVersion.ToString(3), device
             }), Encoding.UTF8, "application/json");
             using var resp = await _http.PostAsync(_server + "/v1/verify", content, cancel);
             var node = JsonNode.Parse(await resp.Content.ReadAsStringAsync(cancel))

@@ -78,7 +78,7 @@ public sealed class CloudViewModel : ObservableObject
         MakeLinkCodeCommand = new RelayCommand(() => _ = MakeLinkCodeAsync(), () => !IsBusy);
         OpenHubCommand = new RelayCommand(() => _ = OpenHubAsync(), () => !IsBusy);
         RefreshCommand = new RelayCommand(() => _ = RefreshAsync());
-        main.Plan.PlanChanged += _ => _ = SyncPlanAsync();
+        main.Plan.PlanChanged += plan => _ = SyncPlanAsync();
 
         if (main.IsLive && Settings.SignedIn) Start();
     }
@@ -546,7 +546,7 @@ public sealed class CloudViewModel : ObservableObject
         if (_api is not { } api) return;
         try
         {
-            var (clips, me) = await api.LibraryAsync(Settings.AccountId, _token);
+            var (clips, me) = await api.ClipsAsync(Settings.AccountId, _token);
             _account = me;
             RaiseAccount();
 

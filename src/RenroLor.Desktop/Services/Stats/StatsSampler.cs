@@ -57,7 +57,7 @@ internal sealed partial class StatsSampler(Action<GameStats> onStats) : IDisposa
         {
             Frames = frames,
             CpuPercent = Try(Cpu),
-            GpuPercent = Try(() => GpuCounters.Busiest(Read("GPU Engine", "Utilization Percentage")).Values.DefaultIfEmpty().Max()),
+            GpuPercent = Try<double>(() => GpuCounters.Busiest(Read("GPU Engine", "Utilization Percentage")).Values.DefaultIfEmpty().Max()),
             VramUsed = Try(() => (long?)GpuCounters.MemoryInUse(Read("GPU Adapter Memory", "Dedicated Usage")).Values.DefaultIfEmpty().Max()),
             RamUsed = ramUsed,
             RamTotal = ramTotal,

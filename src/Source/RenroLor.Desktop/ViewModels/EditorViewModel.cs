@@ -230,7 +230,7 @@ public sealed class EditorViewModel : ObservableObject
             var shapes = _shape.Shapes.Count > 1
                 ? $"Saved next to the original as {_shape.Shapes.Count} new clips, one in each shape, with their moments."
                 : "Saved next to the original as a new clip, with its moments.";
-            var size = _quality.Quality == ExportQuality.Match ? "Re-encoded at the clip's own size." : _quality.Detail + ".";
+            var size = _quality.Quality == ExportQuality.Original ? "Re-encoded at the clip's own size." : _quality.Detail + ".";
             return shapes + " " + size;
         }
     }
@@ -781,7 +781,7 @@ public sealed class EditorViewModel : ObservableObject
             var files = await EditExport.RunAsync(Timeline, recipe, _main.Plan.RecordLines, percent => Dispatcher.UIThread.Post(() =>
                 ExportProgress = Math.Max(ExportProgress, percent)), _exportCancel.Token);
 
-            _main.AddActivity(ActivityKind.Edited,
+            _main.AddActivity(ActivityKind.Clip,
                 $"Edited a {Clip.Game} clip into {Format.Duration(TimeSpan.FromSeconds(Duration))} from {Parts.Count} {(Parts.Count == 1 ? "part" : "parts")}");
 
             var done = files.Count == 1

@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using RenroLor.Desktop.ViewModels;
 
 namespace RenroLor.Desktop.Views;
 
@@ -33,31 +34,31 @@ public partial class FriendsView : UserControl
             row.ContextMenu = contextMenu;
 
             var joinItem = new MenuItem { Header = "Join their squad" };
-            joinItem.Bind(MenuItem.CommandProperty, new Binding(nameof(FriendItemViewModel.PostMessageCommand)));
-            joinItem.Bind(InputElement.IsEnabledProperty, new Binding(nameof(FriendItemViewModel.HasActivity)));
+            joinItem.Bind(MenuItem.CommandProperty, new Binding(nameof(FriendRow.JoinCommand)));
+            joinItem.Bind(InputElement.IsEnabledProperty, new Binding(nameof(FriendRow.CanJoin)));
             joinItem.Icon = CreateIcon("IconFriends", 13d);
             contextMenu.Items.Add(joinItem);
 
             var copyItem = new MenuItem { Header = "Copy username" };
-            copyItem.Bind(MenuItem.CommandProperty, new Binding(nameof(FriendItemViewModel.CopyNameCommand)));
+            copyItem.Bind(MenuItem.CommandProperty, new Binding(nameof(FriendRow.CopyUsernameCommand)));
             copyItem.Icon = CreateIcon("IconCopy", 13d);
             contextMenu.Items.Add(copyItem);
 
             contextMenu.Items.Add(new Separator());
 
             var removeItem = new MenuItem { Header = "Remove friend" };
-            removeItem.Bind(MenuItem.CommandProperty, new Binding(nameof(FriendItemViewModel.RemoveFriendCommand)));
+            removeItem.Bind(MenuItem.CommandProperty, new Binding(nameof(FriendRow.RemoveCommand)));
             removeItem.Icon = CreateIcon("IconClose", 13d);
             contextMenu.Items.Add(removeItem);
 
             var avatar = new Border();
             row.Children.Add(avatar);
             avatar.Classes.Add("avatar");
-            avatar.BindClass("online", new Binding(nameof(FriendItemViewModel.IsOnline)), null);
+            avatar.BindClass("online", new Binding(nameof(FriendRow.Online)), null);
             avatar.Margin = new Thickness(0d, 0d, 12d, 0d);
             var initial = new TextBlock();
             avatar.Child = initial;
-            initial.Bind(TextBlock.TextProperty, new Binding(nameof(FriendItemViewModel.Initial)));
+            initial.Bind(TextBlock.TextProperty, new Binding(nameof(FriendRow.Initial)));
 
             var info = new StackPanel();
             row.Children.Add(info);
@@ -72,14 +73,14 @@ public partial class FriendsView : UserControl
 
             var displayLabel = new TextBlock();
             nameLine.Children.Add(displayLabel);
-            displayLabel.Bind(TextBlock.TextProperty, new Binding(nameof(FriendItemViewModel.DisplayLabel)));
+            displayLabel.Bind(TextBlock.TextProperty, new Binding(nameof(FriendRow.DisplayName)));
             displayLabel.FontWeight = FontWeight.SemiBold;
             displayLabel.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var username = new TextBlock();
             nameLine.Children.Add(username);
             username.Classes.Add("caption");
-            username.Bind(TextBlock.TextProperty, new Binding(nameof(FriendItemViewModel.Username)));
+            username.Bind(TextBlock.TextProperty, new Binding(nameof(FriendRow.SecondaryName)));
             username.VerticalAlignment = VerticalAlignment.Center;
             username.TextTrimming = TextTrimming.CharacterEllipsis;
 
@@ -91,12 +92,12 @@ public partial class FriendsView : UserControl
             var dot = new Ellipse();
             statusLine.Children.Add(dot);
             dot.Classes.Add("dot");
-            dot.BindClass("online", new Binding(nameof(FriendItemViewModel.IsOnline)), null);
+            dot.BindClass("online", new Binding(nameof(FriendRow.Online)), null);
 
             var subtitle = new TextBlock();
             statusLine.Children.Add(subtitle);
             subtitle.Classes.Add("caption");
-            subtitle.Bind(TextBlock.TextProperty, new Binding(nameof(FriendItemViewModel.Subtitle)));
+            subtitle.Bind(TextBlock.TextProperty, new Binding(nameof(FriendRow.StatusText)));
             subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var joinButton = new Button();
@@ -104,8 +105,8 @@ public partial class FriendsView : UserControl
             Grid.SetColumn(joinButton, 2);
             joinButton.Classes.Add("accent");
             joinButton.Content = "Join squad";
-            joinButton.Bind(Button.CommandProperty, new Binding(nameof(FriendItemViewModel.PostMessageCommand)));
-            joinButton.Bind(Visual.IsVisibleProperty, new Binding(nameof(FriendItemViewModel.HasActivity)));
+            joinButton.Bind(Button.CommandProperty, new Binding(nameof(FriendRow.JoinCommand)));
+            joinButton.Bind(Visual.IsVisibleProperty, new Binding(nameof(FriendRow.CanJoin)));
             joinButton.VerticalAlignment = VerticalAlignment.Center;
             joinButton.Margin = new Thickness(0d, 0d, 8d, 0d);
 
@@ -113,7 +114,7 @@ public partial class FriendsView : UserControl
             row.Children.Add(removeButton);
             Grid.SetColumn(removeButton, 3);
             removeButton.Classes.Add("icon");
-            removeButton.Bind(Button.CommandProperty, new Binding(nameof(FriendItemViewModel.RemoveFriendCommand)));
+            removeButton.Bind(Button.CommandProperty, new Binding(nameof(FriendRow.RemoveCommand)));
             ToolTip.SetTip(removeButton, "Remove friend");
             removeButton.VerticalAlignment = VerticalAlignment.Center;
             removeButton.Content = CreateIcon("IconClose", null);

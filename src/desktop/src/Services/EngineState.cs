@@ -19,8 +19,9 @@ internal enum PlaybackState
 
 internal enum LicenseOutcome
 {
-    Valid,
-    Rejected,
+    Ok,
+    Invalid,
+    Grace,
     Offline,
 }
 

@@ -209,7 +209,7 @@ internal sealed class CloudApi
         }
     }
 
-    internal Task<JsonNode?> CallAsync(HttpMethod method, string path, string? token, JsonObject? body)
+    internal Task<JsonNode?> CallAsync(HttpMethod method, string path, string? token, JsonObject? body = null)
         => SendAsync(method, path, token, body);
 
     private async Task<JsonNode?> SendAsync(HttpMethod method, string path, string? token, JsonObject? body)

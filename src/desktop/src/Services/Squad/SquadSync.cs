@@ -257,7 +257,7 @@ internal sealed class SquadSync : IDisposable
 
         foreach (var (moment, own) in _own)
         {
-            if (own.Done || SquadPlan.OwnClipFor(clip, own.LocalMs) == null)
+            if (own.Done || SquadPlan.OwnClipFor([clip], own.LocalMs) == null)
             {
                 continue;
             }
@@ -490,7 +490,7 @@ internal sealed class SquadSync : IDisposable
         }
 
         // The clip may already have arrived before the server answered.
-        LocalClip? already = _recentClips.Select(c => SquadPlan.OwnClipFor(c, own.LocalMs) != null ? c : null).OfType<LocalClip>().OrderBy(c => c.Seconds).FirstOrDefault();
+        LocalClip? already = _recentClips.Select(c => SquadPlan.OwnClipFor([c], own.LocalMs) != null ? c : null).OfType<LocalClip>().OrderBy(c => c.Seconds).FirstOrDefault();
         if (already != null)
         {
             own.Done = true;
