@@ -576,8 +576,8 @@ public partial class SquadView : UserControl
                 new ItemsControl
                 {
                     [!ItemsControl.ItemsSourceProperty] = new Binding("EventToggles"),
-                    ItemsPanel = new FuncTemplate<Panel?>(CreateEventTogglePanel),
-                    ItemTemplate = new FuncDataTemplate<EventToggle>((_, _) => CreateEventToggle()),
+                    ItemsPanel = CreateChipPanelTemplate(),
+                    ItemTemplate = CreateChipTemplate(),
                 },
                 DividerLine(new Thickness(0, 8, 0, 16)),
                 new Grid
@@ -764,7 +764,7 @@ public partial class SquadView : UserControl
             new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Moments"),
-                ItemTemplate = new FuncDataTemplate<SquadMomentRow>((_, _) => CreateMomentRow()),
+                ItemTemplate = new FuncDataTemplate<SquadMomentRow>((_, _) => BuildSquadCard()),
             },
             new Button
             {

@@ -81,7 +81,7 @@ internal sealed class ReferralClient
     /// <summary>
     /// Records whether this computer walks in with an invitation.
     /// </summary>
-    public async Task<ReferralActivation> ActivateAsync(string pc, string device, bool fresh, string code,
+    public async Task<ReferralActivation> ActivateAsync(string pc, string device, bool fresh, string code = "",
         CancellationToken cancel = default)
     {
         var request = new JsonObject { ["pc"] = pc, ["device"] = device, ["fresh"] = fresh };

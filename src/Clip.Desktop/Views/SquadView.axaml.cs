@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.LogicalTree;
@@ -63,7 +64,7 @@ public partial class SquadView : UserControl
         var chips = new ItemsControl
         {
             Margin = new Thickness(0, 4, 0, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildChipsPanel),
+            ItemsPanel = CreateChipPanelTemplate(),
             ItemTemplate = new FuncDataTemplate<SquadViewChip>((_, _) => BuildChip())
         };
         chips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Chips"));

@@ -22,8 +22,8 @@ public partial class JournalView : UserControl
         summary.TextWrapping = TextWrapping.Wrap;
         heading.Children.Add(summary);
 
-        var gameTabs = Bind(List("GameTabs", CreateGameTabTemplate()), IsVisibleProperty, "HasGameTabs");
-        gameTabs.ItemsPanel = CreateGameTabsPanel();
+        var gameTabs = Bind(List("GameTabs", GameChipTemplate), IsVisibleProperty, "HasSeveralGames");
+        gameTabs.ItemsPanel = GameChipsPanelTemplate;
 
         var emptyContent = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
         emptyContent.Children.Add(new PathIcon
@@ -41,24 +41,24 @@ public partial class JournalView : UserControl
         explanation.TextAlignment = TextAlignment.Center;
         explanation.MaxWidth = 520;
         emptyContent.Children.Add(explanation);
-        var empty = Bind(Card(new Thickness(28), emptyContent), IsVisibleProperty, "IsEmpty");
+        var empty = Bind(Card(new Thickness(28), emptyContent), IsVisibleProperty, "HasNoJournal");
 
-        var totals = Bind(List("Totals", CreateTotalTemplate()), IsVisibleProperty, "HasRuns");
+        var totals = Bind(List("Totals", StatCardTemplate), IsVisibleProperty, "HasJournal");
         totals.Margin = new Thickness(0, 0, -16, 0);
-        totals.ItemsPanel = CreateTotalsPanel();
+        totals.ItemsPanel = StatGridPanelTemplate;
 
-        var bestsList = List("Bests", CreateBestTemplate());
+        var bestsList = List("Bests", new FuncDataTemplate<object>((_, _) => BuildSummaryCard()));
         bestsList.Margin = new Thickness(0, 0, -18, -18);
-        bestsList.ItemsPanel = CreateBestsPanel();
-        var bests = Bind(new StackPanel { Spacing = 14 }, IsVisibleProperty, "HasRuns");
+        bestsList.ItemsPanel = SummaryGridPanelTemplate;
+        var bests = Bind(new StackPanel { Spacing = 14 }, IsVisibleProperty, "HasJournal");
         bests.Children.Add(Text("eyebrow", "PERSONAL BESTS"));
         bests.Children.Add(bestsList);
 
-        var placesAndEnemies = CardPair("HasRuns",
+        var placesAndEnemies = CardPair("HasJournal",
             ListCard(Text("eyebrow", "BY MAP"),
                 "No maps seen yet. They're read as you pick them.",
-                "HasPlaces",
-                List("Places", CreatePlaceTemplate())),
+                "HasMaps",
+                List("Maps", CreatePlaceTemplate())),
             ListCard(Bind(Text("eyebrow"), TextBlock.TextProperty, "EnemiesTitle"),
                 "Nothing destroyed yet.",
                 "HasEnemies",
@@ -67,14 +67,14 @@ public partial class JournalView : UserControl
         var foundAndLost = CardPair("HasItems",
             ListCard(Text("eyebrow", "FOUND MOST"),
                 "Nothing picked up yet.",
-                "HasFoundItems",
-                List("FoundItems", CreateFoundItemTemplate())),
+                "HasMostFound",
+                List("MostFound", CreateFoundItemTemplate())),
             ListCard(Text("eyebrow", "LOST MOST"),
                 "Nothing lost yet. Keep it that way.",
-                "HasLostItems",
-                List("LostItems", CreateLostItemTemplate())));
+                "HasMostLost",
+                List("MostLost", CreateLostItemTemplate())));
 
-        var runs = Bind(new StackPanel { Spacing = 14 }, IsVisibleProperty, "HasRuns");
+        var runs = Bind(new StackPanel { Spacing = 14 }, IsVisibleProperty, "HasJournal");
         runs.Children.Add(Bind(Text("eyebrow"), TextBlock.TextProperty, "RunsTitle"));
         runs.Children.Add(List("Runs", CreateRunTemplate()));
 

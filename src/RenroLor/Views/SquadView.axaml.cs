@@ -23,8 +23,8 @@ namespace RenroLor.Desktop.Views
                     Margin = new Thickness(0, 0, 8, 8)
                 };
                 chip.Classes.Add("chip");
-                chip.Bind(ContentControl.ContentProperty, new Binding("Name"));
-                chip.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+                chip.Bind(ContentControl.ContentProperty, new Binding("Label"));
+                chip.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOn"));
                 return chip;
             });
         }

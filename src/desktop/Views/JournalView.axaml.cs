@@ -13,8 +13,7 @@ namespace RenroLor.Desktop.Views
     {
         public JournalView()
         {
-            AvaloniaXamlLoader.Load(this);
-            this.DataContext = new JournalViewModel();
+            BuildLayout();
         }
 
         // Summary card: accent stripe on the left, heading, large figure, description and caption on the right.
@@ -24,10 +23,10 @@ namespace RenroLor.Desktop.Views
             {
                 Width = 4
             };
-            accent.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+            accent.Bind(Border.BackgroundProperty, new Binding("Gradient"));
 
             var eyebrow = new TextBlock { Classes = { "eyebrow" } };
-            eyebrow.Bind(TextBlock.TextProperty, new Binding("Eyebrow"));
+            eyebrow.Bind(TextBlock.TextProperty, new Binding("Label"));
 
             var value = new TextBlock { Classes = { "stat" }, FontSize = 34 };
             value.Bind(TextBlock.TextProperty, new Binding("Value"));
@@ -36,7 +35,7 @@ namespace RenroLor.Desktop.Views
             detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
 
             var caption = new TextBlock { Classes = { "caption" } };
-            caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+            caption.Bind(TextBlock.TextProperty, new Binding("ValueText"));
 
             var content = new StackPanel
             {

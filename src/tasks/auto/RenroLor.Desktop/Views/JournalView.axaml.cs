@@ -38,18 +38,18 @@ public partial class JournalView : UserControl
         };
         chip.Classes.Add("chip");
         chip.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.OneWay });
-        chip.Bind(Button.CommandProperty, new Binding("SelectCommand"));
-        chip.Bind(Button.CommandParameterProperty, new Binding("Name"));
+        chip.Bind(Button.CommandProperty, new Binding("Select"));
+        chip.Bind(Button.CommandParameterProperty, new Binding("Game"));
 
         var name = new TextBlock();
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Game"));
 
         var summary = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center
         };
         summary.Classes.Add("caption");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Caption"));
 
         chip.Content = new StackPanel
         {
@@ -68,7 +68,7 @@ public partial class JournalView : UserControl
             Width = 22,
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        accent.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+        accent.Bind(Border.BackgroundProperty, new Binding("Brush"));
 
         var value = new TextBlock
         {
