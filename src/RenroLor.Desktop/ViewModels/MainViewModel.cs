@@ -127,6 +127,151 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     public StatsOverlayViewModel StatsOverlay { get; }
 
+    /// <param name="live">False for a preview: no engine, clip library, network or clean-up.</param>
+    public MainViewModel(bool live)
+    {
+        IsLive = live;
+        DesktopSettings = DesktopSettings.Load(live ? AppPaths.DesktopSettingsFile : null);
+        Version = "v" + UpdateFeed.CurrentVersion.ToString(3);
+        var engine = live ? EngineSettings.Load(AppPaths.EngineSettingsFile) : new EngineSettings();
+        _hotkey = engine.SaveHotkey;
+        _recordHotkey = engine.RecordHotkey;
+        _clipSeconds = engine.ClipSeconds;
+        _bufferSeconds = engine.BufferSeconds;
+        _showMatches = DesktopSettings.ShowMatches;
+        _showAllGames = DesktopSettings.ShowAllGames;
+
+        _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+        _toastTimer.Tick += (_, _) => { _toastTimer.Stop(); Toast = null; };
+        _saveDesktopTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _saveDesktopTimer.Tick += (_, _) => { _saveDesktopTimer.Stop(); SaveDesktopSettings(); };
+        _journalTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        _journalTimer.Tick += (_, _) => { _journalTimer.Stop(); _ = RefreshRecordsAsync(); };
+        _cleanupTimer = new DispatcherTimer { Interval = CleanupDelay };
+        _cleanupTimer.Tick += (_, _) => { _cleanupTimer.Interval = CleanupInterval; _ = CleanUpAsync(); };
+        _longRecordingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _longRecordingTimer.Tick += (_, _) => RaiseLongRecording();
+
+        Notifications = new NotificationsViewModel(DesktopSettings,
+            live ? Path.Combine(AppPaths.DataDir, "notices.json") : null, SaveDesktopSettingsSoon);
+        Notifications.Opened += OpenNotice;
+
+        SaveClipCommand = new RelayCommand(SaveClip, () => IsEngineRunning);
+        ToggleLongRecordingCommand = new RelayCommand(ToggleLongRecording, () => IsEngineRunning);
+        OpenClipsFolderCommand = new RelayCommand(() =>
+        {
+            Directory.CreateDirectory(ClipsFolder);
+            Shell.Open(ClipsFolder);
+        });
+        OpenLogCommand = new RelayCommand(() =>
+        {
+            if (File.Exists(AppPaths.EngineLogFile)) Shell.Open(AppPaths.EngineLogFile);
+            else ShowToast("The engine hasn't written a log yet.");
+        });
+        RestartEngineCommand = new RelayCommand(() => _ = RestartEngineAsync());
+        OpenClipCommand = new RelayCommand(p => { if (p is ClipItemViewModel clip) OpenPlayer(clip); });
+        OpenStudioCommand = new RelayCommand(p =>
+        {
+            var studio = OpenStudio(p as string is { } game and not "add" ? game : null);
+            if (p is "add") studio.StartAddGameCommand.Execute(null);
+        });
+        ShowClipCommand = new RelayCommand(p => { if (p is ClipItemViewModel clip) Shell.ShowInFolder(clip.Path); });
+        DeleteClipCommand = new RelayCommand(p => { if (p is ClipItemViewModel clip) DeleteClip(clip); });
+        ShareClipCommand = new RelayCommand(p => { if (p is ClipItemViewModel clip) _ = ShareClipAsync(clip); });
+        CopyLinkCommand = new RelayCommand(p => { if (p is ClipItemViewModel clip) _ = Cloud.CopyLinkAsync(clip); });
+        CopyClipCommand = new RelayCommand(p => { if (p is ClipItemViewModel clip) CopyClip(clip); });
+        FavoriteClipCommand = new RelayCommand(p => { if (p is ClipItemViewModel clip) ToggleFavorite(clip); });
+        ShowClipsGridCommand = new RelayCommand(() => ShowMatches = false);
+        ShowMatchesCommand = new RelayCommand(() => ShowMatches = true);
+        ImportClipCommand = new RelayCommand(() => _ = ImportClipAsync(null));
+        ImportPackCommand = new RelayCommand(() => _ = ImportPackAsync(null));
+        ToggleSidePanelCommand = new RelayCommand(() => SidePanelToggleRequested?.Invoke());
+        ShowMainWindowCommand = new RelayCommand(() => ShowMainWindowRequested?.Invoke());
+        GoToCommand = new RelayCommand(p => { if (p is Page page) ShowPage(PageFor(page)); });
+        OpenNoticeSettingsCommand = new RelayCommand(() =>
+        {
+            Notifications.IsOpen = false;
+            ShowPage(Settings);
+        });
+
+        string Server() => Online.ServerUrl(DesktopSettings);
+        Plan = new PlanViewModel(Path.Combine(AppPaths.DataDir, "license.json"), DesktopSettings, Server);
+        Plan.Checked += CheckRenewal;
+        Plan.Lapsed += reason => Notify(NoticeKind.Subscription, "Your plan has ended",
+            reason ?? "RenroLor is back on the Free plan.", "plan");
+        Updates = new UpdatesViewModel(DesktopSettings, live)
+        {
+            PickZip = () => Dialogs?.PickZipAsync() ?? Task.FromResult<string?>(null),
+            StopEngine = StopEngineAsync,
+            StartEngine = RestartEngineAsync,
+        };
+        Updates.UpdateFound += release => Notify(NoticeKind.Update, $"RenroLor {release.Version} is out",
+            "Install it from Settings › Updates.", "updates");
+        Settings = new SettingsViewModel(engine, DesktopSettings, RestartEngineAsync)
+        {
+            EngineCommand = SendEngineCommand,
+            Plan = Plan,
+            Updates = Updates,
+            Notifications = Notifications,
+            Feedback = new FeedbackViewModel(DesktopSettings, Server, SaveDesktopSettingsSoon, live ? AppPaths.EngineLogFile : null),
+        };
+        Settings.Brand = new BrandEditorViewModel(DesktopSettings.Brand, () => Dialogs!, Settings.OnBrandChanged);
+        Settings.StatsOverlayChanged += () => StatsOverlayChanged?.Invoke();
+        Settings.StorageRulesChanged += OnStorageRulesChanged;
+        Settings.CleanUpNowRequested += () => _ = CleanUpAsync();
+        Settings.SidePanelHotkeyChanged += _ => Raise(nameof(SidePanelHotkey));
+        StatsOverlay = new StatsOverlayViewModel();
+
+        Home = new HomePage(this);
+        ClipsPage = new ClipsPage(this);
+        GamesPage = new GamesPage(this);
+        Records = new RecordsViewModel(this);
+        Journal = new JournalViewModel(this) { OpenClip = OpenJournalClip, LogPlayerKills = LogJournalPlayerKills };
+        Cloud = new CloudViewModel(this, DesktopSettings);
+        Squad = new SquadViewModel(this, DesktopSettings);
+        Team = new TeamViewModel(this);
+        Invite = new InviteViewModel(DesktopSettings, Server, Plan, live ? DesktopSettings.WasNew : null,
+            copy: async (text, done) =>
+            {
+                if (Dialogs is { } dialogs && await dialogs.CopyTextAsync(text)) ShowToast(done);
+            },
+            notify: text => Notify(NoticeKind.Friends, "Invites", text, "friends"),
+            save: live ? SaveDesktopSettingsSoon : null);
+        Friends = new FriendsViewModel(this, DesktopSettings);
+
+        Nav =
+        [
+            new NavItem(Page.Home, "Home", Icon("IconHome")),
+            new NavItem(Page.Clips, "Clips", Icon("IconClips")),
+            new NavItem(Page.Squad, "Squad", Icon("IconSquad")),
+            new NavItem(Page.Friends, "Friends", Icon("IconFriends")),
+            new NavItem(Page.Records, "Records", Icon("IconTrophy")),
+            new NavItem(Page.Journal, "Journal", Icon("IconJournal")),
+            new NavItem(Page.Games, "Games", Icon("IconGames")),
+            new NavItem(Page.Cloud, "Cloud", Icon("IconCloud")),
+            new NavItem(Page.Team, "Team", Icon("IconTeam")),
+            new NavItem(Page.Settings, "Settings", Icon("IconSettings")),
+        ];
+        _selectedNav = Nav[0];
+        _currentPage = Home;
+
+        Settings.EnforceResolution();
+        if (!live) return;
+
+        _library = new ClipLibrary { ExtraFolders = DesktopSettings.ImportFolders };
+        _library.Changed += () => Dispatcher.UIThread.Post(() => _ = RefreshClipsAsync());
+        _library.Watch(engine.OutputDir);
+        _engine = new EngineHost(
+            (state, message) => Dispatcher.UIThread.Post(() => OnEngineState(state, message)),
+            e => Dispatcher.UIThread.Post(() => OnEngineEvent(e)));
+        _engine.Start();
+        _ = RefreshClipsAsync();
+        _ = RefreshRecordsAsync();
+        Updates.OnStarted();
+        OnStorageRulesChanged();
+        if (OperatingSystem.IsWindows()) InstallInfo.Refresh();
+    }
+
     public NavItem SelectedNav
     {
         get => _selectedNav;

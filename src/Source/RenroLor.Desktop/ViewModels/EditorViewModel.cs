@@ -55,6 +55,62 @@ public sealed class EditorViewModel : ObservableObject
     private CancellationTokenSource? _captionsCancel;
     private bool _showExportOptions;
 
+    /// <param name="start">With <paramref name="end"/>, the part of the clip to keep from the start, as the player's trim marked it.</param>
+    internal EditorViewModel(MainViewModel main, ClipItemViewModel clip, object returnTo, double? start = null, double? end = null)
+    {
+        _main = main;
+        _returnTo = returnTo;
+        Clip = clip;
+        var settings = main.DesktopSettings;
+        var length = clip.File.Duration?.TotalSeconds ?? clip.File.Metadata?.Seconds ?? 0;
+        _projectFile = EditProject.PathFor(AppPaths.DataDir, clip.Path);
+        var saved = main.IsLive && start is null ? EditProject.Load(_projectFile)?.ToTimeline(clip.Path, length) : null;
+        _resumed = saved != null;
+        Timeline = saved ?? EditTimeline.Whole(clip.Path, length);
+        if (start is { } from && end is { } to) Timeline.KeepOnly(from, to);
+        Timeline.Changed += OnTimelineChanged;
+        _timer.Tick += (_, _) => Poll();
+        _saveTimer.Tick += (_, _) => SaveProject();
+
+        var plan = main.Plan.Plan;
+        _volume = Math.Clamp(settings.PlayerVolume, 0, 100);
+        _quality = Qualities.FirstOrDefault(q => q.Label == settings.EditExportQuality) ?? Qualities[0];
+        _shape = ExportShapeChoice.ById(settings.EditExportShape) is var shape && shape.AllowedOn(plan) ? shape : ExportShapeChoice.All[0];
+        _focus = Math.Clamp(settings.EditExportFocus, 0, 1);
+        _brands = BrandChoices();
+        _brand = _brands.FirstOrDefault(b => b.Id == settings.EditExportBrand && b.AllowedOn(plan)) ?? _brands[0];
+        _captionsOn = settings.EditExportCaptions && PlanTools.Captions(plan);
+        _captionsText = "";
+
+        PlayPauseCommand = new RelayCommand(PlayPause);
+        BackCommand = new RelayCommand(Back);
+        SkipBackCommand = new RelayCommand(() => SeekTo(Math.Max(0, _position - SkipSeconds)));
+        SkipForwardCommand = new RelayCommand(() => SeekTo(Math.Min(Duration, _position + SkipSeconds)));
+        PreviousCutCommand = new RelayCommand(PreviousCut);
+        NextCutCommand = new RelayCommand(NextCut);
+        SplitCommand = new RelayCommand(Split, () => !_isExporting);
+        DeleteCommand = new RelayCommand(() => DeletePart(_selectedIndex), () => !_isExporting && Parts.Count > 1);
+        DuplicateCommand = new RelayCommand(() => Edit(() => Timeline.Duplicate(_selectedIndex)), () => !_isExporting && Parts.Count > 0);
+        MoveEarlierCommand = new RelayCommand(() => MovePart(_selectedIndex, _selectedIndex - 1), () => !_isExporting && _selectedIndex > 0);
+        MoveLaterCommand = new RelayCommand(() => MovePart(_selectedIndex, _selectedIndex + 1), () => !_isExporting && _selectedIndex < Parts.Count - 1);
+        TrimStartHereCommand = new RelayCommand(() => TrimHere(SegmentEdge.Start), () => !_isExporting);
+        TrimEndHereCommand = new RelayCommand(() => TrimHere(SegmentEdge.End), () => !_isExporting);
+        UndoCommand = new RelayCommand(() => Edit(Timeline.Undo), () => !_isExporting && Timeline.CanUndo);
+        RedoCommand = new RelayCommand(() => Edit(Timeline.Redo), () => !_isExporting && Timeline.CanRedo);
+        StartOverCommand = new RelayCommand(() => Edit(Timeline.Reset), () => !_isExporting && Timeline.IsEdited);
+        ExportCommand = new RelayCommand(() => _ = ExportAsync(), () => !_isExporting && !_isMakingCaptions && Duration > 0);
+        CancelExportCommand = new RelayCommand(() => _exportCancel?.Cancel());
+        ZoomInCommand = new RelayCommand(() => Zoom *= 2);
+        ZoomOutCommand = new RelayCommand(() => Zoom /= 2);
+        MakeCaptionsCommand = new RelayCommand(() => _ = MakeCaptionsAsync(), () => SpeechCaptions.Available && !_isMakingCaptions && !_isExporting);
+        CancelCaptionsCommand = new RelayCommand(() => _captionsCancel?.Cancel());
+        ToggleExportOptionsCommand = new RelayCommand(() => ShowExportOptions = !ShowExportOptions);
+        EditBrandCommand = new RelayCommand(_main.ShowBrandSettings);
+
+        Rebuild();
+        _ = LoadTeamKitsAsync();
+    }
+
     public MainViewModel Main => _main;
     internal object ReturnTo => _returnTo;
     public ClipItemViewModel Clip { get; }
