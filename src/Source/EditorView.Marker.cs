@@ -15,8 +15,8 @@ public partial class EditorView
         {
             var marker = new Button();
             marker.Classes.Add("marker");
-            marker.BindClass("active", new Binding("IsActive"), null);
-            marker.Bind(Button.CommandProperty, new Binding("OnSelect"));
+            marker.BindClass("active", new Binding("IsSelected"), null);
+            marker.Bind(Button.CommandProperty, new Binding("SelectCommand"));
             marker.HorizontalAlignment = HorizontalAlignment.Stretch;
             marker.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             ToolTip.SetTip(marker, "Jump to this part");
@@ -36,7 +36,7 @@ public partial class EditorView
             };
             grid.Children.Add(accent);
             accent.Bind(Border.BackgroundProperty, accent.GetResourceObservable("AccentBrush"));
-            accent.Bind(Visual.OpacityProperty, new Binding("IsActive") { Converter = EditorView.SelectedOpacity });
+            accent.Bind(Visual.OpacityProperty, new Binding("IsSelected") { Converter = EditorView.SelectedOpacity });
 
             var textPanel = new StackPanel
             {
@@ -55,7 +55,7 @@ public partial class EditorView
             {
                 FontWeight = FontWeight.DemiBold
             };
-            titleRun.Bind(Run.TextProperty, new Binding("Title"));
+            titleRun.Bind(Run.TextProperty, new Binding("Name"));
             heading.Inlines.Add(titleRun);
             heading.Inlines.Add(" ");
 
@@ -63,7 +63,7 @@ public partial class EditorView
             {
                 FontFeatures = new FontFeatureCollection { FontFeature.Parse("tnum") }
             };
-            timeRun.Bind(Run.TextProperty, new Binding("TimeLabel"));
+            timeRun.Bind(Run.TextProperty, new Binding("RangeText"));
             timeRun.Bind(TextElement.ForegroundProperty, timeRun.GetResourceObservable("TextTertiary"));
             heading.Inlines.Add(timeRun);
 
@@ -73,7 +73,7 @@ public partial class EditorView
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             textPanel.Children.Add(caption);
-            caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+            caption.Bind(TextBlock.TextProperty, new Binding("LengthText"));
             caption.Classes.Add("caption");
 
             var movePanel = new StackPanel
@@ -84,7 +84,7 @@ public partial class EditorView
             };
             Grid.SetColumn(movePanel, 2);
             grid.Children.Add(movePanel);
-            movePanel.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
+            movePanel.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
 
             movePanel.Children.Add(CreateIconButton("OnPrev", "Play this part earlier", "IconPrevMarker"));
             movePanel.Children.Add(CreateIconButton("OnNext", "Play this part later", "IconNextMarker"));
@@ -94,7 +94,7 @@ public partial class EditorView
             deleteButton.Classes.Add("danger");
             deleteButton.Margin = new Thickness(2d, 0d, 0d, 0d);
             deleteButton.VerticalAlignment = VerticalAlignment.Center;
-            deleteButton.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
+            deleteButton.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
             grid.Children.Add(deleteButton);
 
             return marker;

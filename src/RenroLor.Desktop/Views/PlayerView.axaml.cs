@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using RenroLor.Desktop;
+using RenroLor.Desktop.ViewModels;
 
 namespace RenroLor.Desktop.Views;
 
@@ -24,7 +25,19 @@ public partial class PlayerView : UserControl
 
     public PlayerView()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
+        LegendList.ItemsPanel = TagPanelTemplate;
+        LegendList.ItemTemplate = new FuncDataTemplate<MarkerCount>((_, _) => BuildLegendItem());
+        MomentList.ItemTemplate = new FuncDataTemplate<MarkerViewModel>((_, _) => BuildMomentItem());
+        RowList.ItemsPanel = TagPanelTemplate;
+        RowList.ItemTemplate = TagTemplate;
+        MarkList.ItemsPanel = TagPanelTemplate;
+        MarkList.ItemTemplate = new FuncDataTemplate<MarkViewModel>((_, _) => ItemTemplates.BuildFactChip());
+        MissedList.ItemTemplate = new FuncDataTemplate<MarkerViewModel>((_, _) => BuildJumpButtonWithTip());
+        ExtraList.ItemTemplate = new FuncDataTemplate<MarkerViewModel>((_, _) => BuildJumpButtonWithTip());
+        VideoHost.Attach(VideoArea, player => (DataContext as PlayerViewModel)?.AttachPlayer(player),
+            () => (DataContext as PlayerViewModel)?.PlayPauseCommand.Execute(null));
+        KeyDown += OnKey;
     }
 
     private static Control BuildTag()

@@ -67,7 +67,7 @@ public partial class PlayerView : UserControl
             FontFeatures = TabularNumbers()
         };
         var time = new Run();
-        time.Bind(Run.TextProperty, new Binding("Time"));
+        time.Bind(Run.TextProperty, new Binding("TimeText"));
         text.Inlines!.Add(time);
         text.Inlines.Add(" ");
         var label = new Run();
@@ -102,7 +102,7 @@ public partial class PlayerView : UserControl
         };
         button.Classes.Add("secondary");
         button.Bind(Button.CommandProperty, new Binding("JumpCommand"));
-        button.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        button.Bind(ToolTip.TipProperty, new Binding("Text"));
         button.Content = BuildJumpButtonText();
         return button;
     }

@@ -16,7 +16,7 @@ public partial class SettingsView : UserControl
             var card = new Border();
             card.Classes.Add("inset");
             card.Classes.Add("offer");
-            card.BindClass("current", new Binding("Current"), null);
+            card.BindClass("current", new Binding("IsCurrent"), null);
             card.Padding = new Thickness(14, 12, 14, 12);
             card.Margin = new Thickness(0, 0, 6, 0);
             card.CornerRadius = new CornerRadius(2, 2, 2, 2);
@@ -27,12 +27,12 @@ public partial class SettingsView : UserControl
             var actionButton = new Button();
             dock.Children.Add(actionButton);
             DockPanel.SetDock(actionButton, Dock.Bottom);
-            actionButton.BindClass("accent", new Binding("IsLast"), null);
-            actionButton.BindClass("secondary", new Binding("!IsLast"), null);
+            actionButton.BindClass("accent", new Binding("IsUltra"), null);
+            actionButton.BindClass("secondary", new Binding("!IsUltra"), null);
             actionButton.HorizontalAlignment = HorizontalAlignment.Stretch;
             actionButton.HorizontalContentAlignment = HorizontalAlignment.Center;
-            actionButton.Bind(ContentControl.ContentProperty, new Binding("ActionLabel"));
-            actionButton.Bind(Button.CommandProperty, new Binding("DoAction"));
+            actionButton.Bind(ContentControl.ContentProperty, new Binding("ButtonText"));
+            actionButton.Bind(Button.CommandProperty, new Binding("SubscribeCommand"));
             actionButton.Margin = new Thickness(0, 12, 0, 0);
 
             var body = new StackPanel();
@@ -57,13 +57,13 @@ public partial class SettingsView : UserControl
             header.Children.Add(value);
             Grid.SetColumn(value, 1);
             value.Classes.Add("mono");
-            value.Bind(TextBlock.TextProperty, new Binding("Value"));
+            value.Bind(TextBlock.TextProperty, new Binding("PriceText"));
             value.FontSize = 12;
             value.FontWeight = FontWeight.Bold;
 
             var details = new ItemsControl();
             body.Children.Add(details);
-            details.Bind(ItemsControl.ItemsSourceProperty, new Binding("Details"));
+            details.Bind(ItemsControl.ItemsSourceProperty, new Binding("Perks"));
             details.Margin = new Thickness(0, 4, 0, 0);
             details.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_8(serviceProvider));
 

@@ -26,7 +26,7 @@ public partial class StudioView : UserControl
             var markerButton = new Button();
             panel.Children.Add(markerButton);
             markerButton.Classes.Add("marker");
-            markerButton.Bind(Button.CommandProperty, new Binding("TakeFramesCommand"));
+            markerButton.Bind(Button.CommandProperty, new Binding("OpenCommand"));
             markerButton.Padding = new Thickness(6, 3, 6, 3);
             markerButton.Margin = new Thickness(0);
             markerButton.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -48,7 +48,7 @@ public partial class StudioView : UserControl
             };
             header.Children.Add(readyDot);
             readyDot.Bind(Shape.FillProperty, new DynamicResourceExtension("SuccessBrush"));
-            readyDot.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
+            readyDot.Bind(Visual.IsVisibleProperty, new Binding("IsPerfect"));
 
             var pendingDot = new Ellipse
             {
@@ -59,7 +59,7 @@ public partial class StudioView : UserControl
             };
             header.Children.Add(pendingDot);
             pendingDot.Bind(Shape.FillProperty, new DynamicResourceExtension("WarnBrush"));
-            pendingDot.Bind(Visual.IsVisibleProperty, new Binding("!IsReady"));
+            pendingDot.Bind(Visual.IsVisibleProperty, new Binding("!IsPerfect"));
 
             var titleText = new TextBlock();
             header.Children.Add(titleText);
@@ -85,7 +85,7 @@ public partial class StudioView : UserControl
             moments.Margin = new Thickness(15, 0, 0, 2);
             moments.Bind(Visual.IsVisibleProperty, new Binding("HasMoments"));
             moments.ItemTemplate = new FuncDataTemplate<MarkedMomentRow>(
-                (_, _) => (Control)Build_8(serviceProvider));
+                (_, _) => BuildMarkerButton());
 
             return panel;
         }

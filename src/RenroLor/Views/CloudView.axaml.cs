@@ -40,7 +40,7 @@ namespace RenroLor.Desktop.Views
 
             var details = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
             details.Classes.Add("caption");
-            details.Bind(TextBlock.TextProperty, new Binding("Details"));
+            details.Bind(TextBlock.TextProperty, new Binding("Caption"));
             info.Children.Add(details);
 
             var segments = new Border
@@ -68,18 +68,18 @@ namespace RenroLor.Desktop.Views
             grid.Children.Add(right);
 
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            actions.Bind(Visual.IsVisibleProperty, new Binding("ShowActions"));
+            actions.Bind(Visual.IsVisibleProperty, new Binding("NotConfirmingDelete"));
             right.Children.Add(actions);
 
-            var starButton = CreateIconButton("ToggleStarCommand");
-            starButton.Bind(ToolTip.TipProperty, new Binding("StarTooltip"));
+            var starButton = CreateIconButton("FeatureCommand");
+            starButton.Bind(ToolTip.TipProperty, new Binding("FeatureTip"));
             var starPanel = new Panel();
             var starOutline = CreateIcon("IconStarOutline", 14);
-            starOutline.Bind(Visual.IsVisibleProperty, new Binding("!IsStarred"));
+            starOutline.Bind(Visual.IsVisibleProperty, new Binding("!IsFeatured"));
             starPanel.Children.Add(starOutline);
             var star = CreateIcon("IconStar", 14);
             star.Bind(PathIcon.ForegroundProperty, new DynamicResourceExtension("AccentBrush"));
-            star.Bind(Visual.IsVisibleProperty, new Binding("IsStarred"));
+            star.Bind(Visual.IsVisibleProperty, new Binding("IsFeatured"));
             starPanel.Children.Add(star);
             starButton.Content = starPanel;
             actions.Children.Add(starButton);
@@ -98,14 +98,14 @@ namespace RenroLor.Desktop.Views
             copyButton.Content = copyContent;
             actions.Children.Add(copyButton);
 
-            var removeButton = CreateIconButton("RemoveCommand");
+            var removeButton = CreateIconButton("DeleteCommand");
             removeButton.Classes.Add("danger");
             ToolTip.SetTip(removeButton, "Remove from the cloud");
             removeButton.Content = CreateIcon("IconTrash", 14);
             actions.Children.Add(removeButton);
 
             var confirm = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            confirm.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingRemove"));
+            confirm.Bind(Visual.IsVisibleProperty, new Binding("ConfirmDelete"));
             right.Children.Add(confirm);
 
             var warning = new TextBlock
@@ -118,12 +118,12 @@ namespace RenroLor.Desktop.Views
 
             var confirmButton = new Button { Content = "Remove" };
             confirmButton.Classes.Add("record");
-            confirmButton.Bind(Button.CommandProperty, new Binding("ConfirmRemoveCommand"));
+            confirmButton.Bind(Button.CommandProperty, new Binding("ConfirmDeleteCommand"));
             confirm.Children.Add(confirmButton);
 
             var keepButton = new Button { Content = "Keep" };
             keepButton.Classes.Add("secondary");
-            keepButton.Bind(Button.CommandProperty, new Binding("CancelRemoveCommand"));
+            keepButton.Bind(Button.CommandProperty, new Binding("CancelDeleteCommand"));
             confirm.Children.Add(keepButton);
 
             return card;

@@ -1,6 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using RenroLor.Desktop.ViewModels;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -8,6 +12,33 @@ namespace RenroLor.Desktop.Views;
 
 public partial class EditorView : UserControl
 {
+    /// <summary>The selected part's accent shows; the others' don't.</summary>
+    public static readonly IValueConverter SelectedOpacity = new FuncValueConverter<bool, double>(selected => selected ? 1 : 0);
+
+    public EditorView()
+    {
+        InitializeComponent();
+        PartList.ItemTemplate = new FuncDataTemplate<EditPartViewModel>((_, _) => (Control)XamlClosure_7.Build_4(null!));
+        VideoHost.Attach(VideoArea, player => (DataContext as EditorViewModel)?.AttachPlayer(player),
+            () => (DataContext as EditorViewModel)?.PlayPauseCommand.Execute(null));
+        KeyDown += (_, e) =>
+        {
+            if (DataContext is not EditorViewModel editor || e.Source is TextBox) return;
+            var command = e.Key switch
+            {
+                Key.Space => editor.PlayPauseCommand,
+                Key.Left => editor.SkipBackCommand,
+                Key.Right => editor.SkipForwardCommand,
+                Key.S => editor.SplitCommand,
+                Key.Delete => editor.DeleteCommand,
+                _ => null,
+            };
+            if (command?.CanExecute(null) != true) return;
+            command.Execute(null);
+            e.Handled = true;
+        };
+    }
+
     private static Control BuildDocumentTitle()
     {
         var title = new TextBlock();

@@ -66,7 +66,7 @@ namespace RenroLor.Desktop.Views {
             public static Control BuildFactChip() {
                 var chip = new Button();
                 chip.Classes.Add("secondary");
-                chip.Bind(Button.CommandProperty, new Binding("UndoCommand"));
+                chip.Bind(Button.CommandProperty, new Binding("SeekCommand"));
                 chip.Margin = new Thickness(0, 0, 6, 6);
                 chip.Padding = new Thickness(8, 3, 4, 3);
 
@@ -94,19 +94,19 @@ namespace RenroLor.Desktop.Views {
                 content.Children.Add(label);
 
                 var value = new Run();
-                value.Bind(Run.TextProperty, new Binding("Value"));
+                value.Bind(Run.TextProperty, new Binding("TimeText"));
                 label.Inlines!.Add(value);
                 label.Inlines.Add(" ");
 
                 var ruleName = new Run();
-                ruleName.Bind(Run.TextProperty, new Binding("RuleName"));
+                ruleName.Bind(Run.TextProperty, new Binding("Label"));
                 ruleName.Bind(TextElement.ForegroundProperty, ruleName.GetResourceObservable("TextTertiary"));
                 label.Inlines.Add(ruleName);
 
                 var remove = new Button();
                 content.Children.Add(remove);
                 remove.Classes.Add("icon");
-                remove.Bind(Button.CommandProperty, new Binding("RemoveMarkCommand"));
+                remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
                 remove.Width = 20;
                 remove.Height = 20;
                 remove.Padding = new Thickness(4, 4, 4, 4);

@@ -9,11 +9,11 @@ namespace RenroLor.Desktop.Views;
 public partial class StudioView : UserControl
 {
     // A marker row: a flat button that shows that moment's frame when pressed.
-    Button BuildMarkerButton()
+    static Button BuildMarkerButton()
     {
         var row = new Button();
         row.Classes.Add("marker");
-        row.Bind(Button.CommandProperty, new Binding("ShowFrameCommand"));
+        row.Bind(Button.CommandProperty, new Binding("SeekCommand"));
         row.Padding = new Thickness(6, 2, 6, 2);
         row.Margin = new Thickness(0);
         row.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -28,7 +28,7 @@ public partial class StudioView : UserControl
         label.FontSize = 11;
         label.FontWeight = FontWeight.Bold;
         label.VerticalAlignment = VerticalAlignment.Center;
-        label.Foreground = this.FindResource("WarnBrush") as IBrush;
+        label.Foreground = Application.Current!.FindResource("WarnBrush") as IBrush;
         grid.Children.Add(label);
 
         var time = new TextBlock();
@@ -36,13 +36,13 @@ public partial class StudioView : UserControl
         time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
         time.FontSize = 11;
         time.FontFeatures = new FontFeatureCollection { FontFeature.Parse("tnum") };
-        time.Foreground = this.FindResource("TextTertiary") as IBrush;
+        time.Foreground = Application.Current!.FindResource("TextTertiary") as IBrush;
         time.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(time);
 
         var category = new TextBlock();
         Grid.SetColumn(category, 2);
-        category.Bind(TextBlock.TextProperty, new Binding("Category"));
+        category.Bind(TextBlock.TextProperty, new Binding("Kind"));
         category.FontSize = 11;
         category.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(category);
@@ -52,7 +52,7 @@ public partial class StudioView : UserControl
         detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
         detail.FontSize = 11;
         detail.TextTrimming = TextTrimming.CharacterEllipsis;
-        detail.Foreground = this.FindResource("TextSecondary") as IBrush;
+        detail.Foreground = Application.Current!.FindResource("TextSecondary") as IBrush;
         detail.VerticalAlignment = VerticalAlignment.Center;
         detail.Bind(ToolTip.TipProperty, new Binding("Detail"));
         grid.Children.Add(detail);

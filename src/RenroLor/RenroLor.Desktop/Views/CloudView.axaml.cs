@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using RenroLor.Desktop.ViewModels;
 
 namespace RenroLor.Desktop.Views
 {
@@ -10,6 +12,7 @@ namespace RenroLor.Desktop.Views
         public CloudView()
         {
             InitializeComponent();
+            ClipList.ItemTemplate = new FuncDataTemplate<CloudClipRow>((_, _) => BuildCloudItem());
         }
     }
 }
