@@ -10,5 +10,6 @@ public partial class FriendsView : UserControl
     public FriendsView()
     {
         InitializeComponent();
+        FriendList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ViewModels.FriendRow>((_, _) => FriendTemplates.BuildFriendRow());
     }
 }
