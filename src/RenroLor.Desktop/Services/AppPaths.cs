@@ -8,13 +8,11 @@ internal static class AppPaths
 {
     /// <summary>Settings, notices, timelines, art and packs: the user's local app data.</summary>
     public static string DataDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenroLor");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "RenroLor");
 
     /// <summary>Where clips go when renrolor.cfg names no folder.</summary>
     public static string DefaultClipsDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos) is { Length: > 0 } videos
-            ? videos
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Videos"), "RenroLor");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), "RenroLor");
 
     /// <summary>The capture engine. It has its own folder: the app restarts itself as RenroLor.exe,
     /// which on Windows is the same name as renrolor.exe.</summary>

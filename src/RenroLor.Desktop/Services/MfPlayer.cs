@@ -26,7 +26,6 @@ internal sealed partial class MfPlayer : IVideoPlayer
     public void Close()
     {
         _player?.Shutdown();
-        if (_player != null) Marshal.FinalReleaseComObject(_player);
         _player = null;
     }
 

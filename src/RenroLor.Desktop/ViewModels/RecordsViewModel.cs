@@ -103,7 +103,7 @@ public sealed class RecordsViewModel : ObservableObject
     internal int LiveKillCount => LiveValue("kills", _liveKills);
     internal int BestKills(string game) => _book.BestKills(game);
 
-    internal void StartLiveMatch(string game)
+    internal void StartLiveMatch(string? game)
     {
         _liveGame = game;
         _liveKills = _liveDeaths = _liveAssists = _liveRevives = 0;

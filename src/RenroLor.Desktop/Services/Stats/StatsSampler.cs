@@ -48,12 +48,18 @@ internal sealed partial class StatsSampler(Action<GameStats> onStats) : IDisposa
             return;
         }
 
+        onStats(SampleWindows());
+    }
+
+    [SupportedOSPlatform("windows")]
+    private GameStats SampleWindows()
+    {
         // Frame times come from an ETW session this build does not open; permission decides what
         // the overlay says about it.
         var frames = FrameTimingAccess.Allowed() ? FrameTiming.Unavailable : FrameTiming.NeedsPermission;
         Report(frames);
         var (ramUsed, ramTotal) = Memory();
-        onStats(new GameStats
+        return new GameStats
         {
             Frames = frames,
             CpuPercent = Try(Cpu),
@@ -61,7 +67,7 @@ internal sealed partial class StatsSampler(Action<GameStats> onStats) : IDisposa
             VramUsed = Try(() => (long?)GpuCounters.MemoryInUse(Read("GPU Adapter Memory", "Dedicated Usage")).Values.DefaultIfEmpty().Max()),
             RamUsed = ramUsed,
             RamTotal = ramTotal,
-        });
+        };
     }
 
     private void Report(FrameTiming timing)

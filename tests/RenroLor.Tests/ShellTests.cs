@@ -1,0 +1,72 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using RenroLor.Desktop.Services;
+using RenroLor.Desktop.ViewModels;
+using RenroLor.Desktop.Views;
+using Xunit;
+
+namespace RenroLor.Tests;
+
+/// <summary>The start chain: the main window with the real view models, its pages, and its notices.</summary>
+public class ShellTests
+{
+    private static void Pump(Func<bool> until, int milliseconds = 4000)
+    {
+        // The dispatcher's own loop, so that its timers run too, until the condition holds.
+        using var stop = new CancellationTokenSource(milliseconds);
+        var check = new DispatcherTimer(TimeSpan.FromMilliseconds(20), DispatcherPriority.Background, (_, _) =>
+        {
+            if (until()) stop.Cancel();
+        });
+        check.Start();
+        Dispatcher.UIThread.MainLoop(stop.Token);
+        check.Stop();
+    }
+
+    [AvaloniaFact]
+    public void Every_page_of_the_rail_opens_in_the_main_window()
+    {
+        TestSetup.FreshHome();
+        using var main = new MainViewModel(false);
+        var window = new MainWindow { DataContext = main };
+        main.Dialogs = window;
+        window.Show();
+
+        var expected = new Dictionary<Page, Type>
+        {
+            [Page.Home] = typeof(HomeView), [Page.Clips] = typeof(ClipsView), [Page.Squad] = typeof(SquadView),
+            [Page.Friends] = typeof(FriendsView), [Page.Records] = typeof(RecordsView), [Page.Journal] = typeof(JournalView),
+            [Page.Games] = typeof(GamesView), [Page.Cloud] = typeof(CloudView), [Page.Team] = typeof(TeamView),
+            [Page.Settings] = typeof(SettingsView),
+        };
+        Assert.Equal(expected.Keys.Order(), main.Nav.Select(n => n.Page).Order());
+        foreach (var nav in main.Nav.Reverse())
+        {
+            main.SelectedNav = nav;
+            Pump(() => window.GetLogicalDescendants().Any(c => c.GetType() == expected[nav.Page]));
+            Assert.Contains(window.GetLogicalDescendants(), c => c.GetType() == expected[nav.Page]);
+        }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_saved_clip_reaches_the_drawer_and_the_notice_history()
+    {
+        TestSetup.FreshHome();
+        var history = Path.Combine(AppPaths.DataDir, "notices.json");
+        using (var main = new MainViewModel(true))
+        {
+            main.SimulateEngine(EngineState.Running, new ClipSaved("/nowhere/Valorant_1.mp4", 30, 12.5));
+            var notice = Assert.Single(main.Notifications.History);
+            Assert.Equal("Clip saved", notice.Title);
+            Assert.True(main.Notifications.HasUnread);
+            Pump(() => File.Exists(history));
+        }
+        Assert.True(File.Exists(history));
+
+        using var again = new MainViewModel(true);
+        Assert.Equal("Clip saved", Assert.Single(again.Notifications.History).Title);
+    }
+}
