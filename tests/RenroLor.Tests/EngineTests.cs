@@ -54,10 +54,7 @@ public class EngineTests
         Assert.NotEqual(0, made.Exit);
         Assert.StartsWith("Highlight failed: ", made.Error);
 
-        // A clip to work on, made as the stand-in makes its clips.
-        var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", ["-y", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc2=size=320x180:rate=30",
-            "-f", "lavfi", "-i", "sine", "-t", "2", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", clip])!;
-        await ffmpeg.WaitForExitAsync();
+        TestSetup.MakeClip(clip);
         var log = new List<EngineEvent>();
         var share = Path.Combine(home, "share.mp4");
         var (exit, error) = await EngineCommand.RunAsync(["--share", clip, share, "--limit-mb", "1"], log.Add);

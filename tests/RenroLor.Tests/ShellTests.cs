@@ -12,19 +12,6 @@ namespace RenroLor.Tests;
 /// <summary>The start chain: the main window with the real view models, its pages, and its notices.</summary>
 public class ShellTests
 {
-    private static void Pump(Func<bool> until, int milliseconds = 4000)
-    {
-        // The dispatcher's own loop, so that its timers run too, until the condition holds.
-        using var stop = new CancellationTokenSource(milliseconds);
-        var check = new DispatcherTimer(TimeSpan.FromMilliseconds(20), DispatcherPriority.Background, (_, _) =>
-        {
-            if (until()) stop.Cancel();
-        });
-        check.Start();
-        Dispatcher.UIThread.MainLoop(stop.Token);
-        check.Stop();
-    }
-
     [AvaloniaFact]
     public void Every_page_of_the_rail_opens_in_the_main_window()
     {
@@ -45,7 +32,7 @@ public class ShellTests
         foreach (var nav in main.Nav.Reverse())
         {
             main.SelectedNav = nav;
-            Pump(() => window.GetLogicalDescendants().Any(c => c.GetType() == expected[nav.Page]));
+            TestSetup.Pump(() => window.GetLogicalDescendants().Any(c => c.GetType() == expected[nav.Page]));
             Assert.Contains(window.GetLogicalDescendants(), c => c.GetType() == expected[nav.Page]);
         }
         window.Close();
@@ -62,7 +49,7 @@ public class ShellTests
             var notice = Assert.Single(main.Notifications.History);
             Assert.Equal("Clip saved", notice.Title);
             Assert.True(main.Notifications.HasUnread);
-            Pump(() => File.Exists(history));
+            TestSetup.Pump(() => File.Exists(history));
         }
         Assert.True(File.Exists(history));
 
