@@ -9,7 +9,7 @@ public sealed class TestServer : IDisposable
 {
     private readonly Process _process;
 
-    public TestServer()
+    public TestServer(params string[] extra)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -18,7 +18,7 @@ public sealed class TestServer : IDisposable
         Url = $"http://127.0.0.1:{port}";
         var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/server/bin",
             new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/renrolor-server.dll"));
-        _process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--port", port.ToString() }, RedirectStandardOutput = true })!;
+        _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--port", port.ToString(), .. extra]) { RedirectStandardOutput = true })!;
         using var http = new HttpClient();
         for (var i = 0; i < 100; i++)
         {
