@@ -35,6 +35,20 @@ public class ShellTests
             TestSetup.Pump(() => window.GetLogicalDescendants().Any(c => c.GetType() == expected[nav.Page]));
             Assert.Contains(window.GetLogicalDescendants(), c => c.GetType() == expected[nav.Page]);
         }
+
+        // The pages opened from a clip.
+        var path = TestSetup.MakeClip(Path.Combine(Path.GetTempPath(), "renrolor-tests", Guid.NewGuid().ToString("N"), "a.mp4"));
+        var clip = new ClipItemViewModel(new ClipFile(path, "Overwatch", DateTime.Now, 1000, TimeSpan.FromSeconds(2), null), 0, main);
+        foreach (var (open, view) in new (Action, Type)[]
+                 {
+                     (() => main.OpenPlayer(clip), typeof(PlayerView)), (() => main.OpenEditor(clip, main.Home), typeof(EditorView)),
+                     (() => main.OpenStudio("The Finals", clip), typeof(StudioView)),
+                 })
+        {
+            open();
+            TestSetup.Pump(() => window.GetLogicalDescendants().Any(c => c.GetType() == view));
+            Assert.Contains(window.GetLogicalDescendants(), c => c.GetType() == view);
+        }
         window.Close();
     }
 
