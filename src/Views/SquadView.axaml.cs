@@ -58,12 +58,12 @@ public partial class SquadView : UserControl
 
         var status = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("StatusText"),
-            [!IsVisibleProperty] = new Binding("HasStatus"),
+            [!TextBlock.TextProperty] = new Binding("Message"),
+            [!IsVisibleProperty] = new Binding("HasMessage"),
             TextWrapping = TextWrapping.Wrap,
             Classes = { "caption" },
         };
-        status.BindClass("error", new Binding("StatusIsError"), null);
+        status.BindClass("error", new Binding("MessageIsError"), null);
 
         Content = new ScrollViewer
         {
@@ -99,7 +99,7 @@ public partial class SquadView : UserControl
     private Control BuildSetup() => new StackPanel
     {
         Spacing = 22,
-        [!IsVisibleProperty] = new Binding("ShowSetup"),
+        [!IsVisibleProperty] = new Binding("NotInSquad"),
         Children =
         {
             new Grid
@@ -131,7 +131,7 @@ public partial class SquadView : UserControl
                                         FieldLabel("Your name"),
                                         new TextBox
                                         {
-                                            [!TextBox.TextProperty] = new Binding("DisplayName"),
+                                            [!TextBox.TextProperty] = new Binding("PlayerName"),
                                             MaxLength = 32,
                                             Watermark = "What your squad calls you",
                                         },
@@ -145,7 +145,7 @@ public partial class SquadView : UserControl
                                         FieldLabel("Squad name"),
                                         new TextBox
                                         {
-                                            [!TextBox.TextProperty] = new Binding("NewSquadName"),
+                                            [!TextBox.TextProperty] = new Binding("SquadNameInput"),
                                             MaxLength = 40,
                                             Watermark = "Optional",
                                         },
@@ -155,7 +155,7 @@ public partial class SquadView : UserControl
                                 {
                                     Classes = { "accent" },
                                     Content = "Make squad",
-                                    [!Button.CommandProperty] = new Binding("CreateSquadCommand"),
+                                    [!Button.CommandProperty] = new Binding("CreateCommand"),
                                     HorizontalAlignment = HorizontalAlignment.Left,
                                 },
                             },
@@ -186,7 +186,7 @@ public partial class SquadView : UserControl
                                         FieldLabel("Your name"),
                                         new TextBox
                                         {
-                                            [!TextBox.TextProperty] = new Binding("DisplayName"),
+                                            [!TextBox.TextProperty] = new Binding("PlayerName"),
                                             MaxLength = 32,
                                             Watermark = "What your squad calls you",
                                         },
@@ -210,7 +210,7 @@ public partial class SquadView : UserControl
                                 {
                                     Classes = { "accent" },
                                     Content = "Join",
-                                    [!Button.CommandProperty] = new Binding("JoinSquadCommand"),
+                                    [!Button.CommandProperty] = new Binding("JoinCommand"),
                                     HorizontalAlignment = HorizontalAlignment.Left,
                                 },
                             },
@@ -256,8 +256,8 @@ public partial class SquadView : UserControl
                             [Grid.ColumnProperty] = 2,
                             Width = 320,
                             VerticalAlignment = VerticalAlignment.Center,
-                            [!TextBox.TextProperty] = new Binding("ServiceUrl"),
-                            [!TextBox.WatermarkProperty] = new Binding("ServiceUrlPlaceholder"),
+                            [!TextBox.TextProperty] = new Binding("ServerAddress"),
+                            [!TextBox.WatermarkProperty] = new Binding("ServerHint"),
                         },
                     },
                 },
@@ -268,7 +268,7 @@ public partial class SquadView : UserControl
     private Control BuildSquad() => new StackPanel
     {
         Spacing = 22,
-        [!IsVisibleProperty] = new Binding("HasSquad"),
+        [!IsVisibleProperty] = new Binding("InSquad"),
         Children =
         {
             BuildSquadHeader(),
@@ -294,7 +294,7 @@ public partial class SquadView : UserControl
             [Shape.FillProperty] = Resource("SuccessBrush"),
             [!IsVisibleProperty] = new Binding("IsConnected"),
         };
-        onlineDot.BindClass("pulsing", new Binding("IsLive"), null);
+        onlineDot.BindClass("pulsing", new Binding("IsTogether"), null);
 
         return new Plate
         {
@@ -346,7 +346,7 @@ public partial class SquadView : UserControl
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("ConnectionLabel"),
+                                                    [!TextBlock.TextProperty] = new Binding("ConnectionText"),
                                                     FontSize = 11,
                                                     FontWeight = FontWeight.Bold,
                                                     LetterSpacing = 1.1,
@@ -361,7 +361,7 @@ public partial class SquadView : UserControl
                                     },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("PlayingTogetherText"),
+                                        [!TextBlock.TextProperty] = new Binding("TogetherTitle"),
                                         FontWeight = FontWeight.SemiBold,
                                         FontSize = 15,
                                         TextWrapping = TextWrapping.Wrap,
@@ -369,7 +369,7 @@ public partial class SquadView : UserControl
                                     new TextBlock
                                     {
                                         Classes = { "caption" },
-                                        [!TextBlock.TextProperty] = new Binding("SquadDetail"),
+                                        [!TextBlock.TextProperty] = new Binding("TogetherDetail"),
                                         TextWrapping = TextWrapping.Wrap,
                                     },
                                 },
@@ -380,7 +380,7 @@ public partial class SquadView : UserControl
                                 Spacing = 8,
                                 Margin = new Thickness(24, 0, 0, 0),
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!IsVisibleProperty] = new Binding("CanInvite"),
+                                [!IsVisibleProperty] = new Binding("HasInvite"),
                                 Children =
                                 {
                                     new TextBlock
@@ -414,7 +414,7 @@ public partial class SquadView : UserControl
                                             {
                                                 Classes = { "secondary" },
                                                 Content = "Copy code",
-                                                [!Button.CommandProperty] = new Binding("CopyInviteCodeCommand"),
+                                                [!Button.CommandProperty] = new Binding("CopyInviteCommand"),
                                             },
                                             new Button
                                             {
@@ -427,7 +427,7 @@ public partial class SquadView : UserControl
                                                 Classes = { "icon" },
                                                 Width = 36,
                                                 Height = 36,
-                                                [!Button.CommandProperty] = new Binding("RegenerateInviteCommand"),
+                                                [!Button.CommandProperty] = new Binding("NewInviteCommand"),
                                                 [!IsVisibleProperty] = new Binding("IsOwner"),
                                                 [ToolTip.TipProperty] = "Make a new code. The old one stops working.",
                                                 Content = new PathIcon
@@ -467,7 +467,7 @@ public partial class SquadView : UserControl
                         {
                             [Grid.ColumnProperty] = 1,
                             Classes = { "caption" },
-                            [!TextBlock.TextProperty] = new Binding("MemberCountText"),
+                            [!TextBlock.TextProperty] = new Binding("MembersCaption"),
                         },
                     },
                 },
@@ -491,7 +491,7 @@ public partial class SquadView : UserControl
                     {
                         new TextBox
                         {
-                            [!TextBox.TextProperty] = new Binding("DisplayName"),
+                            [!TextBox.TextProperty] = new Binding("PlayerName"),
                             MaxLength = 32,
                         },
                         new Button
@@ -499,7 +499,7 @@ public partial class SquadView : UserControl
                             [Grid.ColumnProperty] = 1,
                             Classes = { "secondary" },
                             Content = "Save",
-                            [!Button.CommandProperty] = new Binding("SaveDisplayNameCommand"),
+                            [!Button.CommandProperty] = new Binding("RenameCommand"),
                             Margin = new Thickness(10, 0, 0, 0),
                         },
                     },
@@ -527,7 +527,7 @@ public partial class SquadView : UserControl
                 new TextBlock
                 {
                     Classes = { "caption" },
-                    [!TextBlock.TextProperty] = new Binding("UploadModeDescription"),
+                    [!TextBlock.TextProperty] = new Binding("UploadsCaption"),
                     TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(0, 2, 0, 10),
                 },
@@ -545,21 +545,21 @@ public partial class SquadView : UserControl
                                 Classes = { "segment" },
                                 GroupName = "uploads",
                                 Content = "Highlights",
-                                [!ToggleButton.IsCheckedProperty] = new Binding("UploadHighlights"),
+                                [!ToggleButton.IsCheckedProperty] = new Binding("UploadsHighlights"),
                             },
                             new RadioButton
                             {
                                 Classes = { "segment" },
                                 GroupName = "uploads",
                                 Content = "Everything",
-                                [!ToggleButton.IsCheckedProperty] = new Binding("UploadEverything"),
+                                [!ToggleButton.IsCheckedProperty] = new Binding("UploadsAll"),
                             },
                             new RadioButton
                             {
                                 Classes = { "segment" },
                                 GroupName = "uploads",
                                 Content = "Never",
-                                [!ToggleButton.IsCheckedProperty] = new Binding("UploadNever"),
+                                [!ToggleButton.IsCheckedProperty] = new Binding("UploadsOff"),
                             },
                         },
                     },
@@ -575,7 +575,7 @@ public partial class SquadView : UserControl
                 },
                 new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("EventToggles"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("ShareMoments"),
                     ItemsPanel = CreateChipPanelTemplate(),
                     ItemTemplate = CreateChipTemplate(),
                 },
@@ -604,7 +604,7 @@ public partial class SquadView : UserControl
                         {
                             [Grid.ColumnProperty] = 1,
                             VerticalAlignment = VerticalAlignment.Center,
-                            [!ToggleButton.IsCheckedProperty] = new Binding("DiscordJoinButton"),
+                            [!ToggleButton.IsCheckedProperty] = new Binding("JoinOnDiscord"),
                             OnContent = null,
                             OffContent = null,
                         },
@@ -615,14 +615,14 @@ public partial class SquadView : UserControl
                 {
                     Classes = { "secondary" },
                     Content = "Leave squad",
-                    [!Button.CommandProperty] = new Binding("AskLeaveCommand"),
+                    [!Button.CommandProperty] = new Binding("LeaveCommand"),
                     HorizontalAlignment = HorizontalAlignment.Left,
-                    [!IsVisibleProperty] = new Binding("ShowLeaveButton"),
+                    [!IsVisibleProperty] = new Binding("NotConfirmingLeave"),
                 },
                 new StackPanel
                 {
                     Spacing = 10,
-                    [!IsVisibleProperty] = new Binding("IsConfirmingLeave"),
+                    [!IsVisibleProperty] = new Binding("ConfirmLeave"),
                     Children =
                     {
                         new TextBlock
@@ -697,8 +697,8 @@ public partial class SquadView : UserControl
                             new TextBlock
                             {
                                 Classes = { "caption" },
-                                [!TextBlock.TextProperty] = new Binding("LastRefreshedText"),
-                                [!IsVisibleProperty] = new Binding("HasLastRefreshed"),
+                                [!TextBlock.TextProperty] = new Binding("UploadStatus"),
+                                [!IsVisibleProperty] = new Binding("IsUploading"),
                                 VerticalAlignment = VerticalAlignment.Center,
                             },
                             new Button
@@ -706,7 +706,7 @@ public partial class SquadView : UserControl
                                 Classes = { "icon" },
                                 Width = 34,
                                 Height = 34,
-                                [!Button.CommandProperty] = new Binding("RefreshMomentsCommand"),
+                                [!Button.CommandProperty] = new Binding("RefreshLibraryCommand"),
                                 [ToolTip.TipProperty] = "Refresh",
                                 Content = new PathIcon
                                 {
@@ -722,15 +722,15 @@ public partial class SquadView : UserControl
             new TextBlock
             {
                 Classes = { "caption", "error" },
-                [!TextBlock.TextProperty] = new Binding("MomentsError"),
-                [!IsVisibleProperty] = new Binding("HasMomentsError"),
+                [!TextBlock.TextProperty] = new Binding("LibraryMessage"),
+                [!IsVisibleProperty] = new Binding("HasLibraryMessage"),
                 TextWrapping = TextWrapping.Wrap,
             },
             new Plate
             {
                 Classes = { "card" },
                 Padding = new Thickness(28),
-                [!IsVisibleProperty] = new Binding("ShowEmptyMoments"),
+                [!IsVisibleProperty] = new Binding("HasNoMoments"),
                 Child = new StackPanel
                 {
                     Spacing = 8,
@@ -770,8 +770,8 @@ public partial class SquadView : UserControl
             {
                 Classes = { "secondary" },
                 Content = "Show older moments",
-                [!Button.CommandProperty] = new Binding("LoadOlderMomentsCommand"),
-                [!IsVisibleProperty] = new Binding("HasOlderMoments"),
+                [!Button.CommandProperty] = new Binding("LoadMoreCommand"),
+                [!IsVisibleProperty] = new Binding("HasMore"),
                 HorizontalAlignment = HorizontalAlignment.Center,
             },
         },

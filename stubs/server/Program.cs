@@ -16,6 +16,7 @@ builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = null);
 var app = builder.Build();
 var state = new ServerState(data, options.GetValueOrDefault("--releases"));
 Routes.Map(app, state);
+SquadRoutes.Map(app, state);
 app.Run();
 return;
 

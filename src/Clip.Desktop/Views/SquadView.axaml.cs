@@ -29,7 +29,7 @@ public partial class SquadView : UserControl
         card.Child = grid;
 
         var stripe = new Border { Width = 4 };
-        stripe.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+        stripe.Bind(Border.BackgroundProperty, new Binding("Brush"));
         grid.Children.Add(stripe);
 
         var info = new StackPanel
@@ -50,13 +50,13 @@ public partial class SquadView : UserControl
 
         var subtitle = new TextBlock();
         subtitle.Classes.Add("caption");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Caption"));
         info.Children.Add(subtitle);
 
         var detail = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         detail.Classes.Add("caption");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-        detail.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Text"));
+        detail.Bind(Visual.IsVisibleProperty, new Binding("HasText"));
         if (Application.Current?.FindResource("MonoFont") is FontFamily monoFont)
             detail.FontFamily = monoFont;
         info.Children.Add(detail);
@@ -67,7 +67,7 @@ public partial class SquadView : UserControl
             ItemsPanel = CreateChipPanelTemplate(),
             ItemTemplate = new FuncDataTemplate<SquadViewChip>((_, _) => BuildChip())
         };
-        chips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Chips"));
+        chips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Views"));
         info.Children.Add(chips);
 
         var actions = new StackPanel
@@ -82,8 +82,8 @@ public partial class SquadView : UserControl
 
         var starButton = new Button { Width = 34, Height = 34 };
         starButton.Classes.Add("icon");
-        starButton.Bind(Button.CommandProperty, new Binding("ToggleStarCommand"));
-        starButton.Bind(ToolTip.TipProperty, new Binding("StarTooltip"));
+        starButton.Bind(Button.CommandProperty, new Binding("StarCommand"));
+        starButton.Bind(ToolTip.TipProperty, new Binding("StarTip"));
 
         var starIcons = new Panel();
         starButton.Content = starIcons;
@@ -105,22 +105,22 @@ public partial class SquadView : UserControl
 
         var askButton = new Button { Content = "Ask for views" };
         askButton.Classes.Add("secondary");
-        askButton.Bind(Button.CommandProperty, new Binding("RequestViewsCommand"));
-        askButton.Bind(Visual.IsVisibleProperty, new Binding("CanRequestViews"));
+        askButton.Bind(Button.CommandProperty, new Binding("AskCommand"));
+        askButton.Bind(Visual.IsVisibleProperty, new Binding("CanAsk"));
         ToolTip.SetTip(askButton, "Ask squadmates to send their view to the library");
         actions.Children.Add(askButton);
 
         var highlightButton = new Button { Content = "Make highlight" };
         highlightButton.Classes.Add("secondary");
-        highlightButton.Bind(Button.CommandProperty, new Binding("MakeHighlightCommand"));
-        highlightButton.Bind(InputElement.IsEnabledProperty, new Binding("CanMakeHighlight"));
+        highlightButton.Bind(Button.CommandProperty, new Binding("HighlightCommand"));
+        highlightButton.Bind(InputElement.IsEnabledProperty, new Binding("CanHighlight"));
         ToolTip.SetTip(highlightButton, "Cut the play and a replay from each view into one clip");
         actions.Children.Add(highlightButton);
 
         var watchButton = new Button();
         watchButton.Classes.Add("accent");
-        watchButton.Bind(Button.CommandProperty, new Binding("WatchTogetherCommand"));
-        watchButton.Bind(InputElement.IsEnabledProperty, new Binding("CanWatchTogether"));
+        watchButton.Bind(Button.CommandProperty, new Binding("WatchCommand"));
+        watchButton.Bind(InputElement.IsEnabledProperty, new Binding("CanWatch"));
 
         var watchContent = new StackPanel
         {

@@ -229,6 +229,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         Journal = new JournalViewModel(this) { OpenClip = OpenJournalClip, LogPlayerKills = LogJournalPlayerKills };
         Cloud = new CloudViewModel(this, DesktopSettings);
         Squad = new SquadViewModel(this, DesktopSettings);
+        Squad.SetClipWindow(engine.ClipBeforeSeconds, engine.ClipAfterSeconds);
         Team = new TeamViewModel(this);
         Invite = new InviteViewModel(DesktopSettings, Server, Plan, live ? DesktopSettings.WasNew : null,
             copy: async (text, done) =>

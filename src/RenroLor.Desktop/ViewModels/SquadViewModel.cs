@@ -242,6 +242,7 @@ public sealed partial class SquadViewModel : ObservableObject, IDisposable
     }
     public bool HasLibraryMessage => _libraryMessage is not null;
     public bool HasMoments => Moments.Count > 0;
+    public string MomentCountText => PlayerRecords.Plural(Moments.Count, "moment");
     public bool HasNoMoments => Moments.Count == 0 && !_libraryLoading;
 
     public bool ConfirmLeave
@@ -667,6 +668,7 @@ public sealed partial class SquadViewModel : ObservableObject, IDisposable
     private void RaiseLibrary()
     {
         Raise(nameof(HasMoments));
+        Raise(nameof(MomentCountText));
         Raise(nameof(HasNoMoments));
         Raise(nameof(HasMore));
         LoadMoreCommand.NotifyCanExecuteChanged();
