@@ -1,5 +1,5 @@
 // Stand-in for the user's own RenroLor online service (PLAN.md, "Hosts and their stand-ins"): the
-// accounts, cloud clips, friends, referrals, feedback and update feed the app calls, with its state in
+// accounts, cloud clips, friends, referrals, feedback, update feed and squads (Squads.cs) the app calls, with its state in
 // memory and uploaded files in a folder. The licence check refuses every key, so every account stays
 // on Free; contact, a licence perk, refuses too. Google sign-in is a plain page that hands back a sign-in
 // code, and no mail is ever sent.
