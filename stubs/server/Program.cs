@@ -1,5 +1,5 @@
 // Stand-in for the user's own RenroLor online service (PLAN.md, "Hosts and their stand-ins"): the
-// accounts, cloud clips, friends, referrals, feedback, update feed and squads (Squads.cs) the app calls, with its state in
+// accounts, cloud clips, friends, referrals, feedback, update feed, squads (Squads.cs) and teams (Teams.cs) the app calls, with its state in
 // memory and uploaded files in a folder. The licence check refuses every key, so every account stays
 // on Free; contact, a licence perk, refuses too. Google sign-in is a plain page that hands back a sign-in
 // code, and no mail is ever sent.
@@ -51,6 +51,13 @@ internal sealed class ServerState(string data, string? releases)
         return folder;
     }
 
+    /// <summary>The account behind a Bearer token, when it is the account the path names.</summary>
+    public Account? Caller(HttpRequest request, string id)
+    {
+        var header = request.Headers.Authorization.ToString();
+        return header.StartsWith("Bearer ") && Tokens.TryGetValue(header[7..], out var owner) && owner == id ? Accounts[id] : null;
+    }
+
     public string NewToken(Account account)
     {
         var token = Id(24);
@@ -63,6 +70,7 @@ internal sealed class Account
 {
     public string Id = ServerState.Id();
     public string Name = "";
+    public string Plan = "free";                                 // what the licence left it: always free here
     public string? Email;
     public string? Password;
     public string? Handle;
@@ -84,7 +92,7 @@ internal sealed class Account
 
     public JsonObject Json() => new()
     {
-        ["id"] = Id, ["name"] = Name, ["handle"] = Handle, ["plan"] = "free", ["planLabel"] = "Free",
+        ["id"] = Id, ["name"] = Name, ["handle"] = Handle, ["plan"] = Plan, ["planLabel"] = "Free",
         ["storage"] = new JsonObject { ["used"] = Used, ["limit"] = Limit }, ["clips"] = Clips.Count,
         ["planKey"] = null, ["friendCode"] = FriendCode, ["handleChangeAt"] = HandleChangeAt, ["hideBadge"] = HideBadge,
         ["lines"] = 1080, ["maxClip"] = 100L * 1024 * 1024, ["maxSeconds"] = 40, ["email"] = Email,
@@ -93,7 +101,7 @@ internal sealed class Account
     };
 }
 
-internal sealed class Clip
+internal class Clip
 {
     public string Id = ServerState.Id();
     public string Code = ServerState.Code(10);

@@ -4,29 +4,72 @@ using System.Text.Json.Nodes;
 
 internal static class Routes
 {
-    private static IResult Error(int status, string message) => Results.Json(new JsonObject { ["error"] = message }, statusCode: status);
-    private static IResult Ok(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
+    internal static IResult Error(int status, string message) => Results.Json(new JsonObject { ["error"] = message }, statusCode: status);
+    internal static IResult Ok(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
 
-    private static async Task<JsonObject> Body(HttpRequest request)
+    internal static async Task<JsonObject> Body(HttpRequest request)
     {
         try { return await JsonNode.ParseAsync(request.Body) as JsonObject ?? []; }
         catch (System.Text.Json.JsonException) { return []; }
     }
 
-    private static string Text(JsonObject body, string key) => body[key]?.GetValue<string>()?.Trim() ?? "";
-    private static string Server(HttpRequest request) => $"{request.Scheme}://{request.Host}";
-    private static string Html(string title, string body) =>
+    internal static string Text(JsonObject body, string key) => body[key]?.GetValue<string>()?.Trim() ?? "";
+    internal static string Server(HttpRequest request) => $"{request.Scheme}://{request.Host}";
+    internal static string Html(string title, string body) =>
         $"<!doctype html><html><head><meta charset=utf-8><title>{WebUtility.HtmlEncode(title)}</title></head><body style=\"font-family:sans-serif;background:#0b0c0e;color:#eeece6\">{body}</body></html>";
+
+    /// <summary>A clip's video (whole or in parts) and thumbnail going up, for a clip that <paramref name="find"/> finds.</summary>
+    internal static void MapClipFiles(WebApplication app, ServerState s, string path, Func<HttpRequest, Clip?> find)
+    {
+        app.MapPut(path + "/video", async (HttpRequest r) =>
+        {
+            if (find(r) is not { } c) return Error(404, "That clip isn't in your library.");
+            var file = Path.Combine(s.Folder("clips"), c.Id + ".mp4");
+            await using (var output = File.Create(file)) await r.Body.CopyToAsync(output);
+            lock (s.Lock) { c.Size = new FileInfo(file).Length; c.Uploaded = true; }
+            return Results.Ok();
+        });
+        app.MapPost(path + "/video/parts", async (HttpRequest r) =>
+        {
+            var size = (await Body(r))["size"]?.GetValue<long>() ?? 0;
+            if (find(r) is not { } c) return Error(404, "That clip isn't in your library.");
+            lock (s.Lock) { c.PartBytes = 32L * 1024 * 1024; c.Parts = (int)Math.Max(1, (size + c.PartBytes - 1) / c.PartBytes); }
+            return Ok(new JsonObject { ["partBytes"] = c.PartBytes, ["parts"] = c.Parts });
+        });
+        app.MapPut(path + "/video/parts/{n:int}", async (int n, HttpRequest r) =>
+        {
+            if (find(r) is not { } c || n < 1 || n > c.Parts) return Error(404, "No such part.");
+            await using var output = File.Create(Path.Combine(s.Folder("parts"), $"{c.Id}.{n}"));
+            await r.Body.CopyToAsync(output);
+            return Results.Ok();
+        });
+        app.MapPost(path + "/video/parts/done", async (HttpRequest r) =>
+        {
+            if (find(r) is not { } c) return Error(404, "That clip isn't in your library.");
+            var parts = Enumerable.Range(1, c.Parts).Select(n => Path.Combine(s.Folder("parts"), $"{c.Id}.{n}")).ToList();
+            if (parts.Any(p => !File.Exists(p))) return Error(400, "Some parts of the video are missing.");
+            var file = Path.Combine(s.Folder("clips"), c.Id + ".mp4");
+            await using (var output = File.Create(file))
+                foreach (var part in parts)
+                {
+                    await using (var input = File.OpenRead(part)) await input.CopyToAsync(output);
+                    File.Delete(part);
+                }
+            lock (s.Lock) { c.Size = new FileInfo(file).Length; c.Uploaded = true; }
+            return Results.Ok();
+        });
+        app.MapPut(path + "/thumb", async (HttpRequest r) =>
+        {
+            if (find(r) is not { } c) return Error(404, "That clip isn't in your library.");
+            await using (var output = File.Create(Path.Combine(s.Folder("thumbs"), c.Id + ".png"))) await r.Body.CopyToAsync(output);
+            lock (s.Lock) c.Thumb = true;
+            return Results.Ok();
+        });
+    }
 
     public static void Map(WebApplication app, ServerState s)
     {
-        // The account behind a Bearer token, when it is the account the path names.
-        Account? Caller(HttpRequest request, string id)
-        {
-            var header = request.Headers.Authorization.ToString();
-            return header.StartsWith("Bearer ") && s.Tokens.TryGetValue(header[7..], out var owner) && owner == id
-                ? s.Accounts[id] : null;
-        }
+        Func<HttpRequest, string, Account?> Caller = s.Caller;
 
         IResult Signed(Account account) => Ok(new JsonObject { ["token"] = s.NewToken(account), ["account"] = account.Json() });
 
@@ -183,50 +226,7 @@ internal static class Routes
             }
         });
         Clip? Owned(HttpRequest r, string id, string clip) { lock (s.Lock) return Caller(r, id)?.Clips.FirstOrDefault(c => c.Id == clip); }
-        app.MapPut(A + "/clips/{clip}/video", async (string id, string clip, HttpRequest r) =>
-        {
-            if (Owned(r, id, clip) is not { } c) return Error(404, "That clip isn't in your library.");
-            var file = Path.Combine(s.Folder("clips"), clip + ".mp4");
-            await using (var output = File.Create(file)) await r.Body.CopyToAsync(output);
-            lock (s.Lock) { c.Size = new FileInfo(file).Length; c.Uploaded = true; }
-            return Results.Ok();
-        });
-        app.MapPost(A + "/clips/{clip}/video/parts", async (string id, string clip, HttpRequest r) =>
-        {
-            var size = (await Body(r))["size"]?.GetValue<long>() ?? 0;
-            if (Owned(r, id, clip) is not { } c) return Error(404, "That clip isn't in your library.");
-            lock (s.Lock) { c.PartBytes = 32L * 1024 * 1024; c.Parts = (int)Math.Max(1, (size + c.PartBytes - 1) / c.PartBytes); }
-            return Ok(new JsonObject { ["partBytes"] = c.PartBytes, ["parts"] = c.Parts });
-        });
-        app.MapPut(A + "/clips/{clip}/video/parts/{n:int}", async (string id, string clip, int n, HttpRequest r) =>
-        {
-            if (Owned(r, id, clip) is not { } c || n < 1 || n > c.Parts) return Error(404, "No such part.");
-            await using var output = File.Create(Path.Combine(s.Folder("parts"), $"{clip}.{n}"));
-            await r.Body.CopyToAsync(output);
-            return Results.Ok();
-        });
-        app.MapPost(A + "/clips/{clip}/video/parts/done", async (string id, string clip, HttpRequest r) =>
-        {
-            if (Owned(r, id, clip) is not { } c) return Error(404, "That clip isn't in your library.");
-            var parts = Enumerable.Range(1, c.Parts).Select(n => Path.Combine(s.Folder("parts"), $"{clip}.{n}")).ToList();
-            if (parts.Any(p => !File.Exists(p))) return Error(400, "Some parts of the video are missing.");
-            var file = Path.Combine(s.Folder("clips"), clip + ".mp4");
-            await using (var output = File.Create(file))
-                foreach (var part in parts)
-                {
-                    await using (var input = File.OpenRead(part)) await input.CopyToAsync(output);
-                    File.Delete(part);
-                }
-            lock (s.Lock) { c.Size = new FileInfo(file).Length; c.Uploaded = true; }
-            return Results.Ok();
-        });
-        app.MapPut(A + "/clips/{clip}/thumb", async (string id, string clip, HttpRequest r) =>
-        {
-            if (Owned(r, id, clip) is not { } c) return Error(404, "That clip isn't in your library.");
-            await using (var output = File.Create(Path.Combine(s.Folder("thumbs"), clip + ".png"))) await r.Body.CopyToAsync(output);
-            lock (s.Lock) c.Thumb = true;
-            return Results.Ok();
-        });
+        MapClipFiles(app, s, A + "/clips/{clip}", r => Owned(r, (string)r.RouteValues["id"]!, (string)r.RouteValues["clip"]!));
 
         // ---- presence and friends ----
         JsonObject Friend(Account f) => new()
@@ -303,12 +303,7 @@ internal static class Routes
             }
         });
 
-        // ---- teams: they come with Ultra, and no licence is ever accepted here ----
-        const string Ultra = "Teams come with Ultra. This account is on Free.";
-        app.MapGet(A + "/teams", (string id, HttpRequest r) => Caller(r, id) is null ? Error(401, "Sign in again.")
-            : Ok(new JsonObject { ["teams"] = new JsonArray(), ["canCreate"] = false, ["seats"] = 0, ["reason"] = Ultra }));
-        app.MapPost(A + "/teams", (string id, HttpRequest r) => Caller(r, id) is null ? Error(401, "Sign in again.") : Error(403, Ultra));
-        app.Map(A + "/teams/{team}/{**rest}", (string id, HttpRequest r) => Caller(r, id) is null ? Error(401, "Sign in again.") : Error(404, "That team isn't there."));
+        TeamRoutes.Map(app, s, A);
 
         // ---- licence and credits ----
         app.MapPost("/v1/verify", () => Ok(new JsonObject { ["ok"] = false, ["message"] = "That key isn't valid: this server accepts no licence keys." }));

@@ -3,6 +3,7 @@
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Routes;
 
 internal sealed class Squad
 {
@@ -80,17 +81,6 @@ internal sealed class View
 
 internal static class SquadRoutes
 {
-    private static IResult Error(int status, string message) => Results.Json(new JsonObject { ["error"] = message }, statusCode: status);
-    private static IResult Ok(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
-
-    private static async Task<JsonObject> Body(HttpRequest request)
-    {
-        try { return await JsonNode.ParseAsync(request.Body) as JsonObject ?? []; }
-        catch (System.Text.Json.JsonException) { return []; }
-    }
-
-    private static string Text(JsonObject body, string key) => body[key]?.GetValue<string>()?.Trim() ?? "";
-
     public static void Map(WebApplication app, ServerState s)
     {
         var squads = new Dictionary<string, Squad>();

@@ -514,7 +514,13 @@ public sealed class TeamViewModel : ObservableObject
         }
         if (refresh)
         {
+            // The re-read clears the panel's message; what came of the action stays.
+            (string? shown, bool isError) = (Message, MessageIsError);
             await LoadAsync();
+            if (shown is not null && Message is null)
+            {
+                Show(shown, isError);
+            }
         }
     }
 

@@ -83,7 +83,7 @@ public partial class TeamView : UserControl
             {
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("DisplayName"),
+                    [!TextBlock.TextProperty] = new Binding("Name"),
                     FontWeight = FontWeight.SemiBold,
                     FontSize = 13,
                     TextTrimming = TextTrimming.CharacterEllipsis,
@@ -91,7 +91,7 @@ public partial class TeamView : UserControl
                 new TextBlock
                 {
                     Classes = { "caption" },
-                    [!TextBlock.TextProperty] = new Binding("Email"),
+                    [!TextBlock.TextProperty] = new Binding("Detail"),
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 },
             },
@@ -103,7 +103,7 @@ public partial class TeamView : UserControl
         {
             Width = 110,
             VerticalAlignment = VerticalAlignment.Center,
-            [!Visual.IsVisibleProperty] = new Binding("CanManage"),
+            [!Visual.IsVisibleProperty] = new Binding("CanChange"),
             ItemsSource = TeamViewModel.InviteRoles,
             [!ComboBox.SelectedItemProperty] = new Binding("Role"),
         };
@@ -118,7 +118,7 @@ public partial class TeamView : UserControl
             Margin = new Thickness(8, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
             [!Button.CommandProperty] = new Binding("RemoveCommand"),
-            [!Visual.IsVisibleProperty] = new Binding("CanManage"),
+            [!Visual.IsVisibleProperty] = new Binding("CanChange"),
         };
         Grid.SetColumn(remove, 3);
         ToolTip.SetTip(remove, "Take them out of the team");
@@ -156,13 +156,13 @@ public partial class TeamView : UserControl
                     new TextBlock
                     {
                         Classes = { "caption" },
-                        [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                        [!TextBlock.TextProperty] = new Binding("Detail"),
                         TextTrimming = TextTrimming.CharacterEllipsis,
                     },
                 },
             },
         };
-        entry.BindClass("active", new Binding("IsActive"), null!);
+        entry.BindClass("active", new Binding("IsSelected"), null!);
         return entry;
     }
 

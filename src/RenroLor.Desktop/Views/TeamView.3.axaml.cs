@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -9,6 +10,8 @@ namespace RenroLor.Desktop.Views;
 
 public partial class TeamView : UserControl
 {
+    public static readonly FuncDataTemplate<object> CommentRowTemplate = new((_, _) => BuildCommentRow());
+
     private static Control BuildTrimmedNameText()
     {
         var text = new TextBlock();
@@ -42,7 +45,7 @@ public partial class TeamView : UserControl
 
         var badgeText = new TextBlock();
         badge.Child = badgeText;
-        badgeText.Bind(TextBlock.TextProperty, new Binding("TimecodeLabel"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("At"));
         badgeText.FontSize = 11;
         badgeText.FontWeight = FontWeight.Bold;
         badgeText.FontFeatures = new FontFeatureCollection
@@ -57,7 +60,7 @@ public partial class TeamView : UserControl
 
         var author = new TextBlock();
         details.Children.Add(author);
-        author.Bind(TextBlock.TextProperty, new Binding("Author"));
+        author.Bind(TextBlock.TextProperty, new Binding("Name"));
         author.FontWeight = FontWeight.SemiBold;
         author.FontSize = 13;
 
@@ -71,8 +74,8 @@ public partial class TeamView : UserControl
         row.Children.Add(action);
         Grid.SetColumn(action, 2);
         action.Classes.Add("secondary");
-        action.Bind(ContentControl.ContentProperty, new Binding("ResolveButtonText"));
-        action.Bind(Button.CommandProperty, new Binding("ToggleResolvedCommand"));
+        action.Bind(ContentControl.ContentProperty, new Binding("ResolveLabel"));
+        action.Bind(Button.CommandProperty, new Binding("ResolveCommand"));
         action.Padding = new Thickness(10, 3, 10, 3);
         action.VerticalAlignment = VerticalAlignment.Center;
         action.Margin = new Thickness(12, 0, 0, 0);

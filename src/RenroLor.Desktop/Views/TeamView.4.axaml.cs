@@ -55,7 +55,7 @@ namespace RenroLor.Desktop.Views
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             details.Classes.Add("caption");
-            details.Bind(TextBlock.TextProperty, new Binding("Details"));
+            details.Bind(TextBlock.TextProperty, new Binding("Detail"));
             info.Children.Add(details);
 
             var actions = new StackPanel
@@ -69,13 +69,13 @@ namespace RenroLor.Desktop.Views
 
             var feedback = new Button { Content = "Feedback" };
             feedback.Classes.Add("secondary");
-            feedback.Bind(Button.CommandProperty, new Binding("ShowFeedbackCommand"));
+            feedback.Bind(Button.CommandProperty, new Binding("OpenCommand"));
             actions.Children.Add(feedback);
 
             var copyLink = new Button();
             copyLink.Classes.Add("secondary");
-            copyLink.Bind(Button.CommandProperty, new Binding("CopyLinkCommand"));
-            copyLink.Bind(Visual.IsVisibleProperty, new Binding("CanCopyLink"));
+            copyLink.Bind(Button.CommandProperty, new Binding("CopyCommand"));
+            copyLink.Bind(Visual.IsVisibleProperty, new Binding("IsOpen"));
             var copyContent = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -94,13 +94,13 @@ namespace RenroLor.Desktop.Views
             var extend = new Button { Content = "A week more" };
             extend.Classes.Add("secondary");
             extend.Bind(Button.CommandProperty, new Binding("ExtendCommand"));
-            extend.Bind(Visual.IsVisibleProperty, new Binding("CanManage"));
+            extend.Bind(Visual.IsVisibleProperty, new Binding("CanChange"));
             actions.Children.Add(extend);
 
             var endNow = new Button { Content = "End now" };
             endNow.Classes.Add("secondary");
             endNow.Bind(Button.CommandProperty, new Binding("EndCommand"));
-            endNow.Bind(Visual.IsVisibleProperty, new Binding("CanManage"));
+            endNow.Bind(Visual.IsVisibleProperty, new Binding("CanChange"));
             actions.Children.Add(endNow);
 
             var delete = new Button
@@ -111,7 +111,7 @@ namespace RenroLor.Desktop.Views
             delete.Classes.Add("icon");
             delete.Classes.Add("danger");
             delete.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
-            delete.Bind(Visual.IsVisibleProperty, new Binding("CanManage"));
+            delete.Bind(Visual.IsVisibleProperty, new Binding("CanChange"));
             ToolTip.SetTip(delete, "Delete the link and its feedback");
             delete.Content = new PathIcon
             {
