@@ -3,6 +3,7 @@ using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
@@ -28,6 +29,15 @@ public partial class MainWindow : Window, IAppDialogs
             if (DataContext is MainViewModel main) main.Notifications.IsOpen = false;
         };
         DataContextChanged += (_, _) => JoinLook();
+        DragDrop.SetAllowDrop(this, true);
+        AddHandler(DragDrop.DropEvent, OnDrop);
+    }
+
+    // A clip or a detection pack dropped on the window, as the Clips and Games pages invite.
+    private void OnDrop(object? sender, DragEventArgs e)
+    {
+        if (DataContext is not MainViewModel main || e.DataTransfer.TryGetFile()?.TryGetLocalPath() is not { } path) return;
+        _ = DetectionPacks.IsPackFile(path) ? main.ImportPackAsync(path) : main.ImportClipAsync(path);
     }
 
     /// <summary>Lets the next Close really close; until then closing hides to the tray.</summary>
