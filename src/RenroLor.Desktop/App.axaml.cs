@@ -97,7 +97,7 @@ public class App : Avalonia.Application
         }
         else if (text.Length > 0 && File.Exists(text))
         {
-            _ = DetectionPacks.IsPackFile(text) ? _viewModel?.ImportPackAsync(text) : _viewModel?.ImportClipAsync(text);
+            _ = _viewModel?.ImportFileAsync(text);
         }
     }
 

@@ -279,8 +279,8 @@ internal static class SquadRoutes
             var file = Path.Combine(s.Folder("squad"), $"{Path.GetFileName(moment)}_{Path.GetFileName(member)}.{(kind == "thumb" ? "thumb" : "video")}");
             return File.Exists(file) ? Results.File(file, kind == "thumb" ? "image/png" : "video/mp4") : Error(404, "That view isn't uploaded.");
         });
-        app.MapGet("/s/{invite}", (string invite) => Results.Content(
-            $"<!doctype html><html><body style=\"font-family:sans-serif\"><h2>Join the squad</h2><p><a href=\"renrolor://squad/join/{System.Net.WebUtility.HtmlEncode(invite)}\">Open it in RenroLor</a> to join.</p></body></html>",
+        app.MapGet("/s/{invite}", (string invite) => Results.Content(Html("Join the squad",
+            $"<h2>Join the squad</h2><p><a href=\"renrolor://squad/join/{System.Net.WebUtility.HtmlEncode(invite)}\">Open it in RenroLor</a> to join.</p>"),
             "text/html"));
 
         app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(30) });

@@ -239,10 +239,11 @@ internal static class TeamRoutes
                 return Ok(clip.TeamJson(team));
             }
         });
+        // The clip, kit or review link the path names, in the caller's team.
+        TeamClip? ClipOf(Team team, HttpRequest r) => team.Clips.FirstOrDefault(c => c.Id == (string)r.RouteValues["clip"]!);
         TeamClip? Clip(HttpRequest r, bool edit)
         {
-            lock (s.Lock)
-                return Seat(r) is var (_, team, seat) && (!edit || seat.Edits) ? team.Clips.FirstOrDefault(c => c.Id == (string)r.RouteValues["clip"]!) : null;
+            lock (s.Lock) return Seat(r) is var (_, team, seat) && (!edit || seat.Edits) ? ClipOf(team, r) : null;
         }
         MapClipFiles(app, s, t + "/clips/{clip}", r => Clip(r, edit: true));
         app.MapPatch(t + "/clips/{clip}", async (HttpRequest r) =>
@@ -250,17 +251,17 @@ internal static class TeamRoutes
             var body = await Body(r);
             lock (s.Lock)
             {
-                if (Clip(r, edit: true) is not { } clip) return Error(404, "That clip isn't in the team's library.");
+                if (Seat(r) is not var (_, team, seat) || !seat.Edits || ClipOf(team, r) is not { } clip) return Error(404, "That clip isn't in the team's library.");
                 if (body["pinned"] is { } pinned) clip.Pinned = pinned.GetValue<bool>();
-                return Ok(clip.TeamJson(Seat(r)!.Value.Team));
+                return Ok(clip.TeamJson(team));
             }
         });
         app.MapDelete(t + "/clips/{clip}", (HttpRequest r) =>
         {
             lock (s.Lock)
             {
-                if (Clip(r, edit: true) is not { } clip) return Error(404, "That clip isn't in the team's library.");
-                Seat(r)!.Value.Team.Clips.Remove(clip);
+                if (Seat(r) is not var (_, team, seat) || !seat.Edits || ClipOf(team, r) is not { } clip) return Error(404, "That clip isn't in the team's library.");
+                team.Clips.Remove(clip);
                 File.Delete(Path.Combine(s.Folder("clips"), clip.Id + ".mp4"));
                 return Results.Ok();
             }
@@ -270,7 +271,7 @@ internal static class TeamRoutes
 
         // ---- brand kits ----
         string[] kinds = ["logo", "intro", "outro"];
-        JsonObject? Kit(HttpRequest r) => Seat(r) is var (_, team, _) ? team.Kits.FirstOrDefault(k => k["id"]!.GetValue<string>() == (string)r.RouteValues["kit"]!) : null;
+        JsonObject? KitOf(Team team, HttpRequest r) => team.Kits.FirstOrDefault(k => k["id"]!.GetValue<string>() == (string)r.RouteValues["kit"]!);
         string KitFile(JsonObject kit, string kind) => Path.Combine(s.Folder("brand"), $"{kit["id"]}-{kind}");
         app.MapGet(t + "/brand", (HttpRequest r) =>
         {
@@ -288,17 +289,17 @@ internal static class TeamRoutes
                 return Ok(kit);
             }
         });
-        app.MapGet(t + "/brand/{kit}", (HttpRequest r) => { lock (s.Lock) return Kit(r) is { } kit ? Ok(kit) : Error(404, "That kit isn't there."); });
+        app.MapGet(t + "/brand/{kit}", (HttpRequest r) => { lock (s.Lock) return Seat(r) is var (_, team, _) && KitOf(team, r) is { } kit ? Ok(kit) : Error(404, "That kit isn't there."); });
         app.MapPatch(t + "/brand/{kit}", async (HttpRequest r) =>
         {
             var body = await Body(r);
             lock (s.Lock)
             {
-                if (Kit(r) is not { } kit || !Seat(r)!.Value.Seat.Edits) return Error(404, "That kit isn't there.");
+                if (Seat(r) is not var (_, team, seat) || !seat.Edits || KitOf(team, r) is not { } kit) return Error(404, "That kit isn't there.");
                 foreach (var key in new[] { "name", "text", "font", "position", "size", "opacity", "colors", "captions", "isDefault" })
                     if (body[key] is { } value) kit[key] = value.DeepClone();
                 if (body["isDefault"]?.GetValue<bool>() == true)
-                    foreach (var other in Seat(r)!.Value.Team.Kits.Where(k => k != kit)) other["isDefault"] = false;
+                    foreach (var other in team.Kits.Where(k => k != kit)) other["isDefault"] = false;
                 return Ok(kit);
             }
         });
@@ -306,8 +307,8 @@ internal static class TeamRoutes
         {
             lock (s.Lock)
             {
-                if (Kit(r) is not { } kit || !Seat(r)!.Value.Seat.Edits) return Error(404, "That kit isn't there.");
-                Seat(r)!.Value.Team.Kits.Remove(kit);
+                if (Seat(r) is not var (_, team, seat) || !seat.Edits || KitOf(team, r) is not { } kit) return Error(404, "That kit isn't there.");
+                team.Kits.Remove(kit);
                 foreach (var kind in kinds) File.Delete(KitFile(kit, kind));
                 return Results.Ok();
             }
@@ -315,7 +316,7 @@ internal static class TeamRoutes
         app.MapPut(t + "/brand/{kit}/{kind}", async (string kind, HttpRequest r) =>
         {
             JsonObject? kit;
-            lock (s.Lock) kit = kinds.Contains(kind) && Seat(r) is { Seat.Edits: true } ? Kit(r) : null;
+            lock (s.Lock) kit = kinds.Contains(kind) && Seat(r) is var (_, team, seat) && seat.Edits ? KitOf(team, r) : null;
             if (kit == null) return Error(404, "That kit isn't there.");
             await using (var output = File.Create(KitFile(kit, kind))) await r.Body.CopyToAsync(output);
             lock (s.Lock) kit[kind] = new JsonObject { ["version"] = ServerState.Now };
@@ -324,7 +325,7 @@ internal static class TeamRoutes
         app.MapGet(t + "/brand/{kit}/{kind}", (string kind, HttpRequest r) =>
         {
             JsonObject? kit;
-            lock (s.Lock) kit = Kit(r);
+            lock (s.Lock) kit = Seat(r) is var (_, team, _) ? KitOf(team, r) : null;
             return kit != null && kinds.Contains(kind) && File.Exists(KitFile(kit, kind))
                 ? Results.File(KitFile(kit, kind), kind == "logo" ? "image/png" : "video/mp4") : Error(404, "That kit has no " + kind + ".");
         });
@@ -332,7 +333,7 @@ internal static class TeamRoutes
         {
             lock (s.Lock)
             {
-                if (Kit(r) is not { } kit || !kinds.Contains(kind) || !Seat(r)!.Value.Seat.Edits) return Error(404, "That kit isn't there.");
+                if (Seat(r) is not var (_, team, seat) || !seat.Edits || !kinds.Contains(kind) || KitOf(team, r) is not { } kit) return Error(404, "That kit isn't there.");
                 File.Delete(KitFile(kit, kind));
                 kit.Remove(kind);
                 return Ok(kit);
@@ -340,7 +341,7 @@ internal static class TeamRoutes
         });
 
         // ---- review links ----
-        Review? FindReview(HttpRequest r) => Seat(r) is var (_, team, _) ? team.Reviews.FirstOrDefault(x => x.Id == (string)r.RouteValues["review"]!) : null;
+        Review? ReviewOf(Team team, HttpRequest r) => team.Reviews.FirstOrDefault(x => x.Id == (string)r.RouteValues["review"]!);
         app.MapGet(t + "/reviews", (HttpRequest r) =>
         {
             lock (s.Lock)
@@ -367,7 +368,7 @@ internal static class TeamRoutes
         {
             lock (s.Lock)
             {
-                if (FindReview(r) is not { } review) return Error(404, "That review link isn't there.");
+                if (Seat(r) is not var (_, team, _) || ReviewOf(team, r) is not { } review) return Error(404, "That review link isn't there.");
                 var json = review.Json(Server(r));
                 json["feedback"] = new JsonArray(review.Feedback.Select(f => f.DeepClone()).ToArray());
                 return Ok(json);
@@ -378,7 +379,7 @@ internal static class TeamRoutes
             var hours = (await Body(r))["hours"]?.GetValue<int>() ?? 0;
             lock (s.Lock)
             {
-                if (FindReview(r) is not { } review || !Seat(r)!.Value.Seat.Edits) return Error(404, "That review link isn't there.");
+                if (Seat(r) is not var (_, team, seat) || !seat.Edits || ReviewOf(team, r) is not { } review) return Error(404, "That review link isn't there.");
                 review.Expires = hours <= 0 ? ServerState.Now : Math.Max(review.Expires, ServerState.Now) + hours * 3_600_000L;
                 return Ok(review.Json(Server(r)));
             }
@@ -387,8 +388,8 @@ internal static class TeamRoutes
         {
             lock (s.Lock)
             {
-                if (FindReview(r) is not { } review || !Seat(r)!.Value.Seat.Edits) return Error(404, "That review link isn't there.");
-                Seat(r)!.Value.Team.Reviews.Remove(review);
+                if (Seat(r) is not var (_, team, seat) || !seat.Edits || ReviewOf(team, r) is not { } review) return Error(404, "That review link isn't there.");
+                team.Reviews.Remove(review);
                 return Results.Ok();
             }
         });
@@ -397,10 +398,10 @@ internal static class TeamRoutes
             var body = await Body(r);
             lock (s.Lock)
             {
-                if (FindReview(r) is not { } review) return Error(404, "That review link isn't there.");
+                if (Seat(r) is not var (a, team, _) || ReviewOf(team, r) is not { } review) return Error(404, "That review link isn't there.");
                 var item = new JsonObject
                 {
-                    ["id"] = review.Feedback.Count + 1L, ["time"] = body["time"]?.GetValue<double>() ?? 0, ["name"] = Seat(r)!.Value.Account.Name,
+                    ["id"] = review.Feedback.Count + 1L, ["time"] = body["time"]?.GetValue<double>() ?? 0, ["name"] = a.Name,
                     ["text"] = Text(body, "text"), ["resolved"] = false, ["team"] = true,
                 };
                 review.Feedback.Add(item);
@@ -412,7 +413,7 @@ internal static class TeamRoutes
             var resolved = (await Body(r))["resolved"]?.GetValue<bool>() ?? true;
             lock (s.Lock)
             {
-                if (FindReview(r)?.Feedback.FirstOrDefault(f => f["id"]!.GetValue<long>() == item) is not { } found) return Error(404, "That note isn't there.");
+                if (Seat(r) is not var (_, team, _) || ReviewOf(team, r)?.Feedback.FirstOrDefault(f => f["id"]!.GetValue<long>() == item) is not { } found) return Error(404, "That note isn't there.");
                 found["resolved"] = resolved;
                 return Ok(found);
             }

@@ -689,6 +689,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>A file handed to the app or dropped on it: a detection pack installs, anything else is a clip.</summary>
+    internal Task ImportFileAsync(string path) => DetectionPacks.IsPackFile(path) ? ImportPackAsync(path) : ImportClipAsync(path);
+
     /// <summary>Bring in another player's clip.</summary>
     internal async Task ImportClipAsync(string? path)
     {

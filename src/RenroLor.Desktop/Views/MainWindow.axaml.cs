@@ -37,7 +37,7 @@ public partial class MainWindow : Window, IAppDialogs
     private void OnDrop(object? sender, DragEventArgs e)
     {
         if (DataContext is not MainViewModel main || e.DataTransfer.TryGetFile()?.TryGetLocalPath() is not { } path) return;
-        _ = DetectionPacks.IsPackFile(path) ? main.ImportPackAsync(path) : main.ImportClipAsync(path);
+        _ = main.ImportFileAsync(path);
     }
 
     /// <summary>Lets the next Close really close; until then closing hides to the tray.</summary>

@@ -23,7 +23,6 @@ internal sealed class Filmstrip : Control
     private int _dragIndex = -1;
     private SegmentEdge? _edge;
     private double _fromAtStart, _startAtStart, _pressX;
-    private bool _moved;
 
     public Filmstrip()
     {
@@ -88,7 +87,6 @@ internal sealed class Filmstrip : Control
         var hit = _editor.Parts.FirstOrDefault(p => t >= p.Start && t <= p.Start + p.Length) ?? _editor.Parts.LastOrDefault();
         if (hit is null) return;
         _dragIndex = hit.Index;
-        _moved = false;
         _edge = Math.Abs(_pressX - hit.Start * PerSecond) <= Handle ? SegmentEdge.Start
             : Math.Abs(_pressX - (hit.Start + hit.Length) * PerSecond) <= Handle ? SegmentEdge.End : null;
         (_fromAtStart, _startAtStart) = (hit.Segment.From, hit.Start);
@@ -106,7 +104,6 @@ internal sealed class Filmstrip : Control
         // A trimmed edge snaps to a cut close by.
         var snap = _editor.Cuts.Select(c => c * PerSecond).Where(c => Math.Abs(c - x) <= Snap).DefaultIfEmpty(x).First();
         _editor.ResizeTo(_dragIndex, edge, _fromAtStart + TimeAt(snap) - _startAtStart);
-        _moved = true;
     }
 
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
@@ -122,7 +119,7 @@ internal sealed class Filmstrip : Control
             var target = _editor.Parts.FirstOrDefault(p => t >= p.Start && t <= p.Start + p.Length)?.Index ?? _editor.Parts.Count - 1;
             if (target != _dragIndex) _editor.MovePart(_dragIndex, target);
         }
-        else if (!_moved) _editor.Position = TimeAt(x);
+        else _editor.Position = TimeAt(x);
         _dragIndex = -1;
         _edge = null;
         e.Pointer.Capture(null);
