@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using RenroLor.Desktop.Services;
 using RenroLor.Desktop.ViewModels;
 using Xunit;
@@ -7,7 +8,7 @@ namespace RenroLor.Tests;
 /// <summary>Plans, the licence check, themes and feedback, against the stand-in service.</summary>
 public class PlanTests
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task A_key_is_refused_with_the_services_message_and_the_plan_stays_Free()
     {
         var home = TestSetup.FreshHome();
@@ -20,7 +21,7 @@ public class PlanTests
         Assert.False(LicenseState.Load(Path.Combine(home, "license.json")).HasKey);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void A_stored_key_goes_back_to_Free_once_the_offline_grace_is_over()
     {
         var file = Path.Combine(TestSetup.FreshHome(), "license.json");
@@ -28,7 +29,7 @@ public class PlanTests
         Assert.Equal(Plan.Free, new PlanViewModel(file, DesktopSettings.Load(null), () => "").Plan);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Themes_unlock_only_by_plan()
     {
         Assert.True(AccentThemes.Default.IsUnlocked(Plan.Free));
@@ -45,7 +46,7 @@ public class PlanTests
         Assert.False(plan.CanUseWheel);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task A_report_is_sent_and_listed_with_its_status()
     {
         TestSetup.FreshHome();

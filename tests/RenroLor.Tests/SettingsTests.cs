@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Avalonia.Headless.XUnit;
 using RenroLor.Desktop.Services;
 using RenroLor.Desktop.ViewModels;
 using Xunit;
@@ -8,7 +9,7 @@ namespace RenroLor.Tests;
 /// <summary>The Settings page's view model: what it saves, what it refuses, and what the plan caps.</summary>
 public class SettingsTests
 {
-    [Fact]
+    [AvaloniaFact]
     public void Saving_writes_the_file_the_engine_starts_with()
     {
         TestSetup.FreshHome();
@@ -32,7 +33,7 @@ public class SettingsTests
         Assert.Equal(new SaveHotkey("Alt+F8", 45), press);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void A_wrong_clip_key_or_hotkey_is_refused_with_its_message()
     {
         TestSetup.FreshHome();
@@ -55,7 +56,7 @@ public class SettingsTests
         Assert.Equal("Alt+Shift+C", desktop.SidePanelHotkey);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void The_recording_height_is_capped_by_the_plan()
     {
         TestSetup.FreshHome();

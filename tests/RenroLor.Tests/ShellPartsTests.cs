@@ -30,7 +30,7 @@ public class ShellPartsTests
         Assert.Same(main.Squad, main.CurrentPage);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void The_overlay_rows_follow_the_chosen_stats_and_their_levels()
     {
         var overlay = new StatsOverlayViewModel();

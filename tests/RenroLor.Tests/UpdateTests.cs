@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using Avalonia.Headless.XUnit;
 using RenroLor.Desktop.Services;
 using RenroLor.Desktop.ViewModels;
 using Xunit;
@@ -18,7 +19,7 @@ public class UpdateTests
         return zip;
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task A_newer_release_is_found_and_an_older_one_is_not()
     {
         var home = TestSetup.FreshHome();
