@@ -40,7 +40,7 @@ public class SquadTests
             playing = Process.Start(game, "120");
             TestSetup.Pump(() => vex.Squad.Index.Views.Any(), 30000);
             pax.Squad.RefreshLibraryCommand.Execute(null);
-            TestSetup.Pump(() => pax.Squad.Moments.Count == 1);
+            TestSetup.Pump(() => pax.Squad.Moments is [{ Views.Count: 1 }]);
             var moment = pax.Squad.Moments[0];
             Assert.Equal("Vex's kill", moment.Title);
             Assert.Equal("not sent yet", Assert.Single(moment.Views).State);
