@@ -101,7 +101,7 @@ internal sealed class Account
     };
 }
 
-internal class Clip
+internal sealed class Clip
 {
     public string Id = ServerState.Id();
     public string Code = ServerState.Code(10);
@@ -129,7 +129,6 @@ internal sealed class Referral
     public string Secret = ServerState.Id(16);
     public string Pc = "", Device = "", Name = "";
     public readonly HashSet<string> Friends = [];
-    public readonly List<string> Rewards = [];
     public const int Needed = 3, RewardDays = 30;
 
     public JsonObject Json(string server, bool withSecret)
@@ -138,7 +137,7 @@ internal sealed class Referral
         {
             ["code"] = Code, ["link"] = $"{server}/i/{Code}", ["friends"] = Friends.Count, ["notCounted"] = 0,
             ["needed"] = Needed, ["toGo"] = Needed - Friends.Count % Needed, ["rewardDays"] = RewardDays,
-            ["rewards"] = new JsonArray(Rewards.Select(k => (JsonNode)new JsonObject { ["key"] = k }).ToArray()),
+            ["rewards"] = new JsonArray(),
             ["done"] = false,
         };
         if (withSecret) json["secret"] = Secret;

@@ -354,7 +354,6 @@ internal static class Routes
                     return Ok(new JsonObject { ["counted"] = false, ["reason"] = "This PC was counted for an invite already.", ["inviter"] = referral.Name, ["code"] = code });
                 s.Activated[device] = code;
                 referral.Friends.Add(device);
-                if (referral.Friends.Count % Referral.Needed == 0) referral.Rewards.Add("RL-PRO-" + ServerState.Code(12));
                 return Ok(new JsonObject { ["counted"] = true, ["reason"] = "", ["inviter"] = referral.Name, ["code"] = code });
             }
         });

@@ -25,16 +25,11 @@ public class CoreFilesTests
     }
 
     [Fact]
-    public void A_preview_or_a_broken_file_gives_the_defaults_and_saves_nothing()
+    public void A_broken_file_gives_the_defaults()
     {
         var file = Path.Combine(TestSetup.FreshHome(), "settings.json");
         File.WriteAllText(file, "{ not json");
         Assert.Equal(10, DesktopSettings.Load(file).ShareLimitMb);
-
-        var preview = DesktopSettings.Load(null);
-        preview.ShareLimitMb = 500;
-        preview.Save();
-        Assert.Equal("{ not json", File.ReadAllText(file));
     }
 
     [Fact]

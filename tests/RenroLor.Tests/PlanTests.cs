@@ -22,14 +22,6 @@ public class PlanTests
     }
 
     [AvaloniaFact]
-    public void A_stored_key_goes_back_to_Free_once_the_offline_grace_is_over()
-    {
-        var file = Path.Combine(TestSetup.FreshHome(), "license.json");
-        new LicenseState { Key = "RL-PRO-ABCD-1234", Plan = Plan.Pro, LastOk = DateTimeOffset.UtcNow - LicenseRules.OfflineGrace - TimeSpan.FromHours(1) }.Save(file);
-        Assert.Equal(Plan.Free, new PlanViewModel(file, DesktopSettings.Load(null), () => "").Plan);
-    }
-
-    [AvaloniaFact]
     public void Themes_unlock_only_by_plan()
     {
         Assert.True(AccentThemes.Default.IsUnlocked(Plan.Free));

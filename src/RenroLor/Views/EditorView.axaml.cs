@@ -29,7 +29,6 @@ public partial class EditorView : UserControl
                 Key.Space => editor.PlayPauseCommand,
                 Key.Left => editor.SkipBackCommand,
                 Key.Right => editor.SkipForwardCommand,
-                Key.S => editor.SplitCommand,
                 Key.Delete => editor.DeleteCommand,
                 _ => null,
             };
