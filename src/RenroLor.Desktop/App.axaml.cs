@@ -288,6 +288,8 @@ public class App : Avalonia.Application
     private void OnTraySaveClip(object? sender, EventArgs e) =>
         _viewModel?.SaveClipCommand.Execute(null);
 
+    private void OnTrayStatsOverlay(object? sender, EventArgs e) => _viewModel?.ToggleStatsOverlay();
+
     private void OnTrayOpenFolder(object? sender, EventArgs e) =>
         _viewModel?.OpenClipsFolderCommand.Execute(null);
 

@@ -53,17 +53,25 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public void A_saved_clip_reaches_the_drawer_and_the_notice_history()
+    public void A_saved_clip_reaches_the_pop_up_the_drawer_and_the_notice_history()
     {
         TestSetup.FreshHome();
         var history = Path.Combine(AppPaths.DataDir, "notices.json");
         using (var main = new MainViewModel(true))
         {
+            var window = new MainWindow { DataContext = main };
+            window.Show();
             main.SimulateEngine(EngineState.Running, new ClipSaved("/nowhere/Valorant_1.mp4", 30, 12.5));
             var notice = Assert.Single(main.Notifications.History);
             Assert.Equal("Clip saved", notice.Title);
             Assert.True(main.Notifications.HasUnread);
+            // The pop-up card says what was saved; the drawer's row opens it.
+            main.Notifications.IsOpen = true;
+            TestSetup.Pump(() => window.GetLogicalDescendants().OfType<NoticeRow>().Any());
+            Assert.Contains(window.GetLogicalDescendants().OfType<TextBlock>(), b => b.Text == notice.Text && b.IsVisible && b.FindLogicalAncestorOfType<NoticeRow>() == null);
+            Assert.Same(notice.OpenCommand, window.GetLogicalDescendants().OfType<NoticeRow>().Single().Command);
             TestSetup.Pump(() => File.Exists(history));
+            window.Close();
         }
         Assert.True(File.Exists(history));
 

@@ -325,7 +325,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         PausePlayback();
         ShowPage(Settings);
-        Settings.ShowBrand();
+        // Once the page's view is made and laid out, so it hears the request.
+        Dispatcher.UIThread.Post(Settings.ShowBrand, DispatcherPriority.Background);
     }
 
     /// <summary>

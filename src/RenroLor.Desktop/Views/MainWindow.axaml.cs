@@ -23,6 +23,7 @@ public partial class MainWindow : Window, IAppDialogs
     {
         InitializeComponent();
         PopUpStack.ItemTemplate = new FuncDataTemplate<NoticeItem>((_, _) => BuildNoticeCard());
+        NoticeHistory.ItemTemplate = new FuncDataTemplate<NoticeItem>((_, _) => BuildNoticeRow());
         // The layer behind the open drawer: a click outside it closes it.
         NoticeDismiss.PointerPressed += (_, _) =>
         {

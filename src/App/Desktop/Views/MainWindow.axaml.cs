@@ -68,7 +68,7 @@ public partial class MainWindow : Window, IAppDialogs
             FontWeight = FontWeight.Bold,
             LetterSpacing = 1.2,
         };
-        heading.Bind(TextBlock.TextProperty, new Binding("Label"));
+        heading.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
         heading.Bind(TextBlock.ForegroundProperty, heading.GetResourceObservable("AccentBrush"));
         texts.Children.Add(heading);
 
@@ -81,13 +81,13 @@ public partial class MainWindow : Window, IAppDialogs
         texts.Children.Add(title);
 
         var message = new TextBlock();
-        message.Bind(TextBlock.TextProperty, new Binding("Message"));
+        message.Bind(TextBlock.TextProperty, new Binding("Text"));
         message.FontSize = 12;
         message.SetValue(TextBlock.ForegroundProperty, this.FindResource("TextSecondary"));
         message.TextWrapping = TextWrapping.Wrap;
         message.MaxLines = 3;
         message.TextTrimming = TextTrimming.CharacterEllipsis;
-        message.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
+        message.Bind(Visual.IsVisibleProperty, new Binding("HasText"));
         texts.Children.Add(message);
 
         var dismissButton = new Button
