@@ -86,10 +86,10 @@ public partial class EditorView
             grid.Children.Add(movePanel);
             movePanel.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
 
-            movePanel.Children.Add(CreateIconButton("OnPrev", "Play this part earlier", "IconPrevMarker"));
-            movePanel.Children.Add(CreateIconButton("OnNext", "Play this part later", "IconNextMarker"));
+            movePanel.Children.Add(CreateIconButton("MoveEarlierCommand", "Play this part earlier", "IconPrevMarker"));
+            movePanel.Children.Add(CreateIconButton("MoveLaterCommand", "Play this part later", "IconNextMarker"));
 
-            var deleteButton = CreateIconButton("OnDelete", "Cut this part out (Delete)", "IconTrash");
+            var deleteButton = CreateIconButton("RemoveCommand", "Cut this part out (Delete)", "IconTrash");
             Grid.SetColumn(deleteButton, 3);
             deleteButton.Classes.Add("danger");
             deleteButton.Margin = new Thickness(2d, 0d, 0d, 0d);

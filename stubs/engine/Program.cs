@@ -511,9 +511,9 @@ internal static class OneShot
         for (var i = 0; i < parts.Count; i++) filter.Append($"[v{i}][a{i}]");
         filter.Append($"concat=n={parts.Count}:v=1:a=1[v][a]");
         Say.Info("Montage progress 0%");
-        var temp = output + ".part.mp4";
+        var temp = output + ".part"; // the app deletes it when the export is cancelled
         var (exit, error) = Ffmpeg.Run([.. list, "-filter_complex", filter.ToString(), "-map", "[v]", "-map", "[a]",
-            "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", temp]);
+            "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", "-f", "mp4", temp]);
         if (exit != 0)
         {
             Say.Error("Highlight failed: " + error);

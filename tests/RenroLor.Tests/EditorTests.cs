@@ -1,7 +1,14 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using RenroLor.Desktop.Services;
 using RenroLor.Desktop.Services.Editing;
 using RenroLor.Desktop.ViewModels;
+using RenroLor.Desktop.Views;
 using Xunit;
 
 namespace RenroLor.Tests;
@@ -39,6 +46,47 @@ public class EditorTests
         Assert.True(again.IsResumed);
         Assert.Equal(2, again.Parts.Count);
         Assert.Equal(7, again.Duration, 1);
+    }
+
+    [AvaloniaFact]
+    public void The_editor_view_moves_parts_trims_edges_under_the_pointer_and_keeps_refused_choices_off()
+    {
+        var home = TestSetup.FreshHome();
+        TestSetup.MakeClip(Path.Combine(home, "Videos", "RenroLor", "Overwatch", "Overwatch_2026-12-10_18-00-00.mp4"), 10);
+        using var main = new MainViewModel(true);
+        var window = new MainWindow { DataContext = main, Width = 1400, Height = 900 };
+        window.Show();
+        TestSetup.Pump(() => main.Clips.Count == 1);
+        var editor = main.OpenEditor(main.Clips[0], main.ClipsPage)!;
+        editor.ShowExportOptions = true;
+        editor.Position = 4;
+        editor.SplitCommand.Execute(null);
+        TestSetup.Pump(() => window.GetLogicalDescendants().OfType<CheckBox>().Any());
+        T Find<T>(Func<T, bool> match) where T : class => window.GetLogicalDescendants().OfType<T>().First(match);
+
+        // The selected part's row: "later" plays it after the next one.
+        editor.SelectedIndex = 0;
+        TestSetup.Pump(() => Find<Button>(b => ToolTip.GetTip(b) as string == "Play this part later").IsEffectivelyVisible);
+        Find<Button>(b => ToolTip.GetTip(b) as string == "Play this part later").Command!.Execute(null);
+        Assert.Equal([6, 4], editor.Parts.Select(p => Math.Round(p.Length)));
+
+        // The end of the first part, dragged in and back out on the spot, stays under the pointer.
+        var strip = window.GetVisualDescendants().OfType<Filmstrip>().Single();
+        var end = strip.TranslatePoint(new Point(strip.Bounds.Width * 0.6, 40), window)!.Value;
+        window.MouseDown(end, MouseButton.Left);
+        foreach (var dx in new[] { -30, -31, -30, -31, -30 }) window.MouseMove(end + new Point(dx, 0));
+        window.MouseUp(end + new Point(-30, 0), MouseButton.Left);
+        Assert.Equal(6 - 30 / (strip.Bounds.Width / 10), editor.Parts[0].Length, 1);
+
+        // Free: a Pro shape or captions are refused, and the controls show what stands.
+        var shape = Find<ComboBox>(c => c.ItemsSource == editor.Shapes);
+        var captions = Find<CheckBox>(c => c.Content as string == "Captions");
+        shape.SelectedItem = editor.Shapes.First(s => s.Needs == Plan.Pro);
+        captions.IsChecked = true;
+        TestSetup.Pump(() => shape.SelectedItem == editor.Shape && captions.IsChecked == false, 2000);
+        Assert.Same(editor.Shape, shape.SelectedItem);
+        Assert.False(captions.IsChecked);
+        window.Close();
     }
 
     [Fact]

@@ -15,7 +15,7 @@ public class PlayerTests
         var path = TestSetup.MakeClip(Path.Combine(home, "Videos", "RenroLor", "Overwatch", "Overwatch_2026-12-10_18-00-00.mp4"), 8);
         ClipMetadataFile.WriteSidecar(path, new ClipMetadata
         {
-            Game = "Overwatch", Seconds = 8,
+            Game = "Overwatch", Seconds = 8, Title = "2 kills",
             Events = [new ClipEvent { Type = "kill", Time = 4 }, new ClipEvent { Type = "kill", Time = 7, Text = "ELIMINATED Vex" }],
         });
         using var main = new MainViewModel(true);
@@ -37,7 +37,10 @@ public class PlayerTests
         TestSetup.Pump(() => main.CurrentPage is PlayerViewModel other && other != player, 20000);
         var trimmed = Assert.IsType<PlayerViewModel>(main.CurrentPage).Clip;
         Assert.EndsWith("_trim.mp4", trimmed.Path);
-        Assert.Equal(3, Assert.Single(ClipMetadataFile.Read(trimmed.Path)!.Events).Time, 2);
+        var meta = ClipMetadataFile.Read(trimmed.Path)!;
+        Assert.Equal(3, Assert.Single(meta.Events).Time, 2);
+        Assert.Equal("1 kill", meta.Title);
+        Assert.DoesNotContain("is_automatic", File.ReadAllText(ClipMetadataFile.SidecarPath(trimmed.Path)));
     }
 
     [Fact]

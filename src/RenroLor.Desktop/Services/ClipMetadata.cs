@@ -49,14 +49,20 @@ internal sealed class ClipMetadata
         }
         if (kept.Count == Events.Count) return;
         Events = kept;
+        Retitle();
+    }
+
+    /// <summary>The title says what the events are ("2 kills, 1 death").</summary>
+    internal void Retitle()
+    {
         Title = string.Join(", ", EngineSettings.AllEvents
-            .Select(type => (type, count: kept.Count(e => e.Type == type)))
+            .Select(type => (type, count: Events.Count(e => e.Type == type)))
             .Where(t => t.count > 0)
             .Select(t => EventKinds.Count(t.type, t.count).ToLowerInvariant()));
     }
 
-    public bool IsAutomatic => Trigger == "auto";
-    public bool IsSquadView => Trigger == "squad";
-    public bool IsVoice => Trigger == "voice";
-    public bool HasSession => Session.Length > 0 && SessionSeconds >= 0;
+    [JsonIgnore] public bool IsAutomatic => Trigger == "auto";
+    [JsonIgnore] public bool IsSquadView => Trigger == "squad";
+    [JsonIgnore] public bool IsVoice => Trigger == "voice";
+    [JsonIgnore] public bool HasSession => Session.Length > 0 && SessionSeconds >= 0;
 }

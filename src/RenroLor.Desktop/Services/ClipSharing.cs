@@ -83,6 +83,7 @@ internal static class ClipEditing
             // The moments that are left, moved to the new start.
             meta.Events = meta.Events.Where(e => e.Time >= start && e.Time <= end)
                 .Select(e => new ClipEvent { Type = e.Type, Time = e.Time - start, Text = e.Text, FoundBy = e.FoundBy }).ToList();
+            meta.Retitle();
             meta.Seconds = end - start;
             if (meta.HasSession) meta.SessionSeconds += start;
             ClipMetadataFile.WriteSidecar(saved, meta);

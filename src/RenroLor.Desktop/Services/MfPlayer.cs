@@ -19,8 +19,9 @@ internal sealed partial class MfPlayer : IVideoPlayer
     public void Open(string path)
     {
         Close();
-        if (MFPCreateMediaPlayer(path, false, 0, 0, _hwnd, out var player) >= 0)
-            _player = player;
+        // A failure is thrown as its COMException, as the callers read it.
+        Marshal.ThrowExceptionForHR(MFPCreateMediaPlayer(path, false, 0, 0, _hwnd, out var player));
+        _player = player;
     }
 
     public void Close()

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using RenroLor.Desktop.ViewModels;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 
 namespace RenroLor.Desktop.Views;
 
@@ -21,6 +22,14 @@ public partial class EditorView : UserControl
         PartList.ItemTemplate = new FuncDataTemplate<EditPartViewModel>((_, _) => (Control)XamlClosure_7.Build_4(null!));
         VideoHost.Attach(VideoArea, player => (DataContext as EditorViewModel)?.AttachPlayer(player),
             () => (DataContext as EditorViewModel)?.PlayPauseCommand.Execute(null));
+        // A choice the plan refuses goes back to the one that stands, once the view model has had it.
+        foreach (var (box, property, stands) in new (Control, AvaloniaProperty, Func<EditorViewModel, object?>)[]
+                 { (ShapeBox, ComboBox.SelectedItemProperty, e => e.Shape), (BrandBox, ComboBox.SelectedItemProperty, e => e.Brand), (CaptionsBox, CheckBox.IsCheckedProperty, e => e.CaptionsOn) })
+            box.PropertyChanged += (_, e) =>
+            {
+                if (e.Property == property)
+                    Dispatcher.UIThread.Post(() => { if (DataContext is EditorViewModel editor) box.SetCurrentValue(property, stands(editor)); });
+            };
         KeyDown += (_, e) =>
         {
             if (DataContext is not EditorViewModel editor || e.Source is TextBox) return;

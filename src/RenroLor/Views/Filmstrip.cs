@@ -23,6 +23,7 @@ internal sealed class Filmstrip : Control
     private int _dragIndex = -1;
     private SegmentEdge? _edge;
     private double _fromAtStart, _startAtStart, _pressX;
+    private double _dragScale; // held while an edge is dragged: the drag changes the edit's length, and the edge follows the pointer
 
     public Filmstrip()
     {
@@ -53,8 +54,8 @@ internal sealed class Filmstrip : Control
         return new Size(double.IsFinite(view) ? view * (_editor?.Zoom ?? 1) : 0, Height);
     }
 
-    private double PerSecond => _editor is { Duration: > 0 } e ? Bounds.Width / e.Duration : 0;
-    private double TimeAt(double x) => PerSecond > 0 ? Math.Clamp(x / PerSecond, 0, _editor!.Duration) : 0;
+    private double PerSecond => _dragScale > 0 ? _dragScale : _editor is { Duration: > 0 } e ? Bounds.Width / e.Duration : 0;
+    private double TimeAt(double x) => PerSecond > 0 ? Math.Clamp(x / PerSecond, 0, Bounds.Width / PerSecond) : 0;
 
     public override void Render(DrawingContext context)
     {
@@ -90,7 +91,11 @@ internal sealed class Filmstrip : Control
         _edge = Math.Abs(_pressX - hit.Start * PerSecond) <= Handle ? SegmentEdge.Start
             : Math.Abs(_pressX - (hit.Start + hit.Length) * PerSecond) <= Handle ? SegmentEdge.End : null;
         (_fromAtStart, _startAtStart) = (hit.Segment.From, hit.Start);
-        if (_edge is not null) _editor.BeginResize(_dragIndex);
+        if (_edge is not null)
+        {
+            _dragScale = PerSecond;
+            _editor.BeginResize(_dragIndex);
+        }
         else _editor.SelectPart(_dragIndex);
         e.Pointer.Capture(this);
         e.Handled = true;
@@ -122,6 +127,8 @@ internal sealed class Filmstrip : Control
         else _editor.Position = TimeAt(x);
         _dragIndex = -1;
         _edge = null;
+        _dragScale = 0;
+        InvalidateVisual();
         e.Pointer.Capture(null);
     }
 }
