@@ -1,5 +1,7 @@
 using System.IO.Compression;
+using Avalonia.Headless.XUnit;
 using RenroLor.Desktop.Services;
+using RenroLor.Desktop.ViewModels;
 using Xunit;
 
 namespace RenroLor.Tests;
@@ -53,22 +55,26 @@ public class RecordsTests
         Assert.Contains(game.Runs, r => r.Map == "Dam" && r.Outcome == RunOutcome.Extracted);
     }
 
-    [Fact]
-    public void A_pack_is_read_installed_into_the_detection_file_and_refused_over_its_limits()
+    [AvaloniaFact]
+    public void A_pack_for_a_new_game_installs_through_the_app_with_its_programs_and_is_refused_over_its_limits()
     {
         var home = TestSetup.FreshHome();
-        var user = DetectionIni.Parse("[my_game]\nname = My Game\nexe = mygame.exe\n\n[my_game.kill]\nregion = 0.1, 0.1, 0.2, 0.1\nwords = KILLED\n");
-        var pack = DetectionPacks.Build("my_game", "My Game", ["mygame.exe"], user, DetectionIni.Parse(""), null, _ => null, "Vex");
-        var file = Path.Combine(home, "my_game.cepack");
+        var user = DetectionIni.Parse("[neon_arena]\nname = Neon Arena\nexe = NeonArena.exe\n\n[neon_arena.kill]\nregion = 0.1, 0.1, 0.2, 0.1\nwords = KILLED\n");
+        var pack = DetectionPacks.Build("neon_arena", "Neon Arena", ["NeonArena.exe"], user, DetectionIni.Parse(""), null, _ => null, "Vex");
+        Assert.Equal("1 rule", pack.Summary);
+        var file = Path.Combine(home, "neon_arena.cepack");
         DetectionPacks.Write(pack, file);
+        Directory.CreateDirectory(AppPaths.DataDir);
+        File.WriteAllText(DetectionIni.UserFile, "[other.kill]\nwords = X\n");
 
-        var read = DetectionPacks.Read(file);
-        Assert.Equal(("my_game", "My Game", "Vex"), (read.Manifest.Id, read.Manifest.Name, read.Manifest.Author));
-        var data = Path.Combine(home, "data");
-        var target = DetectionIni.Parse("[other.kill]\nwords = X\n");
-        Assert.False(DetectionPacks.Install(read, target, data));
-        var installed = DetectionIni.Parse(File.ReadAllText(Path.Combine(data, "detection.ini")));
-        Assert.Equal("KILLED", Assert.Single(installed.RulesFor("my_game")).Words);
+        using var main = new MainViewModel(true);
+        var install = main.ImportPackAsync(file);
+        TestSetup.Pump(() => install.IsCompleted, 20000);
+        Assert.StartsWith("Installed the detection pack for Neon Arena by Vex: 1 rule", main.Toast);
+        Assert.DoesNotContain(main.Activity, a => a.Text.Contains("left out"));
+        var installed = DetectionIni.LoadUser();
+        Assert.Equal(["NeonArena.exe"], installed.Games.Single(g => g.Id == "neon_arena").Executables);
+        Assert.Equal("KILLED", Assert.Single(installed.RulesFor("neon_arena")).Words);
         Assert.Single(installed.RulesFor("other"));
 
         var big = Path.Combine(home, "big.cepack");
@@ -76,6 +82,8 @@ public class RecordsTests
         using (var zip = ZipFile.Open(big, ZipArchiveMode.Update))
         using (var entry = zip.CreateEntry("files/huge.png").Open())
             entry.Write(new byte[17 * 1024 * 1024]);
-        Assert.Throws<PackException>(() => DetectionPacks.Read(big));
+        install = main.ImportPackAsync(big);
+        TestSetup.Pump(() => install.IsCompleted, 20000);
+        Assert.Equal("Couldn't install big.cepack: files/huge.png is too big", main.Toast);
     }
 }

@@ -32,6 +32,26 @@ public class StudioTests
         Assert.DoesNotContain("the_finals", DetectionIni.LoadUser().EditedGames);
     }
 
+    [AvaloniaFact]
+    public void Marked_clips_answer_with_none_marked_and_a_cut_sound_counts_as_a_rule()
+    {
+        var home = TestSetup.FreshHome();
+        var clip = TestSetup.MakeClip(Path.Combine(home, "Videos", "RenroLor", "The Finals", "The Finals_2026-12-10_18-00-00.mp4"), 4);
+        ClipMetadataFile.WriteSidecar(clip, new ClipMetadata { Game = "The Finals", Seconds = 4 });
+        using var main = new MainViewModel(true);
+        TestSetup.Pump(() => main.Clips.Count == 1);
+        var studio = main.OpenStudio("The Finals", main.Clips[0], 1);
+        TestSetup.Pump(() => !studio.IsBusy);
+        studio.TestMarkedCommand.Execute(null);
+        Assert.StartsWith("No The Finals clips are marked yet.", studio.Status);
+
+        var (count, caption) = (studio.Rules.Count, studio.GameCaption);
+        studio.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(studio.GameCaption)) caption = studio.GameCaption; };
+        studio.CutSoundCommand.Execute(null);
+        TestSetup.Pump(() => studio.Rules.Count > count, 20000);
+        Assert.EndsWith($"· {count + 1} rules", caption);
+    }
+
     [Fact]
     public void Each_rule_is_told_its_part_among_the_games_rules()
     {

@@ -311,7 +311,7 @@ internal static partial class DetectionPacks
             {
                 var section = check[1..^1].Trim().ToLowerInvariant();
                 var parts = section.Split('.');
-                inGame = section == "game." + id
+                inGame = section == id
                          || (parts.Length >= 2 && parts[0] == id
                                                && (parts[1] == "scoreboard" || EngineSettings.AllEvents.Contains(parts[1])));
                 if (!inGame && section != id + ".edited")
@@ -392,7 +392,7 @@ internal sealed record DetectionPack(
     IReadOnlyList<string> Warnings)
 {
     public int RuleCount => DetectionPacks.SectionNames(Rules)
-        .Count(s => !s.StartsWith("game.", StringComparison.Ordinal) && !s.Contains(".scoreboard", StringComparison.Ordinal));
+        .Count(s => s.Contains('.') && !s.Contains(".scoreboard", StringComparison.Ordinal));
 
     public string Summary
     {

@@ -1212,7 +1212,7 @@ public sealed class StudioViewModel : ObservableObject
     private List<ClipItemViewModel> MarkedClips() =>
         _game == null ? [] : _main.Clips.Where(c =>
             string.Equals(c.Game, _game.Name, StringComparison.OrdinalIgnoreCase) &&
-            (c.File.Metadata?.Labels.Count ?? 0) > 0).ToList();
+            (c.File.Metadata?.Labels?.Count ?? 0) > 0).ToList();
 
     private async Task CutSoundAsync()
     {
@@ -1249,6 +1249,7 @@ public sealed class StudioViewModel : ObservableObject
             Rules.Add(created);
             SelectedRule = created;
             Raise(nameof(HasRules));
+            Raise(nameof(GameCaption));
             RuleChanged();
             ShowStatus($"Added a rule that listens for the sound at {FrameTimeText}, backing up the other {EventKinds.Label(eventName)} rules. " +
                        "Start the frame just as the sound plays. Save to use it.");
