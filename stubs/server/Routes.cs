@@ -270,7 +270,7 @@ internal static class Routes
             lock (s.Lock)
             {
                 if (Caller(r, id) is not { } a) return Error(401, "Sign in again.");
-                var (code, handle) = (Text(body, "code").ToUpperInvariant(), Text(body, "handle").TrimStart('@').ToLowerInvariant());
+                var (code, handle) = (Text(body, "code").Replace("-", "").Replace(" ", "").ToUpperInvariant(), Text(body, "handle").TrimStart('@').ToLowerInvariant());
                 var other = s.Accounts.Values.FirstOrDefault(o => code.Length > 0 ? o.FriendCode == code : o.Handle == handle);
                 if (other == null) return Error(404, code.Length > 0 ? "No one has that friend code." : "No one has that username.");
                 if (other == a) return Error(400, "That's you.");
@@ -390,7 +390,7 @@ internal static class Routes
         {
             var zips = s.Releases == null || !Directory.Exists(s.Releases) ? [] : Directory.GetFiles(s.Releases, "RenroLor-*.zip");
             var latest = zips.Select(z => (Zip: z, Version: Version.TryParse(Path.GetFileNameWithoutExtension(z)["RenroLor-".Length..], out var v) ? v : null))
-                .Where(z => z.Version != null).MaxBy(z => z.Version);
+                .Where(z => z.Version != null).OrderByDescending(z => z.Version).FirstOrDefault();
             if (latest.Zip == null) return Error(404, "Not Found");
             var name = Path.GetFileName(latest.Zip);
             return Ok(new JsonObject
@@ -398,6 +398,14 @@ internal static class Routes
                 ["tag_name"] = "v" + latest.Version, ["body"] = "What's new in " + latest.Version, ["html_url"] = $"{Server(r)}/releases/v{latest.Version}",
                 ["assets"] = new JsonArray(new JsonObject { ["name"] = name, ["browser_download_url"] = $"{Server(r)}/releases/download/{name}", ["url"] = $"{Server(r)}/releases/download/{name}" }),
             });
+        });
+        app.MapGet("/releases/v{version}", (string version) =>
+        {
+            var zip = $"RenroLor-{Path.GetFileName(version)}.zip";
+            var v = WebUtility.HtmlEncode(version);
+            return s.Releases != null && File.Exists(Path.Combine(s.Releases, zip))
+                ? Results.Content(Html("RenroLor " + version, $"<h2>RenroLor {v}</h2><p>What's new in {v}</p><a href=\"/releases/download/RenroLor-{v}.zip\">RenroLor-{v}.zip</a>"), "text/html")
+                : Results.Content(Html("Not found", "<p>That release isn't here.</p>"), "text/html", statusCode: 404);
         });
         app.MapGet("/releases/download/{name}", (string name) =>
             s.Releases != null && File.Exists(Path.Combine(s.Releases, Path.GetFileName(name)))

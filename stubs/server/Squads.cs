@@ -184,7 +184,7 @@ internal static class SquadRoutes
             {
                 if (Caller(r, squad) is not var (q, m)) return Error(401, "You're not in this squad.");
                 if (Text(body, "name") is { Length: > 0 and <= 32 } name) m.Name = name;
-                Broadcast(q, _ => new JsonObject { ["t"] = "member", ["member"] = m.Id, ["name"] = m.Name }, m);
+                Broadcast(q, _ => new JsonObject { ["t"] = "member", ["member"] = m.Id, ["name"] = m.Name }); // the caller's own row too
                 return Ok(q.Info(m.Id));
             }
         });

@@ -64,6 +64,16 @@ public class CloudTests
         cloud.SignInWithEmailCommand.Execute(null);
         TestSetup.Pump(() => cloud.SignedIn);
         Assert.True(cloud.SignedIn);
+
+        // Another account on this PC: the profile's handle box is its own.
+        cloud.HandleInput = "pax";
+        cloud.SaveProfileCommand.Execute(null);
+        TestSetup.Pump(() => main.DesktopSettings.Cloud.Handle == "pax");
+        cloud.ConfirmSignOutCommand.Execute(null);
+        (cloud.NameInput, cloud.EmailInput, cloud.PasswordInput, cloud.OldEnoughInput) = ("Vex", "vex@example.com", "correct horse", true);
+        cloud.CreateCommand.Execute(null);
+        TestSetup.Pump(() => cloud.SignedIn);
+        Assert.Equal(main.DesktopSettings.Cloud.Handle, cloud.HandleInput);
     }
 
     [Fact]

@@ -30,7 +30,7 @@ public class FriendsTests
         using var vex = SignedIn(server, "Vex");
         using var pax = SignedIn(server, "Pax");
 
-        vex.Friends.AddInput = pax.Friends.FriendCode;
+        vex.Friends.AddInput = pax.Friends.FriendCode[..4] + "-" + pax.Friends.FriendCode[4..]; // as the page's hint writes it
         vex.Friends.AddCommand.Execute(null);
         TestSetup.Pump(() => vex.Friends.HasSent);
         pax.Friends.RefreshCommand.Execute(null);

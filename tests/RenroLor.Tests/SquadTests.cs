@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using RenroLor.Desktop.Services;
+using RenroLor.Desktop.Services.Squad;
 using RenroLor.Desktop.ViewModels;
 using Xunit;
 
@@ -49,7 +51,13 @@ public class SquadTests
             moment.AskCommand.Execute(null);
             TestSetup.Pump(() => pax.Squad.Moments.FirstOrDefault()?.Views[0].State == "in the library", 30000);
 
-            var paxRow = vex.Squad.Members.Single(m => m.Name == "Pax");
+            // Pax renames; both lists, Pax's own row included, show the new name.
+            pax.Squad.PlayerName = "Paxton";
+            pax.Squad.RenameCommand.Execute(null);
+            TestSetup.Pump(() => vex.Squad.Members.Any(m => m.Name == "Paxton") && pax.Squad.Members.Any(m => m.Name == "Paxton (you)"));
+            Assert.Contains(pax.Squad.Members, m => m.Name == "Paxton (you)");
+
+            var paxRow = vex.Squad.Members.Single(m => m.Name == "Paxton");
             paxRow.RemoveCommand.Execute(null);
             TestSetup.Pump(() => !pax.Squad.InSquad);
             Assert.StartsWith("You're no longer in Vex's squad", pax.Squad.Message);
@@ -59,5 +67,33 @@ public class SquadTests
             playing?.Kill();
             Environment.SetEnvironmentVariable("RENROLOR_ENGINE_SCRIPT", null);
         }
+    }
+
+    [Fact]
+    public void Leaving_during_a_game_clears_the_squad_presence_for_good()
+    {
+        var home = TestSetup.FreshHome();
+        var (sent, posted, settings) = (new List<string>(), new List<Action>(), new SquadSettings { SquadId = "q1" });
+        var sync = new SquadSync(settings, new ClosingChannel(), new SquadViewIndex(Path.Combine(home, "views.json")),
+            command => { sent.Add(command); return true; }, _ => null, post: posted.Add);
+        sync.OnRecordingStarted("Overwatch");
+        Assert.StartsWith("squad-presence 1 1 sq1", sent[^1]);
+        // The page leaves as Disconnect does: the sync goes, then the settings; the socket's close comes after.
+        sync.Dispose();
+        settings.Leave();
+        posted.ForEach(run => run());
+        Assert.Equal("squad-presence 0", sent[^1]);
+    }
+
+    /// <summary>A squad socket that reports itself closed when it is disposed, as the real one does.</summary>
+    private sealed class ClosingChannel : ISquadChannel
+    {
+        public event Action<JsonObject>? Received { add { } remove { } }
+        public event Action<bool>? ConnectedChanged;
+        public event Action? Rejected { add { } remove { } }
+        public bool Connected => false;
+        public void Start() { }
+        public void Send(JsonObject message) { }
+        public void Dispose() => ConnectedChanged?.Invoke(false);
     }
 }

@@ -20,10 +20,17 @@ public class UpdateTests
     }
 
     [AvaloniaFact]
-    public async Task A_newer_release_is_found_and_an_older_one_is_not()
+    public async Task A_newer_release_is_found_and_an_older_one_or_none_is_not()
     {
         var home = TestSetup.FreshHome();
         var releases = Path.Combine(home, "releases");
+        Directory.CreateDirectory(releases);
+        using (var none = new TestServer("--releases", releases))
+        {
+            Environment.SetEnvironmentVariable("RENROLOR_GITHUB_API", none.Url);
+            var error = await Assert.ThrowsAsync<UpdateException>(() => UpdateFeed.CheckAsync(UpdateFeed.DefaultRepo, "", default));
+            Assert.EndsWith("has no releases, or it is private and needs a token.", error.Message);
+        }
         Zip(releases, "RenroLor-0.9.0.zip", "RenroLor.exe");
         using (var old = new TestServer("--releases", releases))
         {
@@ -38,6 +45,9 @@ public class UpdateTests
         await updates.CheckAsync(quiet: false);
         Assert.True(updates.HasUpdate);
         Assert.Equal($"9.1.0 is out. You have {updates.CurrentVersion}.", updates.Status);
+        var release = (await UpdateFeed.CheckAsync(UpdateFeed.DefaultRepo, "", default))!;
+        using var http = new HttpClient();
+        (await http.GetAsync(release.PageUrl)).EnsureSuccessStatusCode();
         Environment.SetEnvironmentVariable("RENROLOR_GITHUB_API", null);
     }
 

@@ -463,6 +463,7 @@ public sealed class CloudViewModel : ObservableObject
         Settings.Token = Online.Protect(token);
         Settings.Name = account.Name;
         Settings.Handle = account.Handle ?? "";
+        HandleInput = Settings.Handle;
         Settings.Uploaded.Clear();      // nothing of this account is here yet
         _main.SaveDesktopSettingsNow();
         CodeInput = "";

@@ -65,6 +65,7 @@ internal sealed class SquadSync : IDisposable
     // Our recently recorded local clips, so an own moment accepted after its
     // clip landed can still find it. Matched on time.
     private readonly List<LocalClip> _recentClips = [];
+    private readonly Action<bool> _onConnected;
 
     // Pings sent and not yet answered, by the local time they went out.
     private readonly Dictionary<long, long> _pings = [];
@@ -117,7 +118,8 @@ internal sealed class SquadSync : IDisposable
         // The channel calls in from its own threads; everything here comes back
         // through _post, so handling a message needs no locking.
         _channel.Received += m => _post(() => Handle(m));
-        _channel.ConnectedChanged += c => _post(() => OnConnected(c));
+        _onConnected = c => _post(() => OnConnected(c));
+        _channel.ConnectedChanged += _onConnected;
         _channel.Rejected += () => _post(() => Rejected?.Invoke());
     }
 
@@ -335,6 +337,7 @@ internal sealed class SquadSync : IDisposable
     {
         // Clear the squad presence before going.
         _sendEngineCommand("squad-presence 0");
+        _channel.ConnectedChanged -= _onConnected; // the socket closing must not bring the presence back
         _channel.Dispose();
     }
 
