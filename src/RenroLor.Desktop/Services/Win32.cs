@@ -73,6 +73,9 @@ internal static partial class Win32
     private static partial nint GetForegroundWindow();
 
     [LibraryImport("user32.dll")]
+    private static partial uint GetWindowThreadProcessId(nint hwnd, out uint processId);
+
+    [LibraryImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static partial bool GetWindowRect(nint hwnd, out Rect rect);
 
@@ -155,6 +158,9 @@ internal static partial class Win32
         var hwnd = GetForegroundWindow();
         return hwnd != 0 && GetWindowRect(hwnd, out var r) ? ((r.Left + r.Right) / 2, (r.Top + r.Bottom) / 2) : null;
     }
+
+    /// <summary>The process of the window in front; 0 when there is none.</summary>
+    internal static int ForegroundProcessId() => GetWindowThreadProcessId(GetForegroundWindow(), out var id) != 0 ? (int)id : 0;
 
     /// <summary>Whether Windows animates inside windows (Settings › Accessibility › Animation effects).</summary>
     internal static bool ClientAreaAnimation() =>
