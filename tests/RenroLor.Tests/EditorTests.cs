@@ -83,7 +83,7 @@ public class EditorTests
         var captions = Find<CheckBox>(c => c.Content as string == "Captions");
         shape.SelectedItem = editor.Shapes.First(s => s.Needs == Plan.Pro);
         captions.IsChecked = true;
-        TestSetup.Pump(() => shape.SelectedItem == editor.Shape && captions.IsChecked == false, 2000);
+        TestSetup.Pump(() => ReferenceEquals(shape.SelectedItem, editor.Shape) && captions.IsChecked == false, 2000);
         Assert.Same(editor.Shape, shape.SelectedItem);
         Assert.False(captions.IsChecked);
         window.Close();
