@@ -43,14 +43,15 @@ internal sealed partial class StatsSampler(Action<GameStats> onStats) : IDisposa
 
     public void Stop()
     {
+        TraceEventSession? session;
         lock (_presents)
         {
             _timer?.Dispose();
             _timer = null;
-            _frameSession?.Dispose();
-            (_frameSession, _framesOpened) = (null, null);
+            (session, _frameSession, _framesOpened) = (_frameSession, null, null);
             _presents.Clear();
         }
+        session?.Dispose(); // outside the lock, which the session's reading thread may be waiting on
     }
 
     public void Dispose()
