@@ -35,9 +35,11 @@ internal static class ClipMetadataFile
         try
         {
             var file = SidecarPath(clip);
-            return File.Exists(file)
+            var metadata = File.Exists(file)
                 ? JsonSerializer.Deserialize(File.ReadAllText(file), ClipMetadataJson.Default.ClipMetadata)
                 : null;
+            metadata?.MergeRepeats();
+            return metadata;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
