@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -65,6 +67,14 @@ public class ShellTests
             var notice = Assert.Single(main.Notifications.History);
             Assert.Equal("Clip saved", notice.Title);
             Assert.True(main.Notifications.HasUnread);
+            // The pointer moving on the card keeps it past its own time.
+            var stack = window.GetLogicalDescendants().OfType<ItemsControl>().Single(c => c.Name == "PopUpStack");
+            TestSetup.Pump(() => stack.ContainerFromIndex(0) is { Bounds.Height: > 0 });
+            var card = stack.ContainerFromIndex(0)!;
+            notice.Until = DateTime.UtcNow.AddMilliseconds(200);
+            window.MouseMove(card.TranslatePoint(new Point(card.Bounds.Width / 2, card.Bounds.Height / 2), window)!.Value);
+            TestSetup.Pump(() => false, 1200);
+            Assert.Contains(notice, main.Notifications.PopUps);
             // The pop-up card says what was saved; the drawer's row opens it.
             main.Notifications.IsOpen = true;
             TestSetup.Pump(() => window.GetLogicalDescendants().OfType<NoticeRow>().Any());

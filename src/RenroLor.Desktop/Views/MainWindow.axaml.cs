@@ -23,6 +23,8 @@ public partial class MainWindow : Window, IAppDialogs
     {
         InitializeComponent();
         PopUpStack.ItemTemplate = new FuncDataTemplate<NoticeItem>((_, _) => BuildNoticeCard());
+        // A pop-up under the pointer stays while it is read.
+        PopUpStack.PointerMoved += (_, _) => (DataContext as MainViewModel)?.Notifications.KeepPopUps();
         NoticeHistory.ItemTemplate = new FuncDataTemplate<NoticeItem>((_, _) => BuildNoticeRow());
         // The layer behind the open drawer: a click outside it closes it.
         NoticeDismiss.PointerPressed += (_, _) =>
