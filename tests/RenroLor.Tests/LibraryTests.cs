@@ -9,26 +9,34 @@ namespace RenroLor.Tests;
 public class LibraryTests
 {
     [AvaloniaFact]
-    public void Saved_clips_scan_into_their_games_and_a_favourite_survives_a_rescan()
+    public void Saved_clips_scan_into_their_games_with_repeats_folded_and_a_new_star_survives_a_rescan()
     {
         var home = TestSetup.FreshHome();
         var clips = Path.Combine(home, "Videos", "RenroLor");
         var kill = TestSetup.MakeClip(Path.Combine(clips, "Overwatch", "Overwatch_2026-12-10_18-00-00.mp4"), 3);
-        ClipMetadataFile.WriteSidecar(kill, new ClipMetadata { Game = "Overwatch", Seconds = 3, Events = [new ClipEvent { Type = "kill", Time = 1 }] });
-        TestSetup.MakeClip(Path.Combine(clips, "Valorant", "plain.mp4"), 2);
+        ClipEvent Kill(double time, string text) => new() { Type = "kill", Time = time, Text = text };
+        ClipMetadataFile.WriteSidecar(kill, new ClipMetadata
+        {
+            Game = "Overwatch", Seconds = 3, Events = [Kill(1, "ELIMINATED Vex"), Kill(2, "ELIMINATED Vex"), Kill(2.5, "ELIMINATED Kai")],
+        });
+        var plain = TestSetup.MakeClip(Path.Combine(clips, "Valorant", "plain.mp4"), 2);
 
         using var main = new MainViewModel(true);
         TestSetup.Pump(() => main.Clips.Count == 2);
         var overwatch = Assert.Single(main.Clips, c => c.Game == "Overwatch");
         Assert.Equal("0:03", overwatch.Duration);
-        Assert.Equal("Valorant", Assert.Single(main.Clips, c => c.Path.EndsWith("plain.mp4")).Game);
+        Assert.Equal(["ELIMINATED Vex", "ELIMINATED Kai"], overwatch.Events.Select(e => e.Text));
+        Assert.Equal("2 kills", overwatch.File.Metadata!.Title);
+        var valorant = Assert.Single(main.Clips, c => c.Path == plain);
+        Assert.Equal("Valorant", valorant.Game);
         Assert.Contains("Overwatch", main.Filters);
 
-        main.FavoriteClipCommand.Execute(overwatch);
-        Assert.True(ClipMetadataFile.Read(kill)!.Favorite);
-        using var library = new ClipLibrary();
-        library.Watch(clips);
-        Assert.True(library.Scan().Single(c => c.Path == kill).Metadata!.Favorite);
+        // A clip with no sidecar gets one for its star, and the rescan reads it.
+        main.FavoriteClipCommand.Execute(valorant);
+        var rescan = main.RefreshClipsAsync();
+        TestSetup.Pump(() => rescan.IsCompleted);
+        Assert.True(Assert.Single(main.Clips, c => c.Path == plain).IsFavorite);
+        Assert.Contains(MainViewModel.FavoritesFilter, main.Filters);
     }
 
     [Fact]

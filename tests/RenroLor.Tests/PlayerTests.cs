@@ -17,6 +17,7 @@ public class PlayerTests
         {
             Game = "Overwatch", Seconds = 8, Title = "2 kills",
             Events = [new ClipEvent { Type = "kill", Time = 4 }, new ClipEvent { Type = "kill", Time = 7, Text = "ELIMINATED Vex" }],
+            Labels = [new ClipEvent { Type = "kill", Time = 4.5 }, new ClipEvent { Type = "death", Time = 7.5 }],
         });
         using var main = new MainViewModel(true);
         TestSetup.Pump(() => main.Clips.Count == 1);
@@ -40,6 +41,7 @@ public class PlayerTests
         var meta = ClipMetadataFile.Read(trimmed.Path)!;
         Assert.Equal(3, Assert.Single(meta.Events).Time, 2);
         Assert.Equal("1 kill", meta.Title);
+        Assert.Equal(3.5, Assert.Single(meta.Labels!).Time, 2);
         Assert.DoesNotContain("is_automatic", File.ReadAllText(ClipMetadataFile.SidecarPath(trimmed.Path)));
     }
 

@@ -77,6 +77,14 @@ public class RecordsTests
         Assert.Equal("KILLED", Assert.Single(installed.RulesFor("neon_arena")).Words);
         Assert.Single(installed.RulesFor("other"));
 
+        var empty = Path.Combine(home, "empty.cepack");
+        DetectionPacks.Write(DetectionPacks.Build("neon_arena", "Neon Arena", ["NeonArena.exe"],
+            DetectionIni.Parse("[neon_arena]\nname = Neon Arena\nexe = NeonArena.exe\n"), DetectionIni.Parse(""), null, _ => null, "Vex"), empty);
+        install = main.ImportPackAsync(empty);
+        TestSetup.Pump(() => install.IsCompleted, 20000);
+        Assert.Equal("Couldn't install empty.cepack: it has no rules for its game", main.Toast);
+        Assert.Single(DetectionIni.LoadUser().RulesFor("neon_arena"));
+
         var big = Path.Combine(home, "big.cepack");
         File.Copy(file, big);
         using (var zip = ZipFile.Open(big, ZipArchiveMode.Update))

@@ -1,6 +1,9 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using RenroLor.Desktop.Services;
 using RenroLor.Desktop.ViewModels;
+using RenroLor.Desktop.Views;
 using Xunit;
 
 namespace RenroLor.Tests;
@@ -33,17 +36,29 @@ public class StudioTests
     }
 
     [AvaloniaFact]
-    public void Marked_clips_answer_with_none_marked_and_a_cut_sound_counts_as_a_rule()
+    public void Marked_clips_answer_with_none_marked_then_show_each_marked_clip_and_a_cut_sound_counts_as_a_rule()
     {
         var home = TestSetup.FreshHome();
         var clip = TestSetup.MakeClip(Path.Combine(home, "Videos", "RenroLor", "The Finals", "The Finals_2026-12-10_18-00-00.mp4"), 4);
         ClipMetadataFile.WriteSidecar(clip, new ClipMetadata { Game = "The Finals", Seconds = 4 });
         using var main = new MainViewModel(true);
+        var window = new MainWindow { DataContext = main, Width = 1400, Height = 900 };
+        window.Show();
         TestSetup.Pump(() => main.Clips.Count == 1);
         var studio = main.OpenStudio("The Finals", main.Clips[0], 1);
         TestSetup.Pump(() => !studio.IsBusy);
         studio.TestMarkedCommand.Execute(null);
         Assert.StartsWith("No The Finals clips are marked yet.", studio.Status);
+
+        // Marks saved since the last scan: the clip's row shows its title and the moment that was missed.
+        ClipMetadataFile.WriteSidecar(clip, new ClipMetadata { Game = "The Finals", Seconds = 4, Labels = [new ClipEvent { Type = "kill", Time = 2 }] });
+        var rescan = main.RefreshClipsAsync();
+        TestSetup.Pump(() => rescan.IsCompleted);
+        studio.TestMarkedCommand.Execute(null);
+        IEnumerable<string?> Shown() => window.GetVisualDescendants().OfType<ItemsControl>().Single(c => c.Name == "MarkedList")
+            .GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
+        TestSetup.Pump(() => Shown().Contains("Missed"), 20000);
+        Assert.Contains(main.Clips[0].Title, Shown());
 
         var (count, caption) = (studio.Rules.Count, studio.GameCaption);
         studio.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(studio.GameCaption)) caption = studio.GameCaption; };

@@ -16,9 +16,11 @@ internal sealed partial class ClipLibrary
             {
                 if (!seen.Add(path)) continue;
                 var info = new FileInfo(path);
+                var sidecarTime = File.GetLastWriteTimeUtc(ClipMetadataFile.SidecarPath(path));
                 lock (_known)
                 {
-                    if (_known.TryGetValue(path, out var known) && known.writeTime == info.LastWriteTimeUtc && known.length == info.Length)
+                    if (_known.TryGetValue(path, out var known) && known.writeTime == info.LastWriteTimeUtc && known.length == info.Length
+                        && known.sidecarTime == sidecarTime)
                     {
                         clips.Add(known.info);
                         continue;
@@ -28,7 +30,7 @@ internal sealed partial class ClipLibrary
                 var meta = ClipMetadataFile.ReadSidecar(path);
                 var game = meta is { Game.Length: > 0 } ? meta.Game : Path.GetFileName(Path.GetDirectoryName(path)) ?? "";
                 var clip = new ClipFile(path, game, info.CreationTime, info.Length, Mp4Info.ReadDuration(path), meta);
-                lock (_known) _known[path] = (info.LastWriteTimeUtc, info.Length, info.CreationTime, clip);
+                lock (_known) _known[path] = (info.LastWriteTimeUtc, info.Length, sidecarTime, info.CreationTime, clip);
                 clips.Add(clip);
             }
         }

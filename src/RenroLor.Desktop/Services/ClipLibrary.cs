@@ -9,7 +9,7 @@ namespace RenroLor.Desktop.Services;
 /// <summary>Keeps track of what's on disk, and notices when that changes.</summary>
 internal sealed partial class ClipLibrary : IDisposable
 {
-    private readonly Dictionary<string, (DateTime writeTime, long length, DateTime created, ClipFile info)> _known =
+    private readonly Dictionary<string, (DateTime writeTime, long length, DateTime sidecarTime, DateTime created, ClipFile info)> _known =
         new(StringComparer.OrdinalIgnoreCase);
 
     public string Folder { get; private set; } = AppPaths.DefaultClipsDir;

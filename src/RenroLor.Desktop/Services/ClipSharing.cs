@@ -80,9 +80,11 @@ internal static class ClipEditing
         var meta = ClipMetadataFile.ReadSidecar(path);
         if (meta != null)
         {
-            // The moments that are left, moved to the new start.
-            meta.Events = meta.Events.Where(e => e.Time >= start && e.Time <= end)
+            // The moments that are left, and the marks, moved to the new start.
+            List<ClipEvent> Cut(List<ClipEvent> events) => events.Where(e => e.Time >= start && e.Time <= end)
                 .Select(e => new ClipEvent { Type = e.Type, Time = e.Time - start, Text = e.Text, FoundBy = e.FoundBy }).ToList();
+            meta.Events = Cut(meta.Events);
+            if (meta.Labels != null) meta.Labels = Cut(meta.Labels);
             meta.Retitle();
             meta.Seconds = end - start;
             if (meta.HasSession) meta.SessionSeconds += start;

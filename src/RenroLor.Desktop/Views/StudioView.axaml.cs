@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using RenroLor.Desktop.ViewModels;
@@ -12,6 +13,7 @@ namespace RenroLor.Desktop.Views
         public StudioView()
         {
             InitializeComponent();
+            MarkedList.ItemTemplate = new FuncDataTemplate<MarkedClipRow>((_, _) => (Control)XamlClosure_20.Build_7(null!));
             AddHandler(
                 InputElement.KeyDownEvent,
                 OnKey,

@@ -188,7 +188,7 @@ internal static partial class DetectionPacks
             warnings.Add($"{name} isn't in the pack, so the rule that uses it was left without it");
             return null;
         });
-        if (SectionNames(rules).Count == 0)
+        if (RuleSections(rules) == 0)
             throw new PackException("it has no rules for its game");
 
         var examples = new List<string>();
@@ -298,6 +298,10 @@ internal static partial class DetectionPacks
             .Select(l => l[1..^1].Trim().ToLowerInvariant())
             .ToList();
 
+    /// The [id.<event>] sections: the rules, not the game's own [id] or its scoreboard.
+    internal static int RuleSections(string text) =>
+        SectionNames(text).Count(s => s.Contains('.') && !s.Contains(".scoreboard", StringComparison.Ordinal));
+
     /// The whole [id] and [id.<event>] sections of one game, and nothing else: a pack is for
     /// one game, so whatever else its file holds stays out.
     internal static string OnlyGame(string text, string id, List<string> warnings)
@@ -391,8 +395,7 @@ internal sealed record DetectionPack(
     IReadOnlyDictionary<string, byte[]> Files, IReadOnlyList<string> Examples,
     IReadOnlyList<string> Warnings)
 {
-    public int RuleCount => DetectionPacks.SectionNames(Rules)
-        .Count(s => s.Contains('.') && !s.Contains(".scoreboard", StringComparison.Ordinal));
+    public int RuleCount => DetectionPacks.RuleSections(Rules);
 
     public string Summary
     {
