@@ -188,7 +188,7 @@ internal static partial class DetectionPacks
             warnings.Add($"{name} isn't in the pack, so the rule that uses it was left without it");
             return null;
         });
-        if (RuleSections(rules) == 0)
+        if (CountRuleSections(rules) == 0)
             throw new PackException("it has no rules for its game");
 
         var examples = new List<string>();
@@ -299,7 +299,7 @@ internal static partial class DetectionPacks
             .ToList();
 
     /// The [id.<event>] sections: the rules, not the game's own [id] or its scoreboard.
-    internal static int RuleSections(string text) =>
+    internal static int CountRuleSections(string text) =>
         SectionNames(text).Count(s => s.Contains('.') && !s.Contains(".scoreboard", StringComparison.Ordinal));
 
     /// The whole [id] and [id.<event>] sections of one game, and nothing else: a pack is for
@@ -395,7 +395,7 @@ internal sealed record DetectionPack(
     IReadOnlyDictionary<string, byte[]> Files, IReadOnlyList<string> Examples,
     IReadOnlyList<string> Warnings)
 {
-    public int RuleCount => DetectionPacks.RuleSections(Rules);
+    public int RuleCount => DetectionPacks.CountRuleSections(Rules);
 
     public string Summary
     {
