@@ -15,7 +15,7 @@ public class PlayerTests
         var path = TestSetup.MakeClip(Path.Combine(home, "Videos", "RenroLor", "Overwatch", "Overwatch_2026-12-10_18-00-00.mp4"), 8);
         ClipMetadataFile.WriteSidecar(path, new ClipMetadata
         {
-            Game = "Overwatch", Seconds = 8, Title = "2 kills",
+            Game = "Overwatch", Seconds = 8, Title = "2 kills", UtcStart = 1_796_936_959_033,
             Events = [new ClipEvent { Type = "kill", Time = 4 }, new ClipEvent { Type = "kill", Time = 7, Text = "ELIMINATED Vex" }],
             Labels = [new ClipEvent { Type = "kill", Time = 4.5 }, new ClipEvent { Type = "death", Time = 7.5 }],
         });
@@ -42,6 +42,7 @@ public class PlayerTests
         Assert.Equal(3, Assert.Single(meta.Events).Time, 2);
         Assert.Equal("1 kill", meta.Title);
         Assert.Equal(3.5, Assert.Single(meta.Labels!).Time, 2);
+        Assert.Equal(1_796_936_960_033, meta.UtcStart);
         Assert.DoesNotContain("is_automatic", File.ReadAllText(ClipMetadataFile.SidecarPath(trimmed.Path)));
     }
 

@@ -88,6 +88,7 @@ internal static class ClipEditing
             meta.Retitle();
             meta.Seconds = end - start;
             if (meta.HasSession) meta.SessionSeconds += start;
+            if (meta.UtcStart > 0) meta.UtcStart += (long)Math.Round(start * 1000);
             ClipMetadataFile.WriteSidecar(saved, meta);
         }
         return saved;
