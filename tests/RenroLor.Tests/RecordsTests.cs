@@ -19,7 +19,7 @@ public class RecordsTests
             """{"t":10,"match":1,"type":"kill","text":""}""", """{"t":14,"match":1,"type":"kill","text":""}""",
             """{"t":20,"match":1,"type":"death","text":""}""", """{"t":30,"match":1,"type":"kill","text":""}""",
             """{"t":60,"match":1,"type":"match_end","text":"VICTORY"}""",
-            """{"t":61,"match":1,"stats":{"kills":4,"deaths":1},"source":"scoreboard"}""",
+            """{"t":61,"match":1,"stats":{"kills":4,"deaths":1,"assists":null},"source":"scoreboard"}""",
             """{"t":70,"match":2,"type":"kill","text":""}""", """{"t":80,"match":2,"type":"match_end","text":"DEFEAT"}""",
             "{ torn line");
 

@@ -59,19 +59,19 @@ internal sealed class Timeline
                         Text("value"), Number("amount"), Number("xp"), Text("text")));
                 else if (root.TryGetProperty("type", out var type))
                 {
-                    string text = root.TryGetProperty("text", out var txt) ? txt.GetString() ?? "" : "";
-                    t.Moments.Add(new TimelineMoment(at, match, type.GetString() ?? "", text));
+                    string text = Text("text");
+                    t.Moments.Add(new TimelineMoment(at, match, Text("type"), text));
                 }
                 else if (root.TryGetProperty("stats", out var statsEl) && statsEl.ValueKind == JsonValueKind.Object)
                 {
                     var stats = new Dictionary<string, int>();
                     foreach (var p in statsEl.EnumerateObject())
-                        if (p.Value.TryGetInt32(out var n)) stats[p.Name] = n;
+                        if (p.Value.ValueKind == JsonValueKind.Number && p.Value.TryGetInt32(out var n)) stats[p.Name] = n;
                     string source = root.TryGetProperty("source", out var s) ? s.GetString() ?? "" : "";
                     t.Scores.Add(new TimelineScores(at, match, stats, source));
                 }
             }
-            catch (JsonException)
+            catch (Exception e) when (e is JsonException or InvalidOperationException)
             {
             }
         }
