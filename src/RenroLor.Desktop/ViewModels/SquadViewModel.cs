@@ -386,6 +386,9 @@ public sealed partial class SquadViewModel : ObservableObject, IDisposable
         IsBusy = true;
         try { if (api is not null) await api.LeaveAsync(squadId, token); }
         catch (SquadException e) when (!e.NotAMember) { Fail("Couldn't leave the squad: " + e.Message); return; }
+        catch (SquadException) { /* Already gone from the squad: carry on leaving here. */ }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
+        { Fail("Couldn't reach the squad service: " + e.Message); return; }
         finally { IsBusy = false; }
         _main.AddActivity(ActivityKind.Info, "Left the squad " + SquadName);
         Disconnect();
