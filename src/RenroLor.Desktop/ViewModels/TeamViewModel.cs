@@ -27,6 +27,7 @@ public sealed class TeamViewModel : ObservableObject
     private ReviewLength _reviewLength;
     private TeamReviewRow? _openReview;
     private string? _uploadStatus;
+    private int _openGeneration;
 
     internal TeamViewModel(MainViewModel main)
     {
@@ -396,21 +397,29 @@ public sealed class TeamViewModel : ObservableObject
         {
             return;
         }
+        int generation = ++_openGeneration;
         try
         {
-            _team = await api.GetAsync(id);
+            TeamInfo team = await api.GetAsync(id);
+            var clips = await api.ClipsAsync(id);
+            IReadOnlyList<TeamKit> kits = await api.KitsAsync(id);
+            var reviews = await api.ReviewsAsync(id);
+            if (generation != _openGeneration)
+            {
+                return; // a different team was picked while this read came in
+            }
+            _team = team;
             ClearTeam();
             FillMembers();
-            foreach (TeamClip clip in await api.ClipsAsync(id))
+            foreach (TeamClip clip in clips)
             {
                 Clips.Add(new TeamClipRow(clip, this));
             }
-            IReadOnlyList<TeamKit> kits = await api.KitsAsync(id);
             foreach (TeamKit kit in kits)
             {
                 Kits.Add(new TeamKitRow(kit, this));
             }
-            foreach (TeamReview review in await api.ReviewsAsync(id))
+            foreach (TeamReview review in reviews)
             {
                 Reviews.Add(new TeamReviewRow(review, this));
             }
