@@ -109,13 +109,14 @@ public partial class PlayerView : UserControl
     private void ShowInfoOverlay(MatchClip clip, Avatar.Controls.Blocks.TrackClipView anchor)
     {
         _overlaySegment = clip.Data as TimeSegment;
+        while (_namesPanel.Children.Count > 1) _namesPanel.Children.RemoveAt(1);
         if (_overlaySegment?.Details is IReadOnlyDictionary<string, JsonElement> d)
         {
-            while (_namesPanel.Children.Count > 1) _namesPanel.Children.RemoveAt(1);
             foreach (var p in d)
                 _namesPanel.Children.Add(new TextBlock { Text = _friendlyKeyValueLine(p.Key), Foreground = new SolidColorBrush(Color.Parse("#7FB7FF")), FontWeight = FontWeight.SemiBold, FontSize = 12 });
         }
         ApplyInfoLayout();
+        _infoPopup.Show();
         LocalizeLabels();
     }
 
@@ -284,6 +285,17 @@ public partial class PlayerView : UserControl
         _timer.Start();
     }
 
+
+    protected override void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+        if (_vm is not null)
+        {
+            _vm.PropertyChanged -= OnVmPropertyChanged;
+            _vm.PropertyChanged += OnVmPropertyChanged;
+        }
+        _timer?.Start();
+    }
 
     protected override void OnUnloaded(RoutedEventArgs e)
     {
