@@ -242,7 +242,7 @@ namespace RenroLor.Desktop.Views
                                 new CompiledBindingExtension
                                 {
                                     Path = new CompiledBindingPathBuilder()
-                                        .Property(GroupProperty(nameof(SquadGroupVm.IsProfileLinked), static vm => vm.IsProfileLinked), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                                        .Property(GroupProperty(nameof(SquadGroupVm.IsProfileLinked), static vm => !vm.IsProfileLinked), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
                                 }.ProvideValue(context)
                             );
