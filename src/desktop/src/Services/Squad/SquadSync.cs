@@ -62,6 +62,9 @@ internal sealed class SquadSync : IDisposable
     // id → (type, game, server-clock ms, by).
     private readonly Dictionary<string, (string Type, string Game, long At, string By)> _theirs = [];
 
+    // The ids in _theirs, oldest first, so the oldest is the one let go.
+    private readonly Queue<string> _theirsOrder = new();
+
     // Our recently recorded local clips, so an own moment accepted after its
     // clip landed can still find it. Matched on time.
     private readonly List<LocalClip> _recentClips = [];
@@ -521,10 +524,14 @@ internal sealed class SquadSync : IDisposable
 
         // Remembered so the clip that turns up later can be stored against the
         // moment it belongs to. Bounded.
+        if (!_theirs.ContainsKey(id))
+        {
+            _theirsOrder.Enqueue(id);
+        }
         _theirs[id] = (type, game, at, by);
         if (_theirs.Count > 500)
         {
-            _theirs.Remove(_theirs.Keys.First());
+            _theirs.Remove(_theirsOrder.Dequeue());
         }
 
         // The same window we save around our own moments.
