@@ -157,6 +157,7 @@ internal sealed class CloudApi
                     break;
                 }
                 catch (HttpRequestException) when (attempt < 3) { continue; }
+                catch (HttpRequestException e) { throw new SquadException("Couldn't reach RenroLor's online service: " + e.Message); }
             }
             progress?.Report(number * 100 / parts);
         }
@@ -176,8 +177,11 @@ internal sealed class CloudApi
         request.Content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
         request.Content.Headers.ContentLength = stream.Length;
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var response = await _http.SendAsync(request, cancel);
-        await ThrowIfFailed(response);
+        HttpResponseMessage response;
+        try { response = await _http.SendAsync(request, cancel); }
+        catch (HttpRequestException e) { throw new SquadException("Couldn't reach RenroLor's online service: " + e.Message); }
+        using (response)
+            await ThrowIfFailed(response);
     }
 
     // A file from the online service to disk, through a .part file that is
