@@ -93,8 +93,11 @@ internal sealed class SquadApi
         request.Content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
         request.Content.Headers.ContentLength = stream.Length;
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var response = await _http.SendAsync(request, cancel);
-        await ThrowIfFailed(response, cancel);
+        HttpResponseMessage response;
+        try { response = await _http.SendAsync(request, cancel); }
+        catch (HttpRequestException e) { throw new SquadException("Couldn't reach the squad service: " + e.Message); }
+        using (response)
+            await ThrowIfFailed(response, cancel);
     }
 
     /// Downloads one member's clip to `file`, via a temporary file renamed only once it is
