@@ -1,4 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using RenroLor.Desktop.ViewModels;
 
 namespace RenroLor.Desktop.Views;
 

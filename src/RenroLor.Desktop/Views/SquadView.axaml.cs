@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace RenroLor.Desktop.Views
-{
-    public partial class SquadView : UserControl
-    {
-    }
-}

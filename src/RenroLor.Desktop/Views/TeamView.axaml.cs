@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace RenroLor.Desktop.Views;
-
-public partial class TeamView : UserControl
-{
-}
