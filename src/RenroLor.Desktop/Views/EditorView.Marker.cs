@@ -9,9 +9,9 @@ namespace RenroLor.Desktop.Views;
 
 public partial class EditorView
 {
-    partial class XamlClosure_7
+    partial class EditorTemplates
     {
-        public static object Build_4(System.IServiceProvider serviceProvider)
+        public static object BuildPartRow(System.IServiceProvider serviceProvider)
         {
             var marker = new Button();
             marker.Classes.Add("marker");

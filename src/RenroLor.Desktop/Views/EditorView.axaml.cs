@@ -19,7 +19,7 @@ public partial class EditorView : UserControl
     public EditorView()
     {
         InitializeComponent();
-        PartList.ItemTemplate = new FuncDataTemplate<EditPartViewModel>((_, _) => (Control)XamlClosure_7.Build_4(null!));
+        PartList.ItemTemplate = new FuncDataTemplate<EditPartViewModel>((_, _) => (Control)EditorTemplates.BuildPartRow(null!));
         VideoHost.Attach(VideoArea, player => (DataContext as EditorViewModel)?.AttachPlayer(player),
             () => (DataContext as EditorViewModel)?.PlayPauseCommand.Execute(null));
         // A choice the plan refuses goes back to the one that stands, once the view model has had it.

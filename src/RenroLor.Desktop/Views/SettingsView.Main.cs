@@ -11,8 +11,8 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
-        OfferList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_15.Build_6(null!));
-        OfferList.ItemTemplate = new FuncDataTemplate<PlanOffer>((_, _) => (Control)XamlClosure_15.Build_7(null!));
+        OfferList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)SettingsTemplates.BuildOffersPanel(null!));
+        OfferList.ItemTemplate = new FuncDataTemplate<PlanOffer>((_, _) => (Control)SettingsTemplates.BuildOfferCard(null!));
         BrowseFolder.Click += async (_, _) =>
         {
             if (DataContext is not SettingsViewModel settings || TopLevel.GetTopLevel(this) is not MainWindow window) return;

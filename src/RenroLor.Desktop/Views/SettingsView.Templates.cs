@@ -12,7 +12,7 @@ using Avalonia.Media.Immutable;
 
 namespace RenroLor.Desktop.Views{
     public partial class SettingsView: UserControl{
-    private partial class XamlClosure_15{
+    private partial class SettingsTemplates{
        public static object Build_1(IServiceProvider serviceProvider) {
         var frame=new global::Avalonia.Controls.Border();
         ((global::System.ComponentModel.ISupportInitialize)(frame)).BeginInit();
@@ -139,7 +139,7 @@ namespace RenroLor.Desktop.Views{
         ((global::System.ComponentModel.ISupportInitialize)(toggleButton)).EndInit();
         return toggleButton;
     }
-       public static object Build_6(IServiceProvider serviceProvider) {
+       public static object BuildOffersPanel(IServiceProvider serviceProvider) {
         var uniformGrid=new global::Avalonia.Controls.Primitives.UniformGrid();
         ((global::System.ComponentModel.ISupportInitialize)(uniformGrid)).BeginInit();
         ((global::Avalonia.AvaloniaObject)uniformGrid).SetValue(global::Avalonia.Controls.Primitives.UniformGrid.RowsProperty, 1, BindingPriority.Template);

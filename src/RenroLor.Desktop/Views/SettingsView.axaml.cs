@@ -9,9 +9,9 @@ namespace RenroLor.Desktop.Views;
 
 public partial class SettingsView : UserControl
 {
-    private partial class XamlClosure_15
+    private partial class SettingsTemplates
     {
-        public static object Build_7(System.IServiceProvider serviceProvider)
+        public static object BuildOfferCard(System.IServiceProvider serviceProvider)
         {
             var card = new Border();
             card.Classes.Add("inset");
@@ -65,12 +65,12 @@ public partial class SettingsView : UserControl
             body.Children.Add(details);
             details.Bind(ItemsControl.ItemsSourceProperty, new Binding("Perks"));
             details.Margin = new Thickness(0, 4, 0, 0);
-            details.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_8(serviceProvider));
+            details.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)BuildPerkRow(serviceProvider));
 
             return card;
         }
 
-        public static object Build_8(System.IServiceProvider serviceProvider)
+        public static object BuildPerkRow(System.IServiceProvider serviceProvider)
         {
             var row = new Grid();
             row.ColumnDefinitions = new ColumnDefinitions

@@ -17,9 +17,9 @@ namespace RenroLor.Desktop.Views;
 
 public partial class StudioView : UserControl
 {
-    private partial class XamlClosure_20
+    private partial class StudioTemplates
     {
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildMarkedClipRow(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
 

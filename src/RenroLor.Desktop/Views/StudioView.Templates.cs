@@ -12,7 +12,7 @@ namespace RenroLor.Desktop.Views;
 
 partial class StudioView : global::Avalonia.Controls.UserControl
 {
-    partial class XamlClosure_20
+    partial class StudioTemplates
     {
         // Feature row: accent bar, title and caption, status or "Off" marker.
         public static object? Build_1(global::System.IServiceProvider? provider)

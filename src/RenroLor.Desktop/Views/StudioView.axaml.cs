@@ -13,7 +13,7 @@ namespace RenroLor.Desktop.Views
         public StudioView()
         {
             InitializeComponent();
-            MarkedList.ItemTemplate = new FuncDataTemplate<MarkedClipRow>((_, _) => (Control)XamlClosure_20.Build_7(null!));
+            MarkedList.ItemTemplate = new FuncDataTemplate<MarkedClipRow>((_, _) => (Control)StudioTemplates.BuildMarkedClipRow(null!));
             AddHandler(
                 InputElement.KeyDownEvent,
                 OnKey,

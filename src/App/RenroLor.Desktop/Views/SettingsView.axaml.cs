@@ -6,7 +6,7 @@ namespace RenroLor.Desktop.Views;
 
 public partial class SettingsView : UserControl
 {
-    private partial class XamlClosure_15 { public static object Build_14(IServiceProvider a)
+    private partial class SettingsTemplates { public static object Build_14(IServiceProvider a)
     {
         // RadioButton
         CompiledAvaloniaXaml.XamlIlContext.Context<SettingsView> xamlIlNeighbour0 = CreateContext(a);
