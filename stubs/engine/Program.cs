@@ -1,5 +1,5 @@
 // Stand-in for the RenroLor capture engine, renrolor.exe: a Windows program that isn't here
-// (PLAN.md, "Hosts and their stand-ins"). It speaks the engine's console lines from what it is given:
+// It speaks the engine's console lines from what it is given:
 // its start lines from renrolor.cfg; a game detected while a process runs under one of a supported
 // game's executables (from detection.ini), and closed when it ends; the words on its standard input;
 // clips written with ffmpeg, each with its JSON sidecar. What happens inside a game (moments, scoreboards,

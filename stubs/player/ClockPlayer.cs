@@ -1,4 +1,4 @@
-// Stand-in for Media Foundation playback off Windows (PLAN.md, "Hosts and their stand-ins").
+// Stand-in for Media Foundation playback off Windows.
 // It shows no picture: it opens the clip, reads its length from the MP4 header, and keeps the
 // playing time with a clock, so the player and the editor run through their own code here.
 using System.Diagnostics;

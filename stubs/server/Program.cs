@@ -1,4 +1,4 @@
-// Stand-in for the user's own RenroLor online service (PLAN.md, "Hosts and their stand-ins"): the
+// Stand-in for the user's own RenroLor online service: the
 // accounts, cloud clips, friends, referrals, feedback, update feed, squads (Squads.cs) and teams (Teams.cs) the app calls, with its state in
 // memory and uploaded files in a folder. The licence check refuses every key, so every account stays
 // on Free; contact, a licence perk, refuses too. Google sign-in is a plain page that hands back a sign-in
