@@ -59,11 +59,8 @@ internal sealed class SquadSync : IDisposable
     private readonly Dictionary<string, OwnMoment> _own = [];
 
     // Squadmates' moments that happened while we were in the same game, moment
-    // id → (type, game, server-clock ms, by).
-    private readonly Dictionary<string, (string Type, string Game, long At, string By)> _theirs = [];
-
-    // The ids in _theirs, oldest first, so the oldest is the one let go.
-    private readonly Queue<string> _theirsOrder = new();
+    // id → (type, game, server-clock ms, by), oldest first, so the oldest is the one let go.
+    private readonly OrderedDictionary<string, (string Type, string Game, long At, string By)> _theirs = new();
 
     // Our recently recorded local clips, so an own moment accepted after its
     // clip landed can still find it. Matched on time.
@@ -524,14 +521,10 @@ internal sealed class SquadSync : IDisposable
 
         // Remembered so the clip that turns up later can be stored against the
         // moment it belongs to. Bounded.
-        if (!_theirs.ContainsKey(id))
-        {
-            _theirsOrder.Enqueue(id);
-        }
         _theirs[id] = (type, game, at, by);
         if (_theirs.Count > 500)
         {
-            _theirs.Remove(_theirsOrder.Dequeue());
+            _theirs.RemoveAt(0);
         }
 
         // The same window we save around our own moments.
