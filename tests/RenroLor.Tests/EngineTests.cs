@@ -43,6 +43,14 @@ public class EngineTests
         Assert.Contains("stopped unexpectedly", stopped.Problem);
         Assert.False(engine.SaveClip());
         Assert.True(File.Exists(AppPaths.EngineLogFile));
+
+        // A start that fails lets go of the log it opened.
+        var mode = File.GetUnixFileMode(AppPaths.EngineExe);
+        File.SetUnixFileMode(AppPaths.EngineExe, UnixFileMode.UserRead);
+        try { engine.Start(); }
+        finally { File.SetUnixFileMode(AppPaths.EngineExe, mode); }
+        Assert.Equal(EngineState.Stopped, engine.State);
+        File.Open(AppPaths.EngineLogFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
     }
 
     [Fact]

@@ -31,6 +31,13 @@ public class LibraryTests
         Assert.Equal("Valorant", valorant.Game);
         Assert.Contains("Overwatch", main.Filters);
 
+        // The clean-up's preview reads the rescan's files.
+        main.Settings.Keep30Days = true;
+        File.SetCreationTime(plain, DateTime.Now.AddDays(-40));
+        var aged = main.RefreshClipsAsync();
+        TestSetup.Pump(() => aged.IsCompleted);
+        Assert.StartsWith("1 clip ", main.Settings.CleanupPreview);
+
         // A clip with no sidecar gets one for its star, and the rescan reads it.
         main.FavoriteClipCommand.Execute(valorant);
         var rescan = main.RefreshClipsAsync();

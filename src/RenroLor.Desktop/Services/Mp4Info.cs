@@ -4,7 +4,7 @@ using System.IO;
 namespace RenroLor.Desktop.Services;
 
 /// <summary>
-/// Reads a recording's length and picture size directly from its MP4 boxes.
+/// Reads a recording's length, picture size and sound tracks directly from its MP4 boxes.
 /// </summary>
 internal static class Mp4Info
 {
@@ -27,6 +27,27 @@ internal static class Mp4Info
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* still being written */ }
         return null;
+    }
+
+    /// <summary>How many sound tracks the recording has, by the handler of each track's media; 0 where it can't be read.</summary>
+    public static int CountAudioTracks(string path)
+    {
+        var count = 0;
+        try
+        {
+            using var stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            Span<byte> handler = stackalloc byte[4];
+            foreach (var moov in Boxes(stream, 0, stream.Length, "moov"))
+                foreach (var trak in Boxes(stream, moov.content, moov.end, "trak"))
+                    foreach (var mdia in Boxes(stream, trak.content, trak.end, "mdia"))
+                        foreach (var hdlr in Boxes(stream, mdia.content, mdia.end, "hdlr"))
+                        {
+                            stream.Position = hdlr.content + 8;   // past the version, flags and pre_defined
+                            if (stream.Read(handler) == 4 && handler.SequenceEqual("soun"u8)) count++;
+                        }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* still being written */ }
+        return count;
     }
 
     /// <summary>

@@ -1213,9 +1213,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
         if (!Filters.Contains(_filter)) Filter = AllGames;
 
-        Settings.CleanupPreview = DescribeCleanup();
-
         _files = files;
+        Settings.CleanupPreview = DescribeCleanup();
 
         _libraryBytes = files.Sum(f => f.Bytes);
         _freeSpace = IsLive ? FreeSpace(ClipsFolder) : null;

@@ -79,7 +79,7 @@ internal static class SpeechCaptions
     {
         var meta = ClipMetadataFile.Read(clip);
         return MicTrack(meta?.AudioTracks,
-            meta?.AudioTracks is null ? 2 /* predates the metadata; what we took back then */ : 0);
+            meta?.AudioTracks is null ? Mp4Info.CountAudioTracks(clip) /* predates the metadata */ : 0);
     }
 
     [SupportedOSPlatform("windows")]
